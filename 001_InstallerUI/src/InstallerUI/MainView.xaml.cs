@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media.Effects;
+
+namespace InstallerUI
+{
+    /// <summary>
+    /// Interaction logic for MainView.xaml
+    /// </summary>
+    public partial class MainView : Window
+    {
+        public MainView()
+        {
+            InitializeComponent();
+            try
+            {
+                // BaseDirectory already ends with a separator, so the file names are appended
+                // directly.
+                var directory = AppDomain.CurrentDomain.BaseDirectory;
+                var reader = new StreamReader(directory + "License.txt");
+                tbEULA.Text = reader.ReadToEnd();
+                reader = new StreamReader(directory + "tos.txt");
+                tbTOS.Text = reader.ReadToEnd();
+            }
+
+            catch (Exception)
+            {
+            }
+        }
+
+        private void Rectangle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            // Lets the user drag the window by this rectangle.
+            DragMove();
+        }
+    }
+
+}

@@ -1,0 +1,174 @@
+using Microsoft.Win32;
+using Ookii.Dialogs.Wpf;
+using System;
+using System.Diagnostics;
+using System.Threading;
+using NORRARO.ClientCommunication;
+using NORRAROClient.Properties;
+
+namespace NORRAROClient.Helpers
+{
+	internal class AdminOperationsHelper
+	{
+		private static AdminOperationsHelper instance;
+
+		private readonly string mutexName = "vreadminoperationlock";
+
+		private EventWaitHandle executionLock;
+
+		public static AdminOperationsHelper Instance => instance ?? (instance = new AdminOperationsHelper());
+
+		private AdminOperationsHelper()
+		{
+			// Named, system-wide event that starts unsignalled in manual-reset mode, so the
+			// elevated helper can release this process by opening the same name.
+			executionLock = new EventWaitHandle(initialState: false, EventResetMode.ManualReset, mutexName);
+		}
+
+		public void ExecuteOperation(AdminOperations operation, string param)
+		{
+			NorraroMessage message = default(NorraroMessage);
+			switch (operation)
+			{
+			case AdminOperations.RegisterProtocole:
+				message.Type = MessageType.RegisterUpdateRequired;
+				message.Body = param;
+				break;
+			case AdminOperations.SetPermissions:
+				message.Type = MessageType.SetPermissionsUpdateRequired;
+				message.Body = "";
+				break;
+			default:
+				throw new ArgumentOutOfRangeException("operation");
+			}
+			if (message.Type != default(MessageType))
+			{
+				// The request is written before the helper process starts, so it is already there
+				// when the helper runs.
+				InterprocessCommunicationHelper.Instance.WriteManualStream(message);
+				Process process = new Process();
+				ProcessStartInfo startInfo = new ProcessStartInfo("Cyvovex.AdminTasks.exe");
+				process.StartInfo = startInfo;
+				process.Start();
+				// Blocks the calling thread with no timeout until another process sets the event.
+				// Nothing here resets it, so once it is set, later waits return at once.
+				executionLock.WaitOne();
+			}
+		}
+
+		/// <summary>
+		/// Re-registers when the "cyvovex" key is missing or its open command differs from the
+		/// quoted path plus "%1". For example, C:\App\c.exe must appear as "C:\App\c.exe" "%1".
+		/// </summary>
+		public void CheckProtocole(string path)
+		{
+			RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey("cyvovex");
+			bool flag = false;
+			if (registryKey == null)
+			{
+				flag = true;
+			}
+			else
+			{
+				RegistryKey registryKey2 = Registry.ClassesRoot.OpenSubKey("cyvovex\\shell\\open\\command");
+				string text = registryKey2.GetValue(registryKey2.GetValueNames()[0]) as string;
+				if ("\"" + path + "\" \"%1\"" != text)
+				{
+					flag = true;
+				}
+				registryKey.Close();
+			}
+			if (flag)
+			{
+				// Non-administrators must confirm elevation first. Administrators register
+				// in-process.
+				if (!Utilities.IsUserAdministrator())
+				{
+					if (AskForAdminOperations())
+					{
+						ExecuteOperation(AdminOperations.RegisterProtocole, path);
+					}
+				}
+				else
+				{
+					new ProtocleRegistrationHelper().RegisterProtocole(path);
+				}
+			}
+		}
+
+		public void CheckPermissions()
+		{
+			string[] array = new string[6]
+			{
+				"Config",
+				"Content",
+				"Logs",
+				"ImagesCache",
+				"VRClient",
+				"Cache"
+			};
+			bool flag = true;
+			string[] array2 = array;
+			// Names are relative to the current working directory. Missing folders are skipped,
+			// and the first unwritable one ends the scan.
+			foreach (string text in array2)
+			{
+				if (System.IO.Directory.Exists(text) && !IsDirectoryWritable(text))
+				{
+					flag = false;
+					break;
+				}
+			}
+			if (!flag && AskForAdminOperations())
+			{
+				ExecuteOperation(AdminOperations.SetPermissions, null);
+			}
+		}
+
+		/// <summary>
+		/// Probes by creating a randomly named file that is deleted when its handle closes. Any
+		/// exception counts as not writable unless throwIfFails is set.
+		/// </summary>
+		public bool IsDirectoryWritable(string dirPath, bool throwIfFails = false)
+		{
+			try
+			{
+				using (System.IO.File.Create(System.IO.Path.Combine(dirPath, System.IO.Path.GetRandomFileName()), 1, System.IO.FileOptions.DeleteOnClose))
+				{
+				}
+				return true;
+			}
+			catch
+			{
+				if (throwIfFails)
+				{
+					throw;
+				}
+				return false;
+			}
+		}
+
+		private bool AskForAdminOperations()
+		{
+			TaskDialog taskDialog = new TaskDialog
+			{
+				AllowDialogCancellation = true,
+				WindowTitle = Resources.RegisterUpdateRequiredTitle,
+				MainInstruction = Resources.RegisterUpdateRequiredBasicInfo,
+				ExpandedInformation = Resources.RegisterUpdateRequiredExpandedInfo
+			};
+			TaskDialogButton taskDialogButton = new TaskDialogButton(ButtonType.Yes);
+			TaskDialogButton taskDialogButton2 = new TaskDialogButton(ButtonType.No);
+			taskDialog.Buttons.Add(taskDialogButton);
+			taskDialog.Buttons.Add(taskDialogButton2);
+			// Returns true only for Yes. No, or closing the dialog (cancellation is allowed),
+			// returns false.
+			TaskDialogButton taskDialogButton3 = taskDialog.ShowDialog();
+			if (taskDialogButton3 == taskDialogButton)
+			{
+				return true;
+			}
+			return false;
+		}
+	}
+}

@@ -1,0 +1,65 @@
+using System.ComponentModel.DataAnnotations;
+using System.Text.RegularExpressions;
+using NORRAROClient.Helpers;
+
+namespace NORRAROClient.Validation
+{
+    public static class EmailValidator
+    {
+        public static bool IsEmailValid(string email)
+        {
+            Regex regex = new Regex(@"^[_a-z0-9-+]+(\.[_a-z0-9-+]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,4})$");
+
+            // Throws on null input.
+            email = email.Trim();
+            if (!regex.IsMatch(email))
+            {
+                return false;
+            }
+
+            return true;
+        }
+
+        public static bool IsFieldEmpty(string email)
+        {
+            if (string.IsNullOrEmpty(email))
+            {
+                return false;
+            }
+
+            return true;
+        }
+
+        public static void ValidateForPasswordRetrieval(string email)
+        {
+            if (string.IsNullOrEmpty(email))
+            {
+                throw new ValidationException(Properties.Resources.ValidationEmptyEmail);
+            }
+
+            // Unlike IsEmailValid, this does not allow '+' in the local part.
+            Regex regex = new Regex(@"^[_a-z0-9-]+(\.[_a-z0-9-]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,4})$");
+
+            email = email.Trim();
+            if (!regex.IsMatch(email))
+            {
+                throw new ValidationException(Properties.Resources.ValidationEmailSyntaxError);
+            }
+        }
+
+        /// <summary>
+        /// async void, so the exception thrown below can't be caught by the caller and surfaces on
+        /// the synchronization context.
+        /// </summary>
+        public static async void ValidateForEmailExistence(string email)
+        {
+            bool isEmailValidNewAccount = await APIClientHelper.Instance.Client.Public.CheckIfEmailFree(email);
+
+            if (!isEmailValidNewAccount)
+            {
+                // An address that is already taken reports the syntax-error message.
+                throw new ValidationException(Properties.Resources.ValidationEmailSyntaxError);
+            }
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using Microsoft.Win32;
+
+namespace NORRARO.ClientCommunication
+{
+    public class ProtocleRegistrationHelper
+    {
+        public bool RegisterProtocole(string path)
+        {
+            RegistryKey rootKey = Registry.ClassesRoot.CreateSubKey("cyvovex");
+            rootKey.SetValue(string.Empty, "URL: Cyvovex Protocol");
+            rootKey.SetValue("URL Protocol", string.Empty);
+
+            RegistryKey xKey = rootKey.CreateSubKey(@"shell\open\command");
+            xKey.SetValue(string.Empty, "\"" + path + "\" \"%1\"");
+            xKey.Close();
+
+            return true;
+        }
+    }
+}
