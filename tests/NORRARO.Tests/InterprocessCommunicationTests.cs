@@ -1,0 +1,41 @@
+using System;
+using System.Threading;
+using NORRARO.ClientCommunication;
+using Xunit;
+
+namespace NORRARO.Tests
+{
+    public class InterprocessCommunicationTests
+    {
+        [Fact]
+        public void SentMessageReachesTheReceiverAndManualStreamHandsOver()
+        {
+            var helper = InterprocessCommunicationHelper.Instance;
+            // A second instance opens the same named areas, as the other process does.
+            var sender = (InterprocessCommunicationHelper)Activator.CreateInstance(typeof(InterprocessCommunicationHelper), true);
+            var received = new ManualResetEventSlim();
+            var got = default(NorraroMessage);
+            OnMessageReceived handler = (s, e) => { got = e.Message; received.Set(); };
+            helper.MessageReceived += handler;
+            helper.StartReceiver();
+            try
+            {
+                sender.SendMessage(new NorraroMessage(42, MessageType.StartGame) { Body = "cyvovex://rungame/42" });
+                Assert.True(received.Wait(5000));
+                Assert.Equal(MessageType.StartGame, got.Type);
+                Assert.Equal(42, got.Parameter);
+                Assert.Equal("cyvovex://rungame/42", got.Body);
+            }
+            finally
+            {
+                helper.StopReceiver();
+                helper.MessageReceived -= handler;
+            }
+
+            sender.WriteManualStream(new NorraroMessage(MessageType.SetPermissions) { Body = "manual" });
+            var manual = helper.ReadManualStream();
+            Assert.Equal(MessageType.SetPermissions, manual.Type);
+            Assert.Equal("manual", manual.Body);
+        }
+    }
+}
