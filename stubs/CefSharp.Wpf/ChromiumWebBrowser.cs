@@ -1,0 +1,154 @@
+// Stand-in for CefSharp.Wpf's ChromiumWebBrowser: runs the request handler for each address and keeps the history, renders no page.
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace CefSharp.Wpf
+{
+    public class ChromiumWebBrowser : ContentControl, IWebBrowser, IDisposable
+    {
+        public static readonly DependencyProperty AddressProperty = DependencyProperty.Register(
+            "Address", typeof(string), typeof(ChromiumWebBrowser),
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((ChromiumWebBrowser)d).OnAddressChanged((string)e.NewValue)));
+
+        public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(
+            "Title", typeof(string), typeof(ChromiumWebBrowser),
+            new PropertyMetadata(null, (d, e) => ((ChromiumWebBrowser)d).TitleChanged?.Invoke(d, e)));
+
+        private readonly List<string> history = new List<string>();
+
+        private readonly Dictionary<string, object> jsObjects = new Dictionary<string, object>();
+
+        private int historyIndex = -1;
+
+        private int historyTarget = -1;
+
+        private bool disposed;
+
+        public ChromiumWebBrowser()
+        {
+            BackCommand = new BrowserCommand(() => GoTo(historyIndex - 1), () => historyIndex > 0);
+            ForwardCommand = new BrowserCommand(() => GoTo(historyIndex + 1), () => historyIndex < history.Count - 1);
+        }
+
+        public event DependencyPropertyChangedEventHandler TitleChanged;
+
+        public string Address
+        {
+            get { return (string)GetValue(AddressProperty); }
+            set { SetValue(AddressProperty, value); }
+        }
+
+        public string Title
+        {
+            get { return (string)GetValue(TitleProperty); }
+            set { SetValue(TitleProperty, value); }
+        }
+
+        public IRequestHandler RequestHandler { get; set; }
+
+        public ILifeSpanHandler LifeSpanHandler { get; set; }
+
+        public ICommand BackCommand { get; }
+
+        public ICommand ForwardCommand { get; }
+
+        public bool IsDisposed => disposed;
+
+        /// <summary>
+        /// Objects registered for page scripts, by name.
+        /// </summary>
+        public IReadOnlyDictionary<string, object> JsObjects => jsObjects;
+
+        public void RegisterJsObject(string name, object objectToBind, bool camelCaseJavascriptNames = true)
+        {
+            jsObjects[name] = objectToBind;
+        }
+
+        public void Dispose()
+        {
+            disposed = true;
+            RequestHandler = null;
+            LifeSpanHandler = null;
+            jsObjects.Clear();
+        }
+
+        private void OnAddressChanged(string address)
+        {
+            if (disposed || string.IsNullOrEmpty(address))
+            {
+                return;
+            }
+            // The handler decides first, as for every navigation; true cancels it.
+            if (RequestHandler != null && RequestHandler.OnBeforeBrowse(this, null, null, new Request(address), false))
+            {
+                return;
+            }
+            if (historyTarget >= 0)
+            {
+                historyIndex = historyTarget;
+            }
+            else
+            {
+                history.RemoveRange(historyIndex + 1, history.Count - historyIndex - 1);
+                history.Add(address);
+                historyIndex = history.Count - 1;
+            }
+            Content = address;
+            Title = address;
+            CommandManager.InvalidateRequerySuggested();
+        }
+
+        private void GoTo(int index)
+        {
+            if (index < 0 || index >= history.Count)
+            {
+                return;
+            }
+            historyTarget = index;
+            try
+            {
+                Address = history[index];
+            }
+            finally
+            {
+                historyTarget = -1;
+            }
+        }
+
+        private class Request : IRequest
+        {
+            public Request(string url)
+            {
+                Url = url;
+            }
+
+            public string Url { get; }
+        }
+
+        private class BrowserCommand : ICommand
+        {
+            private readonly Action execute;
+
+            private readonly Func<bool> canExecute;
+
+            public BrowserCommand(Action execute, Func<bool> canExecute)
+            {
+                this.execute = execute;
+                this.canExecute = canExecute;
+            }
+
+            public event EventHandler CanExecuteChanged
+            {
+                add { CommandManager.RequerySuggested += value; }
+                remove { CommandManager.RequerySuggested -= value; }
+            }
+
+            public bool CanExecute(object parameter) => canExecute();
+
+            public void Execute(object parameter) => execute();
+        }
+    }
+}
