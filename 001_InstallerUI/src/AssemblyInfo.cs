@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
 [assembly: AssemblyTitle("InstallerUI")]
 [assembly: AssemblyDescription("")]
@@ -11,3 +12,6 @@ using System.Runtime.CompilerServices;
 [assembly: AssemblyCulture("")]
 
 [assembly: AssemblyVersion("1.0.0.0")]
+
+[assembly: BootstrapperApplication(typeof(InstallerUI.InstallerUI))]
+[assembly: InternalsVisibleTo("NORRARO.Tests")]
