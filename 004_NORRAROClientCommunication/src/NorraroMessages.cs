@@ -48,7 +48,8 @@ namespace NORRARO.ClientCommunication
         SetPermissions, // 5
         RefreshLibrary, // 6
         RefreshPremiumServices, // 7
-        RunSteamvr  // 8
+        RunSteamvr, // 8
+        RunGameFailed // 9
     }
 
     public delegate void OnMessageReceived(object sender, MessageEventArgs e);

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace NORRARO.Tests
 {
+    [Collection("Interprocess communication")]
     public class InterprocessCommunicationTests
     {
         [Fact]

@@ -1,0 +1,45 @@
+using System;
+using System.Reflection;
+using System.Threading;
+using Microsoft.Win32;
+using NORRARO.ClientCommunication;
+using Xunit;
+
+namespace NORRARO.Tests
+{
+    [Collection("Interprocess communication")]
+    public class AdminTasksTests
+    {
+        [Fact]
+        public void RegisterProtocoleRequestRegistersTheProtocolAndReleasesTheClient()
+        {
+            const string path = @"C:\Program Files\CyvoVex\NORRAROClient.exe";
+            // The client opens the event and writes the request before it starts the helper.
+            var executionLock = new EventWaitHandle(false, EventResetMode.ManualReset, "vreadminoperationlock");
+            var client = (InterprocessCommunicationHelper)Activator.CreateInstance(typeof(InterprocessCommunicationHelper), true);
+            var message = default(NorraroMessage);
+            message.Type = MessageType.RegisterProtocole;
+            message.Body = path;
+            client.WriteManualStream(message);
+            try
+            {
+                Assembly.Load("Cyvovex.AdminTasks").EntryPoint.Invoke(null, null);
+
+                Assert.True(executionLock.WaitOne(0));
+                using (var command = Registry.ClassesRoot.OpenSubKey(@"cyvovex\shell\open\command"))
+                {
+                    Assert.Equal("\"" + path + "\" \"%1\"", command.GetValue(string.Empty));
+                }
+                using (var root = Registry.ClassesRoot.OpenSubKey("cyvovex"))
+                {
+                    Assert.Equal(string.Empty, root.GetValue("URL Protocol"));
+                }
+            }
+            finally
+            {
+                Registry.ClassesRoot.DeleteSubKeyTree("cyvovex", false);
+                executionLock.Dispose();
+            }
+        }
+    }
+}
