@@ -5,12 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using CefSharp;
 using Newtonsoft.Json;
-using NORRAROClient.Consts;
 
 using NORRAROClient.Templates;
 using NORRAROClient.ViewModels.ViewVM;
-using WebAPI.Contracts.Dto;
-using WebAPI.Contracts.Dto.Request;
 
 namespace NORRAROClient.Views
 {

@@ -1,11 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Xceed.Wpf.Toolkit.Primitives;
 using NORRAROClient.Templates;
 using NORRAROClient.ViewModels.ViewVM;
-using MediaFoundation;
-using MediaFoundation.Misc;
 
 namespace NORRAROClient.Views.Vridge
 {
