@@ -16,6 +16,7 @@ using NORRAROClient.Helpers;
 using NORRAROClient.Utilities;
 using NORRAROClient.VRModeCommunication;
 using MessageBox = System.Windows.MessageBox;
+using MessageType = NORRARO.ClientCommunication.MessageType;
 
 namespace NORRAROClient {
     public partial class App : System.Windows.Application {
@@ -87,14 +88,14 @@ namespace NORRAROClient {
             if (segments != null && segments.Count > 0) {
                 switch (segments[0]) {
                     case "rungame":
-                        command.Type = MessageType.RunGame;
+                        command.Type = MessageType.StartGame;
                         int outx;
                         if (segments.Count > 1 && int.TryParse(segments[1], out outx)) {
                             command.Parameter = outx;
                         }
                         // A rungame Parameter of -1 is sent as a Ping instead of a run request.
                         if (command.Parameter == -1) {
-                            command.Type = MessageType.Ping;
+                            command.Type = MessageType.ShowUp;
                         }
                         break;
                     case "uploadgame":
@@ -104,13 +105,13 @@ namespace NORRAROClient {
                         }
                         break;
                     case "refreshservices":
-                        command = new NorraroMessage(MessageType.RefreshServicesList);
+                        command = new NorraroMessage(MessageType.RefreshPremiumServices);
                         break;
                     case "steamvr":
-                        command = new NorraroMessage(MessageType.RunSteamVR);
+                        command = new NorraroMessage(MessageType.RunSteamvr);
                         break;
                     default:
-                        command.Type = MessageType.Ping;
+                        command.Type = MessageType.ShowUp;
                         break;
                 }
             }
@@ -139,20 +140,20 @@ namespace NORRAROClient {
                 ShouldShutdown = true;
                 // With no usable command, a Ping is still sent so the running copy hears about
                 // this launch.
-                if (command.Type != MessageType.None) {
+                if (command.Type != MessageType.Empty) {
                     InterprocessCommunicationHelper.Instance.SendMessage(command);
                 }
                 else {
-                    InterprocessCommunicationHelper.Instance.SendMessage(new NorraroMessage(MessageType.Ping));
+                    InterprocessCommunicationHelper.Instance.SendMessage(new NorraroMessage(MessageType.ShowUp));
                 }
                 
                 Environment.Exit(0);
             } else {
                 InterprocessCommunicationHelper.Instance.StartReceiver();
 
-                // The first copy queues its own command locally. RefreshServicesList and None are
+                // The first copy queues its own command locally. RefreshPremiumServices and Empty are
                 // not queued.
-                if (command.Type != MessageType.None && command.Type != MessageType.RefreshServicesList) {
+                if (command.Type != MessageType.Empty && command.Type != MessageType.RefreshPremiumServices) {
                     InterprocessCommunicationHelper.Instance.LocalMessages.Add(command);
                 }
             }

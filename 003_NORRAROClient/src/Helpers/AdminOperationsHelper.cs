@@ -31,11 +31,11 @@ namespace NORRAROClient.Helpers
 			switch (operation)
 			{
 			case AdminOperations.RegisterProtocole:
-				message.Type = MessageType.RegisterUpdateRequired;
+				message.Type = MessageType.RegisterProtocole;
 				message.Body = param;
 				break;
 			case AdminOperations.SetPermissions:
-				message.Type = MessageType.SetPermissionsUpdateRequired;
+				message.Type = MessageType.SetPermissions;
 				message.Body = "";
 				break;
 			default:
@@ -82,7 +82,7 @@ namespace NORRAROClient.Helpers
 			{
 				// Non-administrators must confirm elevation first. Administrators register
 				// in-process.
-				if (!Utilities.IsUserAdministrator())
+				if (!NORRARO.ClientCommunication.Utilities.IsUserAdministrator())
 				{
 					if (AskForAdminOperations())
 					{

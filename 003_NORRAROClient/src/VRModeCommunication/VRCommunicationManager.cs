@@ -327,7 +327,7 @@ namespace NORRAROClient.VRModeCommunication
                 if (!await APIClientHelper.Instance.Client.Secure.PlayFree(id))
                     InterprocessCommunicationHelper.Instance.InvokeMessageReceived(new NorraroMessage(id, NORRARO.ClientCommunication.MessageType.RunGameFailed));
                 else
-                    InterprocessCommunicationHelper.Instance.InvokeMessageReceived(new NorraroMessage(id, NORRARO.ClientCommunication.MessageType.RunGame) { Body = "runGame" });
+                    InterprocessCommunicationHelper.Instance.InvokeMessageReceived(new NorraroMessage(id, NORRARO.ClientCommunication.MessageType.StartGame) { Body = "runGame" });
             });
         }
 

@@ -32,6 +32,7 @@ using NORRAROClient.Views;
 using NORRAROClient.Views.ControlTemplates;
 using NORRAROClient.Views.Vridge;
 using NORRAROClient.VRModeCommunication;
+using MessageType = NORRARO.ClientCommunication.MessageType;
 
 namespace NORRAROClient.ViewModels
 {
@@ -1473,12 +1474,12 @@ namespace NORRAROClient.ViewModels
 
         /// <summary>
         /// Async void: exceptions not caught inside end up on the caller's synchronization context.
-        /// Each message type is checked on its own, and Run and GrantWriteAccess need a logged-in
+        /// Each message type is checked on its own, and StartGame and UploadGame need a logged-in
         /// user.
         /// </summary>
         private async void ProcessMessage(NorraroMessage msg)
         {
-            if (msg.Type == MessageType.Run && LoggedUserHelper.Instance.LoggedUser != null)
+            if (msg.Type == MessageType.StartGame && LoggedUserHelper.Instance.LoggedUser != null)
             {
                 this.IsSearchVisible = true;
 
@@ -1535,7 +1536,7 @@ namespace NORRAROClient.ViewModels
                     }
                 }
             }
-            if (msg.Type == MessageType.GrantWriteAccess && LoggedUserHelper.Instance.LoggedUser != null)
+            if (msg.Type == MessageType.UploadGame && LoggedUserHelper.Instance.LoggedUser != null)
             {
                 try
                 {
@@ -1558,7 +1559,7 @@ namespace NORRAROClient.ViewModels
                     MessageBox.Show("Write access could not be granted for required version set.");
                 }
             }
-            if (msg.Type == MessageType.RefreshLib)
+            if (msg.Type == MessageType.RefreshLibrary)
             {
                 await GetGamesHeaders();
                 // With the body "runGame", the game named in Parameter is installed after the
@@ -1568,7 +1569,7 @@ namespace NORRAROClient.ViewModels
                     this.FilteredGamesList.FirstOrDefault(q => q.Id == msg.Parameter)?.InstallGame();
                 }
             }
-            if (msg.Type == MessageType.RefreshAccountData)
+            if (msg.Type == MessageType.RefreshPremiumServices)
             {
                 Logger.Debug("Refreshing extended account data.");
                 // The reload is started and not awaited. The PremiumStatusUpdated handler then

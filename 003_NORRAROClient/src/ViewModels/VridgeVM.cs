@@ -334,7 +334,7 @@ namespace NORRAROClient.ViewModels
 
                 // A restart request from another process starts SteamVR through the current server
                 // with a null argument.
-                if (args.Message.Type == MessageType.RESTART_VRIDGE)
+                if (args.Message.Type == MessageType.RunSteamvr)
                 {
                     commServer.StartSteamvrWithVridge(null);
                 }

@@ -4,7 +4,6 @@ using Ookii.Dialogs.Wpf;
 using NORRARO.DevClient.Model;
 using NORRARO.WebAPI.Contracts;
 using NORRARO.WebAPI.Contracts.CDN;
-using NORRARO.WebAPI.Contracts.DTO.Requests.Publisher;
 using NORRARO.WebAPI.Contracts.DTO.Responses.Publisher;
 using NORRAROClient.Exceptions;
 using NORRAROClient.Helpers;

@@ -3,7 +3,6 @@ using GalaSoft.MvvmLight.Command;
 using NORRAROClient.Helpers;
 using System;
 
-using NORRARO.WebAPI.Contracts.DTO.Requests.Profile;
 
 namespace NORRAROClient.ViewModels.ModelVM
 {

@@ -3,7 +3,6 @@ using NORRAROClient.Helpers;
 using NORRARO.Shared.Config.Updater;
 using NORRARO.WebAPI.Contracts.DTO.Responses.Updater;
 using GalaSoft.MvvmLight;
-using NORRAROClient.Extensions;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Linq.Expressions;

@@ -11,7 +11,6 @@ using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Newtonsoft.Json;
 using NORRARO.ClientCommunication;
-using NORRARO.DevClient.ViewModel;
 using NORRARO.WebAPI.Contracts;
 using NORRARO.WebAPI.Contracts.CDN;
 using NORRARO.WebAPI.Contracts.DTO;
@@ -19,10 +18,8 @@ using NORRARO.WebAPI.Proxy.Exceptions;
 using NORRARO.WebAPI.Contracts.DTO.Responses.Publisher;
 using NORRAROClient.Exceptions;
 using NORRAROClient.Helpers;
-using NORRAROClient.Model;
 using NORRAROClient.Publisher.ViewModels;
 using NORRAROClient.Publisher.Views;
-using NORRAROClient.Utility;
 
 namespace NORRARO.DevClient.Model
 {
@@ -320,7 +317,7 @@ namespace NORRARO.DevClient.Model
                 publisherVM.Log("File " + file.FilePath + " found in version " + version + ". Skipping upload and copying from over there... ", false);
                 // This only starts a server-side copy and does not wait for it. It sets none of
                 // the ContentMD5 or gzip properties that the upload path sets.
-                blob.StartCopyFromBlob(existingFiles[md5]);
+                blob.StartCopy(existingFiles[md5]);
                 publisherVM.Log("Done!");
                 FinishSingleFileUpload(blob, file);
                 return;

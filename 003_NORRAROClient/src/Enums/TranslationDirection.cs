@@ -1,0 +1,8 @@
+namespace NORRAROClient.Enums
+{
+    public enum TranslationDirection
+    {
+        LEFT,
+        RIGHT
+    }
+}

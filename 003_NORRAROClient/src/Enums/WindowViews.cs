@@ -1,0 +1,10 @@
+namespace NORRAROClient.Enums
+{
+    public enum WindowViews
+    {
+        VRIDGE,
+        LIBRARY,
+        DOWNLOADS,
+        STORE
+    }
+}

@@ -1,0 +1,8 @@
+namespace NORRAROClient.Helpers
+{
+	public enum AdminOperations
+	{
+		RegisterProtocole,
+		SetPermissions
+	}
+}
