@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using NORRARO.WebAPI.Contracts.CDN;
+using NORRARO.WebAPI.Contracts.DTO;
+using NORRARO.WebAPI.Server;
+using NORRAROClient.Enums;
+using NORRAROClient.Helpers;
+using NORRAROClient.Utilities;
+using Xunit;
+
+namespace NORRARO.Tests
+{
+    /// <summary>
+    /// The server stand-in at the client's ApiServerAddress (App.config), with the player logged in.
+    /// </summary>
+    public class ClientServerFixture : IDisposable
+    {
+        public ClientServerFixture()
+        {
+            Server = new ApiServer(ApiServer.DefaultDataFile, new Uri(ConfigurationManager.AppSettings["ApiServerAddress"]).Port);
+            Server.Start();
+            APIClientHelper.Instance.Client.Login("player@example.com", "player-password").GetAwaiter().GetResult();
+        }
+
+        public ApiServer Server { get; }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+        }
+    }
+
+    // Not run beside other tests: they may reload the client's settings, which hold the content path.
+    [CollectionDefinition("Client server", DisableParallelization = true)]
+    public class ClientServerCollection : ICollectionFixture<ClientServerFixture>
+    {
+    }
+
+    [Collection("Client server")]
+    public class GameDownloadTests : IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "norraro-download-" + Guid.NewGuid().ToString("N"));
+        private readonly string content;
+        private readonly string cache;
+
+        public GameDownloadTests(ClientServerFixture fixture)
+        {
+            content = Path.Combine(root, "Content");
+            cache = Path.Combine(root, "Cache");
+            SettingsHelper.Instance.ContentPath = content;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
+        }
+
+        private static byte[] ServerFile(string folder, string path)
+        {
+            return File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(ApiServer.DefaultDataFile), folder, path));
+        }
+
+        /// <summary>
+        /// Runs the download to DONE or to a failed state; returns the errors and the files fetched.
+        /// </summary>
+        private async Task<Tuple<List<DownloadError>, List<string>>> Run(int gameId, string version)
+        {
+            var download = new GameDownload(gameId, content, cache, false, version);
+            var errors = new List<DownloadError>();
+            var fetched = new List<string>();
+            var ended = new TaskCompletionSource<bool>();
+            download.FileEnqueued += (s, e) => fetched.Add(download.CurrentFileName);
+            download.OnFinished += (s, e) => ended.TrySetResult(true);
+            download.OnError += (s, e) =>
+            {
+                errors.Add(e.Error);
+                if (download.DownloadStatus == DownloadStatus.SERVER_ERROR || download.DownloadStatus == DownloadStatus.ERROR)
+                {
+                    ended.TrySetResult(false);
+                }
+            };
+
+            download.Start();
+
+            Assert.Same(ended.Task, await Task.WhenAny(ended.Task, Task.Delay(10000)));
+            return Tuple.Create(errors, fetched);
+        }
+
+        [Fact]
+        public async Task GameDownloadsIntoTheContentFolder()
+        {
+            var result = await Run(1, "1.0");
+
+            Assert.Empty(result.Item1);
+            foreach (var path in new[] { "SampleGame.exe", "readme.txt", "Data\\level.dat", "Data\\empty.cfg" })
+            {
+                Assert.Equal(ServerFile("games/1/1.0", path.Replace('\\', '/')), File.ReadAllBytes(Path.Combine(content, "SampleGame", path)));
+            }
+            Assert.False(Directory.Exists(Path.Combine(cache, "SampleGame")));
+            var manifest = GameManifest.LoadManifestFile(1, content);
+            Assert.Equal(4, manifest.FilesList.Count);
+            Assert.All(manifest.FilesList, f => Assert.Equal(f.BytesToDownload, f.BytesDownloaded));
+        }
+
+        [Fact]
+        public async Task WrongChecksumIsFetchedOnceMoreThenFails()
+        {
+            var result = await Run(2, null);
+
+            Assert.Equal(DownloadError.CHECKSUM_ERROR, Assert.Single(result.Item1));
+            Assert.Equal(new[] { "Game.exe", "Game.exe" }, result.Item2);
+            Assert.False(File.Exists(Path.Combine(content, "BrokenGame", "Game.exe")));
+        }
+
+        [Fact]
+        public async Task NewerVersionFetchesOnlyChangedFilesAndDropsOldOnes()
+        {
+            await Run(1, "1.0");
+
+            var result = await Run(1, "1.1");
+
+            Assert.Empty(result.Item1);
+            Assert.Equal(new[] { "SampleGame.exe" }, result.Item2);
+            Assert.Equal(ServerFile("games/1/1.1", "SampleGame.exe"), File.ReadAllBytes(Path.Combine(content, "SampleGame", "SampleGame.exe")));
+            Assert.Equal(ServerFile("games/1/1.1", "Data/level.dat"), File.ReadAllBytes(Path.Combine(content, "SampleGame", "Data\\level.dat")));
+            Assert.False(File.Exists(Path.Combine(content, "SampleGame", "readme.txt")));
+            Assert.Equal(3, GameManifest.LoadManifestFile(1, content).FilesList.Count);
+        }
+
+        [Fact]
+        public async Task PausedFileResumesWithARangeRequest()
+        {
+            var manifest = JsonConvert.DeserializeObject<GameManifestDTO>(await APIClientHelper.Instance.Client.Secure.GetManifestStringForGame(1, "1.1"));
+            var gameFile = manifest.FilesList.Single(f => f.FilePath == "SampleGame.exe");
+            var expected = ServerFile("games/1/1.1", "SampleGame.exe");
+            // What a paused download leaves: the first bytes written into the allocated file.
+            Directory.CreateDirectory(cache);
+            var partial = new byte[expected.Length];
+            Array.Copy(expected, partial, 20);
+            File.WriteAllBytes(Path.Combine(cache, "SampleGame.exe"), partial);
+            gameFile.BytesDownloaded = 20;
+            var download = new FileDownload(cache, gameFile, 1);
+            var resumed = false;
+            download.OnResumed += (s, e) => resumed = true;
+            download.Pause();
+
+            await download.Start();
+
+            Assert.True(resumed);
+            Assert.Equal(DownloadStatus.DONE, download.DownloadStatus);
+            Assert.Equal(expected, File.ReadAllBytes(download.FilePath));
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using NORRAROClient.Validation;
+using Xunit;
+
+namespace NORRARO.Tests
+{
+    public class ValidationTests
+    {
+        [Theory]
+        [InlineData("email", "player@example.com", true)]
+        [InlineData("email", "player@example", false)]
+        [InlineData("retrievalEmail", "player@example.com", true)]
+        [InlineData("retrievalEmail", "player+1@example.com", false)]
+        [InlineData("retrievalEmail", "", false)]
+        [InlineData("nickname", "Player1", true)]
+        [InlineData("nickname", "Player 1", false)]
+        [InlineData("password", "secret12", true)]
+        [InlineData("password", "secret", false)]
+        [InlineData("phone", "(+48) 123-456 789", true)]
+        [InlineData("phone", "123a", false)]
+        [InlineData("required", "x", true)]
+        [InlineData("required", "", false)]
+        [InlineData("birthYear", "1990", true)]
+        [InlineData("birthYear", "this year", false)]
+        public void RulesAcceptGoodInputAndRejectAMistake(string rule, string input, bool valid)
+        {
+            Assert.Equal(valid, Passes(rule, input));
+        }
+
+        private static bool Passes(string rule, string input)
+        {
+            try
+            {
+                switch (rule)
+                {
+                    case "email":
+                        return EmailValidator.IsEmailValid(input);
+                    case "retrievalEmail":
+                        EmailValidator.ValidateForPasswordRetrieval(input);
+                        return true;
+                    case "nickname":
+                        return NicknameValidator.IsFieldEmpty(input) && NicknameValidator.IsAlphaNumeric(input);
+                    case "password":
+                        return PasswordValidator.IsShorterThan(input, 8) && PasswordValidator.IsLongerThan(input, 32) && PasswordValidator.ValidatePasswordMatch(input, "secret12");
+                    case "phone":
+                        PhoneValidator.Validate(input);
+                        return true;
+                    case "required":
+                        NullOrEmptyValidator.Validate(input);
+                        return true;
+                    default:
+                        BirthDateValidator.Validate(input == "1990" ? new DateTime(1990, 5, 17) : DateTime.Today);
+                        return true;
+                }
+            }
+            catch (ValidationException e)
+            {
+                Assert.False(string.IsNullOrEmpty(e.Message));
+                return false;
+            }
+        }
+    }
+}
