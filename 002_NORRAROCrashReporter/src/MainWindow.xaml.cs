@@ -59,9 +59,9 @@ namespace NORRARO.CrashReporter {
             foreach (var crash in crashes)
             {
                 // Post-decrement compares the old value, so crashes at positions 0 through 50 get
-                // submitted before returning.
+                // submitted and the rest are left out.
                 if (maxCount-- < 0) //protection against flooding our server with crashobjects
-                    return;
+                    break;
                 // The title uses only the first stack line, e.g. "Null ref at Foo.Bar()" for a
                 // multi-line trace.
                 var lineEnd = crash.StackTrace.IndexOf(Environment.NewLine, StringComparison.Ordinal);

@@ -158,8 +158,6 @@ namespace NORRAROClient {
                 }
             }
 
-            base.OnStartup(e);
-
             if (args.Length > 1) {
                 int i = Array.IndexOf(args, "-updatessource");
                 // "-updatessource" applies only when a value follows it.

@@ -792,9 +792,9 @@ namespace NORRAROClient.ViewModels
                 RaisePropertyChanged(() => HasVridge);
             };
 
-            // This runs last in the constructor and is modal. If the notice is not accepted, the
-            // application shuts down.
+            // This is modal. If the notice is not accepted, the application shuts down.
             DisplayLegalNoticeMaybe();
+            DisplayNewsMaybe();
         }
 
         private static void DisplayLegalNoticeMaybe()
