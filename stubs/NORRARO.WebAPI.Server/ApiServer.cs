@@ -227,6 +227,30 @@ namespace NORRARO.WebAPI.Server
             response.Close();
         }
 
+        /// <summary>
+        /// Store data of the VR mode from Data/store/&lt;name&gt;.json with its Last-Modified; 304 when
+        /// If-Modified-Since is not older than the file.
+        /// </summary>
+        private void StoreContent(HttpListenerContext context, string name)
+        {
+            var file = Path.Combine(dataDirectory, "store", name + ".json");
+            if (!File.Exists(file))
+            {
+                throw new ApiException(404, APIErrors.Unknown, "No such address: API/Store/" + name);
+            }
+            var modified = File.GetLastWriteTimeUtc(file);
+            modified = new DateTime(modified.Ticks - modified.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc);
+            DateTime since;
+            if (DateTime.TryParse(context.Request.Headers["If-Modified-Since"], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal, out since) && since >= modified)
+            {
+                context.Response.StatusCode = 304;
+                context.Response.Close();
+                return;
+            }
+            context.Response.AddHeader("Last-Modified", modified.ToString("R"));
+            WriteContent(context, File.ReadAllBytes(file));
+        }
+
         #endregion
 
         #region Routing
@@ -280,6 +304,11 @@ namespace NORRARO.WebAPI.Server
                 if (context.Request.HttpMethod == "GET" && path == "Account/AutoLogin")
                 {
                     AutoLogin(context);
+                    return;
+                }
+                if (context.Request.HttpMethod == "GET" && path.StartsWith("API/Store/", StringComparison.OrdinalIgnoreCase))
+                {
+                    StoreContent(context, path.Substring(10).Trim('/'));
                     return;
                 }
 

@@ -207,7 +207,7 @@ namespace NORRAROClient.VRModeCommunication
             }
 
 
-            var client = new HttpClient {BaseAddress = new Uri("https://vrstore.example/")};
+            var client = new HttpClient {BaseAddress = new Uri(System.Configuration.ConfigurationManager.AppSettings["VRStoreAddress"] ?? "https://vrstore.example/")};
 
             // Only the first request depends on a cache existing. Later requests always send
             // If-Modified-Since from the object built below.

@@ -556,6 +556,8 @@ namespace NORRAROClient.ViewModels
 
         private void LaunchGame()
         {
+            // OnGameExit unpauses the VR mode app again.
+            VRCommunicationManager.Instance.PauseVRClient();
             //Route game launch through VRidge if required
             if (VridgeControlServer.LastActiveServerInstance.IsVridgeOnline)
             {
