@@ -67,7 +67,7 @@ namespace NORRARO.WebAPI.Proxy
 
         public Task<RefreshToken> Login(string email, string password)
         {
-            return RequestToken("api/Auth/Login", new UserLoginDTO { Email = email, Password = password });
+            return AuthClient.LoginWithEmail(new UserLoginDTO { Email = email, Password = password });
         }
 
         public Task<RefreshToken> Login(string refreshToken)

@@ -12,20 +12,13 @@ namespace CefSharp
 
     public static class Cef
     {
-        public static bool IsInitialized { get; private set; }
-
-        public static CefSettings Settings { get; private set; }
-
         public static bool Initialize(CefSettings settings)
         {
-            Settings = settings;
-            IsInitialized = true;
             return true;
         }
 
         public static void Shutdown()
         {
-            IsInitialized = false;
         }
     }
 }

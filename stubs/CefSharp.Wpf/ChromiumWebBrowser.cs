@@ -19,8 +19,6 @@ namespace CefSharp.Wpf
 
         private readonly List<string> history = new List<string>();
 
-        private readonly Dictionary<string, object> jsObjects = new Dictionary<string, object>();
-
         private int historyIndex = -1;
 
         private int historyTarget = -1;
@@ -55,16 +53,11 @@ namespace CefSharp.Wpf
 
         public ICommand ForwardCommand { get; }
 
-        public bool IsDisposed => disposed;
-
         /// <summary>
-        /// Objects registered for page scripts, by name.
+        /// Without a page there are no scripts to hand the object to.
         /// </summary>
-        public IReadOnlyDictionary<string, object> JsObjects => jsObjects;
-
         public void RegisterJsObject(string name, object objectToBind, bool camelCaseJavascriptNames = true)
         {
-            jsObjects[name] = objectToBind;
         }
 
         public void Dispose()
@@ -72,7 +65,6 @@ namespace CefSharp.Wpf
             disposed = true;
             RequestHandler = null;
             LifeSpanHandler = null;
-            jsObjects.Clear();
         }
 
         private void OnAddressChanged(string address)

@@ -1,4 +1,4 @@
-// Replacement for the Exceptionless client: SubmitEvent queues, ProcessQueue posts the queue to {ServerUrl}/api/v2/events.
+// Replacement for the Exceptionless client: SubmitEvent queues, ProcessQueue posts the queue to {Exceptionless:ServerUrl}/api/v2/events.
 using System.Collections.Generic;
 using System.Configuration;
 using System.Net;
@@ -13,20 +13,20 @@ namespace Exceptionless
         /// <summary>
         /// The appSettings key holding the server address, e.g. http://127.0.0.1:5000.
         /// </summary>
-        public const string ServerUrlSetting = "Exceptionless:ServerUrl";
+        private const string ServerUrlSetting = "Exceptionless:ServerUrl";
 
         private static ExceptionlessClient defaultClient;
 
         private readonly List<Event> queue = new List<Event>();
 
-        public ExceptionlessClient(string serverUrl)
+        private readonly string serverUrl;
+
+        private ExceptionlessClient(string serverUrl)
         {
-            ServerUrl = serverUrl;
+            this.serverUrl = serverUrl;
         }
 
         public static ExceptionlessClient Default => defaultClient ?? (defaultClient = new ExceptionlessClient(ConfigurationManager.AppSettings[ServerUrlSetting]));
-
-        public string ServerUrl { get; set; }
 
         public void SubmitEvent(Event ev)
         {
@@ -47,7 +47,7 @@ namespace Exceptionless
             {
                 events = queue.ToArray();
             }
-            if (events.Length == 0 || string.IsNullOrEmpty(ServerUrl))
+            if (events.Length == 0 || string.IsNullOrEmpty(serverUrl))
             {
                 return;
             }
@@ -56,7 +56,7 @@ namespace Exceptionless
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 try
                 {
-                    client.UploadString(ServerUrl.TrimEnd('/') + "/api/v2/events", "POST", JsonConvert.SerializeObject(events));
+                    client.UploadString(serverUrl.TrimEnd('/') + "/api/v2/events", "POST", JsonConvert.SerializeObject(events));
                 }
                 catch (WebException)
                 {

@@ -7,10 +7,6 @@ namespace Exceptionless.Models
 {
     public class DataDictionary : Dictionary<string, object>
     {
-        public DataDictionary()
-        {
-        }
-
         public DataDictionary(IEnumerable<KeyValuePair<string, object>> values)
         {
             foreach (KeyValuePair<string, object> value in values)

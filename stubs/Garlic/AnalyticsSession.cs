@@ -12,13 +12,7 @@ namespace Garlic
     {
         public AnalyticsSession(string domain, string trackingCode)
         {
-            Domain = domain;
-            TrackingCode = trackingCode;
         }
-
-        public string Domain { get; }
-
-        public string TrackingCode { get; }
 
         public IAnalyticsPageViewRequest CreatePageViewRequest(string page, string title)
         {

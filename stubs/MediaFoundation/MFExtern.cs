@@ -11,12 +11,10 @@ namespace MediaFoundation
     [Flags]
     public enum MFT_EnumFlag
     {
-        None = 0,
         SyncMFT = 0x1,
         AsyncMFT = 0x2,
         Hardware = 0x4,
-        SortAndFilter = 0x40,
-        All = 0x3F
+        SortAndFilter = 0x40
     }
 
     public class MFTRegisterTypeInfo

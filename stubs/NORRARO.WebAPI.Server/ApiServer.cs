@@ -50,7 +50,7 @@ namespace NORRARO.WebAPI.Server
         private readonly Dictionary<string, GameManifestDTO> manifests = new Dictionary<string, GameManifestDTO>();
         private readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
         private readonly Dictionary<string, Account> autoLoginTokens = new Dictionary<string, Account>();
-        private readonly Dictionary<int, string> uploads = new Dictionary<int, string>();
+        private readonly HashSet<int> uploads = new HashSet<int>();
         private readonly List<JToken> events = new List<JToken>();
 
         /// <param name="dataFile">Data file; the version folders are relative to it.</param>
@@ -84,20 +84,6 @@ namespace NORRARO.WebAPI.Server
         /// Base address, ends with '/'.
         /// </summary>
         public string Address { get; private set; }
-
-        /// <summary>
-        /// Crash events received so far.
-        /// </summary>
-        public IList<JToken> Events
-        {
-            get
-            {
-                lock (sync)
-                {
-                    return events.ToList();
-                }
-            }
-        }
 
         public void Start()
         {
@@ -278,7 +264,7 @@ namespace NORRARO.WebAPI.Server
             Add("POST", "api/Publisher/BeginUpload", (r, m) => Upload(r.Account, r.Body, false));
             Add("POST", "api/Publisher/FinishUpload", (r, m) => Upload(r.Account, r.Body, true));
             Add("POST", "api/v2/events", (r, m) => AddEvents(JArray.Parse(r.Text)), true, 202);
-            Add("GET", "api/v2/events", (r, m) => Events, true);
+            Add("GET", "api/v2/events", (r, m) => events.ToList(), true);
         }
 
         private void Add(string method, string pattern, Func<Request, Match, object> handler, bool anonymous = false, int status = 200)
@@ -647,11 +633,14 @@ namespace NORRARO.WebAPI.Server
         private object Upload(Account account, JObject manifest, bool finish)
         {
             var version = FindVersionSet(account, manifest, true);
-            if (finish && !(uploads.ContainsKey(version.Id) && uploads[version.Id] == "Uploading"))
+            if (!finish)
+            {
+                uploads.Add(version.Id);
+            }
+            else if (!uploads.Remove(version.Id))
             {
                 throw new ApiException(409, APIErrors.Unknown, "No upload was begun for this version set.");
             }
-            uploads[version.Id] = finish ? "Uploaded" : "Uploading";
             return null;
         }
 

@@ -74,7 +74,7 @@ namespace NORRAROClient.Helpers
 		/// </summary>
 		public static void SeedMFTList(List<string> names)
 		{
-			mftNames = names ?? new List<string>();
+			mftNames = names;
 		}
 
 		/// <summary>
@@ -104,7 +104,7 @@ namespace NORRAROClient.Helpers
 		/// The model number of a GeForce name, such as 1060 for "NVIDIA GeForce GTX 1060"; 0 when
 		/// the name has none.
 		/// </summary>
-		internal static int GetNvidiaModelNumber(string name)
+		private static int GetNvidiaModelNumber(string name)
 		{
 			Match match = Regex.Match(name, "(?:GTX|RTX|GT|TITAN)\\s*(\\d{3,4})", RegexOptions.IgnoreCase);
 			return match.Success ? int.Parse(match.Groups[1].Value) : 0;

@@ -15,8 +15,6 @@ namespace NORRAROClient.Helpers
 	{
 		private static OculusHelper instance;
 
-		private static readonly object instanceLock = new object();
-
 		/// <summary>
 		/// USB vendor id of Oculus VR devices.
 		/// </summary>
@@ -32,16 +30,7 @@ namespace NORRAROClient.Helpers
 
 		private bool oldVersionReported;
 
-		public static OculusHelper Instance
-		{
-			get
-			{
-				lock (instanceLock)
-				{
-					return instance ?? (instance = new OculusHelper());
-				}
-			}
-		}
+		public static OculusHelper Instance => instance ?? (instance = new OculusHelper());
 
 		public event EventHandler StatusChanged;
 

@@ -101,7 +101,6 @@ namespace NORRAROClient.Helpers
 			ApplicationExeName = AppDomain.CurrentDomain.FriendlyName;
 			ConfigDirectory = Path.Combine(ApplicationDirectory, "Config");
 			TemporaryFilesDirectory = Path.Combine(ApplicationDirectory, "Cache");
-			ContentPath = Path.Combine(ApplicationDirectory, "Content");
 			Directory.CreateDirectory(ConfigDirectory);
 			LoadSettings();
 		}
