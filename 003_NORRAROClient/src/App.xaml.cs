@@ -93,7 +93,7 @@ namespace NORRAROClient {
                         if (segments.Count > 1 && int.TryParse(segments[1], out outx)) {
                             command.Parameter = outx;
                         }
-                        // A rungame Parameter of -1 is sent as a Ping instead of a run request.
+                        // A rungame Parameter of -1 is sent as ShowUp instead of a run request.
                         if (command.Parameter == -1) {
                             command.Type = MessageType.ShowUp;
                         }
@@ -138,7 +138,7 @@ namespace NORRAROClient {
             singleInstantionMutex = new System.Threading.Mutex(true, mutexName, out mutexOwned);
             if (!mutexOwned) {
                 ShouldShutdown = true;
-                // With no usable command, a Ping is still sent so the running copy hears about
+                // With no usable command, ShowUp is still sent so the running copy hears about
                 // this launch.
                 if (command.Type != MessageType.Empty) {
                     InterprocessCommunicationHelper.Instance.SendMessage(command);

@@ -104,8 +104,9 @@ namespace NORRARO.ClientCommunication
                 receiver = new BackgroundWorker();
                 receiver.DoWork += ReceiverOnDoWork;
                 receiver.WorkerSupportsCancellation = true;
-                receiver.RunWorkerAsync();
+                // The flag is set before the worker starts, so its loop sees it set.
                 isReceiverRunning = true;
+                receiver.RunWorkerAsync();
             }
         }
 

@@ -1,8 +1,10 @@
 using System;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using NORRARO.ClientCommunication;
+using NORRAROClient.Helpers;
 using Xunit;
 
 namespace NORRARO.Tests
@@ -40,6 +42,25 @@ namespace NORRARO.Tests
                 Registry.ClassesRoot.DeleteSubKeyTree("cyvovex", false);
                 executionLock.Dispose();
             }
+        }
+
+        [Fact]
+        public void EachAdminOperationWaitsForTheHelper()
+        {
+            // Named events do not cross processes under Mono, so the test sets the event as the
+            // started helper does.
+            using (var executionLock = new EventWaitHandle(true, EventResetMode.ManualReset, "vreadminoperationlock"))
+            {
+                foreach (var operation in new[] { AdminOperations.RegisterProtocole, AdminOperations.SetPermissions })
+                {
+                    var done = Task.Factory.StartNew(() => AdminOperationsHelper.Instance.ExecuteOperation(operation, "client.exe"), TaskCreationOptions.LongRunning);
+                    Assert.False(done.Wait(500));
+                    executionLock.Set();
+                    Assert.True(done.Wait(5000));
+                }
+            }
+            // The helper reads in its own process; here the same instance wrote last, so it is rewound.
+            InterprocessCommunicationHelper.Instance.ReadManualStream();
         }
     }
 }

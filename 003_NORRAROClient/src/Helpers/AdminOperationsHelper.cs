@@ -46,12 +46,13 @@ namespace NORRAROClient.Helpers
 				// The request is written before the helper process starts, so it is already there
 				// when the helper runs.
 				InterprocessCommunicationHelper.Instance.WriteManualStream(message);
+				// Cleared before each start, so this wait ends only when this helper sets it.
+				executionLock.Reset();
 				Process process = new Process();
 				ProcessStartInfo startInfo = new ProcessStartInfo("Cyvovex.AdminTasks.exe");
 				process.StartInfo = startInfo;
 				process.Start();
 				// Blocks the calling thread with no timeout until another process sets the event.
-				// Nothing here resets it, so once it is set, later waits return at once.
 				executionLock.WaitOne();
 			}
 		}

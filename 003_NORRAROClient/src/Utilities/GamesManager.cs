@@ -509,7 +509,7 @@ namespace NORRAROClient.Utilities
             {
                 UpdatesList.Remove(CurrentUpdate);
 
-                int gameProcessesCount = Process.GetProcessesByName(Path.GetFileName(CurrentUpdate.ExeFileName)).Count();
+                int gameProcessesCount = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(CurrentUpdate.ExeFileName)).Count();
                 if (CurrentUpdate.GameStatus == GameStatus.PLAYABLE && gameProcessesCount == 0)
                 {
                     CurrentUpdate.StartDownload();
@@ -553,7 +553,7 @@ namespace NORRAROClient.Utilities
             {
                 // Running and custom games are skipped. UpdateGame queues the rest, and
                 // UpdateNextItem checks status and process again before starting.
-                int gameProcessesCount = Process.GetProcessesByName(Path.GetFileName(gameVM.ExeFileName)).Count();
+                int gameProcessesCount = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(gameVM.ExeFileName)).Count();
                 if (gameVM.GameStatus == GameStatus.PLAYABLE && !gameVM.IsCustomGame && gameProcessesCount == 0)
                 {
                     UpdateGame(gameVM);

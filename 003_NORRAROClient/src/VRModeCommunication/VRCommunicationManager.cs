@@ -317,7 +317,7 @@ namespace NORRAROClient.VRModeCommunication
         }
 
         /// <summary>
-        /// Claims the free game, then reports the result through the interprocess channel: RunGame
+        /// Claims the free game, then reports the result through the interprocess channel: StartGame
         /// on success, RunGameFailed otherwise.
         /// </summary>
         void AddGame(int id)

@@ -478,7 +478,7 @@ namespace NORRAROClient.ViewModels
 
         /// <summary>
         /// Cancels first so the download stops writing before its folders are removed; folders are
-        /// located by game name, the manifest by id.
+        /// located by the install directory, the manifest by id.
         /// </summary>
         public void DeleteLocalContent()
         {
@@ -486,8 +486,9 @@ namespace NORRAROClient.ViewModels
             {
                 GameDownload.Cancel();
             }
-            string rootContentFolderPath = Path.Combine(SettingsHelper.Instance.ContentPath, Name);
-            string destinationFolderPath = Path.Combine(SettingsHelper.Instance.TemporaryFilesDirectory, Name);
+            string installDirectory = GetInstallDirectory();
+            string rootContentFolderPath = Path.Combine(SettingsHelper.Instance.ContentPath, installDirectory);
+            string destinationFolderPath = Path.Combine(SettingsHelper.Instance.TemporaryFilesDirectory, installDirectory);
             if (Directory.Exists(rootContentFolderPath))
             {
                 Directory.Delete(rootContentFolderPath, true);
@@ -518,6 +519,15 @@ namespace NORRAROClient.ViewModels
             GameDownload = gameThread;
             GameStatus = GameStatus.DOWNLOADING;
             GameDownload.Start();
+        }
+
+        /// <summary>
+        /// The game's folder under the content and temporary folders: its manifest's install
+        /// directory while the manifest exists.
+        /// </summary>
+        private string GetInstallDirectory()
+        {
+            return GameManifest.LoadManifestFile(Id, SettingsHelper.Instance.ContentPath)?.InstallDir ?? GameDirectory ?? Name;
         }
 
         private void RefreshImages()
@@ -894,6 +904,7 @@ namespace NORRAROClient.ViewModels
         private void gameDownload_OnError(object sender, FileDownloadErrorEventArgs e)
         {
             DownloadErrorType = e.Error;
+            string installDirectory = GetInstallDirectory();
             // Key or server errors before any file changed leave the old install usable; every
             // other error removes the manifest so the game must be downloaded again.
             if ((DownloadStatus == NORRAROClient.Enums.DownloadStatus.CORRUPT_KEY || DownloadStatus == NORRAROClient.Enums.DownloadStatus.SERVER_ERROR)
@@ -910,7 +921,7 @@ namespace NORRAROClient.ViewModels
             IsBusy = false;
             // Partial files in the temporary folder are removed on every error, whichever status
             // was chosen.
-            string destinationFolderPath = Path.Combine(SettingsHelper.Instance.TemporaryFilesDirectory, Name);
+            string destinationFolderPath = Path.Combine(SettingsHelper.Instance.TemporaryFilesDirectory, installDirectory);
             if (Directory.Exists(destinationFolderPath))
             {
                 Directory.Delete(destinationFolderPath, true);

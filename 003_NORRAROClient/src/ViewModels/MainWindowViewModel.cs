@@ -996,7 +996,7 @@ namespace NORRAROClient.ViewModels
             {
                 // Updates only run online, for store games that are fully installed, and only when
                 // no process with that name is running.
-                int processCount = System.Diagnostics.Process.GetProcessesByName(Path.GetFileName(SelectedGame.ExeFileName)).Count();
+                int processCount = System.Diagnostics.Process.GetProcessesByName(Path.GetFileNameWithoutExtension(SelectedGame.ExeFileName)).Count();
                 if (!this.SelectedGame.IsCustomGame && this.SelectedGame.GameStatus == GameStatus.PLAYABLE && processCount == 0)
                 {
                     GamesManager.UpdateGame(this.SelectedGame);
@@ -1558,6 +1558,11 @@ namespace NORRAROClient.ViewModels
                     Logger.Error("Write access could not be granted for required version set.", e);
                     MessageBox.Show("Write access could not be granted for required version set.");
                 }
+            }
+            if (msg.Type == MessageType.ShowUp)
+            {
+                // A second launch without a command brings this window forward.
+                MainWindow.Dispatcher.Invoke(() => MainWindow.Activate());
             }
             if (msg.Type == MessageType.RefreshLibrary)
             {

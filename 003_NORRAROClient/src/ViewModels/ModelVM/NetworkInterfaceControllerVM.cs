@@ -153,7 +153,7 @@ namespace NORRAROClient.ViewModels.ModelVM
             // Addresses are worked out once per instance; later adapter changes are not picked up.
             if (broadcastAddresses == null) FindBroadcastAddresses();
 
-            UdpClient broadcastClient = new UdpClient();
+            UdpClient broadcastClient = new UdpClient { EnableBroadcast = true };
             // ASCII encoding, so any non-ASCII character in the message becomes '?'.
             byte[] broadcastData = System.Text.Encoding.ASCII.GetBytes(Settings.CyvovexClientBroadcasstHelloMessage);
 
