@@ -22,7 +22,7 @@ namespace NAppUpdate.Framework.Sources
             FeedUrl = feedUrl;
         }
 
-        public string FeedUrl { get; set; }
+        public string FeedUrl { get; }
 
         public string GetUpdatesFeed()
         {

@@ -264,7 +264,6 @@ namespace NORRARO.WebAPI.Server
             Add("POST", "api/Publisher/BeginUpload", (r, m) => Upload(r.Account, r.Body, false));
             Add("POST", "api/Publisher/FinishUpload", (r, m) => Upload(r.Account, r.Body, true));
             Add("POST", "api/v2/events", (r, m) => AddEvents(JArray.Parse(r.Text)), true, 202);
-            Add("GET", "api/v2/events", (r, m) => events.ToList(), true);
         }
 
         private void Add(string method, string pattern, Func<Request, Match, object> handler, bool anonymous = false, int status = 200)

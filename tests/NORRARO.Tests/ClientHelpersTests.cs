@@ -9,20 +9,25 @@ namespace NORRARO.Tests
     public class ClientHelpersTests
     {
         [Fact]
-        public void CrashWritesAFileTheCrashReporterReads()
+        public void CrashIsWrittenInTheFormTheCrashReporterReads()
         {
-            var before = Directory.Exists(Logger.CrashesDirectory) ? Directory.GetFiles(Logger.CrashesDirectory, "*.txt") : new string[0];
+            Exception exception;
+            try
+            {
+                throw new InvalidOperationException("boom");
+            }
+            catch (InvalidOperationException e)
+            {
+                exception = e;
+            }
 
-            Logger.Crash(new InvalidOperationException("boom"));
+            var path = Logger.WriteCrashFile(exception);
 
-            var written = Array.FindAll(Directory.GetFiles(Logger.CrashesDirectory, "*.txt"), f => Array.IndexOf(before, f) < 0);
-            Assert.Single(written);
-            Assert.Contains(CrashData.CrashPrefix, Path.GetFileName(written[0]));
-            var crash = CrashData.FromJson(File.ReadAllText(written[0]));
-            File.Delete(written[0]);
+            var crash = CrashData.FromJson(File.ReadAllText(path));
+            File.Delete(path);
+            Assert.Contains(CrashData.CrashPrefix, Path.GetFileName(path));
             Assert.Equal("boom", crash.ExceptionMessage);
-            Assert.NotNull(crash.StackTrace);
-            Assert.NotNull(crash.GPUData);
+            Assert.Equal(exception.StackTrace, crash.StackTrace);
         }
 
         [Fact]

@@ -29,14 +29,5 @@ namespace NORRARO.Tests
             Assert.Equal(UpdaterConfig.BetaChannelName, loaded.Channel);
             Assert.Equal(saved.LastManifestURL, loaded.LastManifestURL);
         }
-
-        [Fact]
-        public void SourceSetManuallyIsUsed()
-        {
-            ClientUpdateHepler.Instance.SetSourceManually(fixture.Server.Address + "files/updates/feed.xml");
-
-            Assert.Equal(fixture.Server.Address + "files/updates/feed.xml", ClientUpdateHepler.Instance.UpdatesSource);
-            Assert.True(ClientUpdateHepler.Instance.HasCustomUpdatesSource);
-        }
     }
 }

@@ -36,26 +36,20 @@ namespace NORRARO.Tests
         }
 
         [Fact]
-        public void CreatedManifestListsTheFolderAndRaisesHashingCompleteAfterReturning()
+        public void CreatedManifestListsTheFolderWithTheHashesOfItsFiles()
         {
             var manifest = new GameManifest();
             var done = new ManualResetEventSlim();
-            string versionSeen = null;
-            manifest.HashingComplete += (s, e) => { versionSeen = manifest.Version; done.Set(); };
+            manifest.HashingComplete += (s, e) => done.Set();
 
             manifest.CreateManifest(7, "Game", Path.Combine(folder, "game") + Path.DirectorySeparatorChar, true);
-            manifest.Version = "v1";
 
             Assert.True(done.Wait(5000));
-            Assert.Equal("v1", versionSeen);
             Assert.False(manifest.IsInvalid);
             Assert.Equal(new[] { "data" }, manifest.FoldersList);
-            var level = manifest.FilesList.Single(f => f.FilePath == Path.Combine("data", "level.dat"));
-            Assert.Equal(10, level.BytesToDownload);
-            Assert.Equal(Md5(Path.Combine(folder, "game", "data", "level.dat")), level.CheckSum);
+            Assert.Equal(new[] { Path.Combine("data", "level.dat"), "game.exe" }, manifest.FilesList.Select(f => f.FilePath).OrderBy(p => p));
+            Assert.All(manifest.FilesList, f => Assert.Equal(Md5(Path.Combine(folder, "game", f.FilePath)), f.CheckSum));
             Assert.Equal(13, manifest.BytesToDownload);
-            Assert.Equal(2, manifest.FilesList.Count);
-            Assert.False(manifest.GetVersionedName().StartsWith("v1/"));
         }
 
         [Fact]

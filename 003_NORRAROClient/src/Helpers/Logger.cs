@@ -56,19 +56,7 @@ namespace NORRAROClient.Helpers
 			Write("CRASH", exception.ToString());
 			try
 			{
-				Directory.CreateDirectory(CrashesDirectory);
-				CrashData crash = new CrashData
-				{
-					ExceptionMessage = exception.Message,
-					StackTrace = exception.StackTrace ?? string.Empty,
-					CPUName = HardwareReporter.CPUName,
-					GPUData = HardwareReporter.GPUData,
-					SystemMemory = HardwareReporter.SystemMemory,
-					OS = HardwareReporter.OSName,
-					DateHappend = DateTime.Now
-				};
-				string fileName = CrashData.CrashPrefix + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".txt";
-				File.WriteAllText(Path.Combine(CrashesDirectory, fileName), JsonConvert.SerializeObject(crash, Formatting.Indented));
+				WriteCrashFile(exception);
 
 				string reporterPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, crashReporterExeName);
 				if (File.Exists(reporterPath))
@@ -80,6 +68,28 @@ namespace NORRAROClient.Helpers
 			{
 				Write("ERROR", "Couldn't report the crash: " + e);
 			}
+		}
+
+		/// <summary>
+		/// Writes the exception as a crash file of the crashes folder; returns the file's path.
+		/// </summary>
+		internal static string WriteCrashFile(Exception exception)
+		{
+			Directory.CreateDirectory(CrashesDirectory);
+			CrashData crash = new CrashData
+			{
+				ExceptionMessage = exception.Message,
+				StackTrace = exception.StackTrace ?? string.Empty,
+				CPUName = HardwareReporter.CPUName,
+				GPUData = HardwareReporter.GPUData,
+				SystemMemory = HardwareReporter.SystemMemory,
+				OS = HardwareReporter.OSName,
+				DateHappend = DateTime.Now
+			};
+			string fileName = CrashData.CrashPrefix + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".txt";
+			string path = Path.Combine(CrashesDirectory, fileName);
+			File.WriteAllText(path, JsonConvert.SerializeObject(crash, Formatting.Indented));
+			return path;
 		}
 
 		private static void Write(string level, string message)
