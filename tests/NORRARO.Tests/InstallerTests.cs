@@ -90,7 +90,7 @@ namespace NORRARO.Tests
             Assert.Equal("40% 8MB / 12MB", seen[3]);
             Assert.Equal("44% 9MB / 12MB", seen[4]);
             Assert.Equal("80% 12MB / 12MB", seen[11]);
-            Assert.Equal("93% 12MB / 12MB", seen[23]);
+            Assert.Equal("100% 12MB / 12MB", seen[23]);
 
             Assert.Equal(InstallSuccess, model.CurrentTab);
             Assert.Equal(@"D:\Games", application.Engine.StringVariables["InstallFolder"]);

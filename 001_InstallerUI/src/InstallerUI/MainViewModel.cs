@@ -391,7 +391,7 @@ namespace InstallerUI
             {
                 // Throws if the package never went through CachePackageBegin, for example when it
                 // was already cached.
-                phasesProgress[e.PackageId][1] = e.OverallPercentage;
+                phasesProgress[e.PackageId][1] = e.ProgressPercentage;
                 RecalculateProgress();
             }
         }
