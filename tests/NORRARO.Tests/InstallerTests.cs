@@ -50,14 +50,9 @@ namespace NORRARO.Tests
 
         private static void Apply(BootstrapperApplication application, Action click)
         {
-            var clicked = new ManualResetEventSlim();
             var applied = new ManualResetEventSlim();
-            // The click sets its state after Plan returns; in Burn the engine's slower steps
-            // (elevation, registration) let it finish first, here the engine waits for it.
-            application.PlanBegin += (s, e) => clicked.Wait();
             application.ApplyComplete += (s, e) => applied.Set();
             click();
-            clicked.Set();
             Assert.True(applied.Wait(10000));
         }
 

@@ -306,20 +306,21 @@ namespace InstallerUI
                     SetTab(Tabs.DIRECTORY);
                 else if (currentTab == Tabs.DIRECTORY)
                 {
+                    // Set before Plan, so the tab the engine's callbacks set is not overwritten.
+                    SetTab(Tabs.PROGRESS);
+
                     // Planning runs asynchronously; OnPlanComplete then starts Apply.
                     Bootstrapper.Engine.Plan(LaunchAction.Install);
-
-                    SetTab(Tabs.PROGRESS);
                 }
             });
 
             UninstallCommand = new RelayCommand(() =>
             {
                 SetTab(Tabs.PROGRESS);
-                Bootstrapper.Engine.Plan(LaunchAction.Uninstall);
-                // Set after Plan returns, and before the ExecuteBegin that CloseInstances depends
-                // on.
+                // Set before Plan, since the engine's callbacks (and the ExecuteBegin that
+                // CloseInstances depends on) may follow at once on its own thread.
                 uninstalling = true;
+                Bootstrapper.Engine.Plan(LaunchAction.Uninstall);
             });
 
             ExitCommand = new RelayCommand(OnExitCommand);
