@@ -1,6 +1,9 @@
-// Stand-in for CefSharp.Wpf's ChromiumWebBrowser: runs the request handler for each address and keeps the history, renders no page.
+// Stand-in for CefSharp.Wpf's ChromiumWebBrowser: runs the request handler for each address and keeps the history, renders no page;
+// a loopback address is requested and its redirects followed.
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -91,6 +94,8 @@ namespace CefSharp.Wpf
             Content = address;
             Title = address;
             CommandManager.InvalidateRequerySuggested();
+            var handler = RequestHandler;
+            Task.Run(() => Navigation.FollowRedirects(this, handler, address));
         }
 
         private void GoTo(int index)
@@ -108,16 +113,6 @@ namespace CefSharp.Wpf
             {
                 historyTarget = -1;
             }
-        }
-
-        private class Request : IRequest
-        {
-            public Request(string url)
-            {
-                Url = url;
-            }
-
-            public string Url { get; }
         }
 
         private class BrowserCommand : ICommand
@@ -142,5 +137,47 @@ namespace CefSharp.Wpf
 
             public void Execute(object parameter) => execute();
         }
+    }
+
+    /// <summary>
+    /// The browser's requests, apart from the control: only loopback addresses are fetched.
+    /// </summary>
+    public static class Navigation
+    {
+        /// <summary>
+        /// Requests the address and follows its redirects, each one handed to the handler first (true stops).
+        /// </summary>
+        public static void FollowRedirects(IWebBrowser browserControl, IRequestHandler handler, string address)
+        {
+            var uri = new Uri(address);
+            while (uri.IsLoopback)
+            {
+                var request = (HttpWebRequest)WebRequest.Create(uri);
+                request.AllowAutoRedirect = false;
+                using (var response = request.GetResponse())
+                {
+                    var location = response.Headers[HttpResponseHeader.Location];
+                    if (location == null)
+                    {
+                        return;
+                    }
+                    uri = new Uri(uri, location);
+                }
+                if (handler != null && handler.OnBeforeBrowse(browserControl, null, null, new Request(uri.AbsoluteUri), true))
+                {
+                    return;
+                }
+            }
+        }
+    }
+
+    internal class Request : IRequest
+    {
+        public Request(string url)
+        {
+            Url = url;
+        }
+
+        public string Url { get; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the web API server: serves the routes NORRARO.WebAPI.Proxy calls, game files and crash events.
+// Stand-in for the web API server: serves the routes NORRARO.WebAPI.Proxy calls, game files and crash events, and stands in for the sign-in service behind social login.
 namespace NORRARO.WebAPI.Server
 {
     #region Using Directives
@@ -292,6 +292,11 @@ namespace NORRARO.WebAPI.Server
                     AutoLogin(context);
                     return;
                 }
+                if (context.Request.HttpMethod == "GET" && path == "ExternalInAppLogin/")
+                {
+                    ExternalInAppLogin(context);
+                    return;
+                }
                 if (context.Request.HttpMethod == "GET" && path.StartsWith("API/Store/", StringComparison.OrdinalIgnoreCase))
                 {
                     StoreContent(context, path.Substring(10).Trim('/'));
@@ -421,6 +426,16 @@ namespace NORRARO.WebAPI.Server
                 throw new ApiException(400, APIErrors.InvalidCredentials, "The login link is not valid.");
             }
             context.Response.Redirect(Address + (context.Request.QueryString["returnUrl"] ?? string.Empty).TrimStart('/'));
+            context.Response.Close();
+        }
+
+        /// <summary>
+        /// Stands in for the sign-in service: sends the browser on to the token address with the
+        /// social token of the first account that has one.
+        /// </summary>
+        private void ExternalInAppLogin(HttpListenerContext context)
+        {
+            context.Response.Redirect(Address + "ExternalInAppLogin/SendToken/?" + data.Accounts.First(a => a.SocialToken != null).SocialToken);
             context.Response.Close();
         }
 

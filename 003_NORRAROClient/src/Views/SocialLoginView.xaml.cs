@@ -29,7 +29,7 @@ namespace NORRAROClient.Views
 
             WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
 
-            cefSocialBrowser.Address = "https://cyvovex.com/ExternalInAppLogin/?service=" + loginService;
+            cefSocialBrowser.Address = APIClientHelper.Instance.Client.ServerAddress + "ExternalInAppLogin/?service=" + loginService;
         }
 
         private class SocialLoginInterceptor : ChromiumRequestInterceptor
