@@ -309,7 +309,7 @@ namespace NORRAROClient.Publisher.ViewModels
             if (manifest.IsInvalid)
             {
                 Log("There was an error creating manfiest.");
-                gameUpload.IsValid = false;
+                if (gameUpload != null) gameUpload.IsValid = false;
                 IsUploadReady = false;
                 validationMutex.Set();
                 return;
