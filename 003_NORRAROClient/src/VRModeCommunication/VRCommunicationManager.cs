@@ -318,13 +318,22 @@ namespace NORRAROClient.VRModeCommunication
 
         /// <summary>
         /// Claims the free game, then reports the result through the interprocess channel: StartGame
-        /// on success, RunGameFailed otherwise.
+        /// on success, RunGameFailed otherwise, including when the claim call throws.
         /// </summary>
         void AddGame(int id)
         {
             Task.Run(async () =>
             {
-                if (!await APIClientHelper.Instance.Client.Secure.PlayFree(id))
+                bool claimed = false;
+                try
+                {
+                    claimed = await APIClientHelper.Instance.Client.Secure.PlayFree(id);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error("Could not claim free game " + id + ".", ex);
+                }
+                if (!claimed)
                     InterprocessCommunicationHelper.Instance.InvokeMessageReceived(new NorraroMessage(id, NORRARO.ClientCommunication.MessageType.RunGameFailed));
                 else
                     InterprocessCommunicationHelper.Instance.InvokeMessageReceived(new NorraroMessage(id, NORRARO.ClientCommunication.MessageType.StartGame) { Body = "runGame" });
