@@ -279,6 +279,7 @@ namespace NORRAROClient.ViewModels
             // checked only when it is loaded back.
             var encodedData = ProtectedData.Protect(Encoding.UTF8.GetBytes(rawData), Consts.Entropy, DataProtectionScope.LocalMachine);
 
+            Directory.CreateDirectory(directoryPath);
             File.WriteAllBytes(filePath, encodedData);
         }
 
