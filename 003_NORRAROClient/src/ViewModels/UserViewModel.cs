@@ -200,8 +200,7 @@ namespace NORRAROClient.ViewModels
         /// </summary>
         public static UserViewModel LoadUserLocalData(string directoryPath, string filePath)
         {
-            // This always reads "user.conf" from directoryPath; the filePath argument is not used.
-            var filepath = Path.Combine(directoryPath, "user.conf");
+            var filepath = Path.Combine(directoryPath, filePath);
             var json = File.ReadAllText(filepath);
             var userInfo = JsonConvert.DeserializeObject<UserViewModel>(json);
 
