@@ -66,6 +66,7 @@ namespace NORRAROClient.ViewModels
         private SolidColorBrush mainBackground;
         private bool sendVoteDelayActive;
         private DispatcherTimer sendVoteDelayTimer;
+        private GameViewModel votedGame;
         private SocialMediaPopupViewModel socialMediaPopup;
         private GameViewModel selectedGame;
         private GamesManager gamesManager;
@@ -435,11 +436,20 @@ namespace NORRAROClient.ViewModels
                 if (SelectedGame != null)
                 {
                     SelectedGame.GameDetails.MyVote = value;
+                    // A vote still waiting for another game is sent now, so the window starts
+                    // again for this one.
+                    if (sendVoteDelayActive && votedGame != SelectedGame)
+                    {
+                        sendVoteDelayTimer.Stop();
+                        sendVoteDelayActive = false;
+                        SendVote();
+                    }
                     // The flag stops repeated rating clicks from restarting the timer, so the
                     // 5-second window counts from the first click, not the last.
                     if (!sendVoteDelayActive)
                     {
                         sendVoteDelayActive = true;
+                        votedGame = SelectedGame;
                         sendVoteDelayTimer.Start();
                     }
                 }
@@ -1454,20 +1464,22 @@ namespace NORRAROClient.ViewModels
 
         private async Task SendVote()
         {
-            double newAvg = 0;
+            GameViewModel game = votedGame;
+            double? newAvg = game.GameDetails.AverageRating;
             try
             {
                 // The vote is read when the timer fires, not when it was clicked, so only the
-                // latest value within the 5-second window is sent. On an APIClientException newAvg
-                // stays 0 and the finally block stores 0 as the average.
-                newAvg = await APIClientHelper.Instance.Client.Secure.RateGame(selectedGame.Id, (int)selectedGame.GameDetails.MyVote.Value);
+                // latest value within the 5-second window is sent. It goes to the game that was
+                // rated, even if another game is selected by then. On an APIClientException the
+                // game keeps its previous average.
+                newAvg = await APIClientHelper.Instance.Client.Secure.RateGame(game.Id, (int)game.GameDetails.MyVote.Value);
             }
             catch (APIClientException)
             {
             }
             finally
             {
-                SelectedGame.GameDetails.AverageRating = newAvg;
+                game.GameDetails.AverageRating = newAvg;
                 RaiseChangesForDetailsGUI();
             }
         }
