@@ -1425,6 +1425,12 @@ namespace NORRAROClient.ViewModels
                     LibraryGameDetailsDTO data = await APIClientHelper.Instance.Client.Secure.GetLibraryGameDetails(game.Id);
                     game.GameDetails = data;
                     game.GameDetailsExpirationDate = DateTime.Now.AddMinutes(30);
+                    // The fetch ends after the selection was shown, so the shown details are
+                    // refreshed when they belong to the selected game.
+                    if (game == selectedGame)
+                    {
+                        RaiseChangesForDetailsGUI();
+                    }
                 }
                 catch (APIClientException e)
                 {
