@@ -1239,9 +1239,8 @@ namespace NORRAROClient.ViewModels
             VRCommunicationManager.Instance.Start();
 
             Process process = new Process();
-            // The path is built from the current working directory, not from the application's own
-            // folder.
-            ProcessStartInfo startInfo = new ProcessStartInfo(Environment.CurrentDirectory + "/VRClient/VRClient.exe");
+            // The path is built from the application's own folder, whatever the working directory.
+            ProcessStartInfo startInfo = new ProcessStartInfo(Path.Combine(SettingsHelper.Instance.ApplicationDirectory, "VRClient", "VRClient.exe"));
             process.StartInfo = startInfo;
             process.EnableRaisingEvents = true;
             // Exited is raised on a thread-pool thread, not the UI thread.
