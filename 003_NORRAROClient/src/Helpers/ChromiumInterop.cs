@@ -62,8 +62,8 @@ namespace NORRAROClient.Helpers
 				{
 					return;
 				}
+				autoLoginTimer--;
 			}
-			autoLoginTimer--;
 			Task.Run(delegate
 			{
 				return vm.DoTokenLogin();
