@@ -36,7 +36,7 @@ namespace NORRAROClient.Helpers
 
         public void SendClientUsageEvent(string action, string label = "", string value = "1")
         {
-            SendEvent("Client", action, label, "1");
+            SendEvent("Client", action, label, value);
         }
 
         public void SendVRidgeEvent(string action, string label)
