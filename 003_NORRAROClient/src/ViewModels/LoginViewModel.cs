@@ -147,6 +147,11 @@ namespace NORRAROClient.ViewModels
                 Logger.Error(ex.ToString());
                 IsBusy = false;
             }
+            catch (Exception ex)
+            {
+                Logger.Error(ex.ToString());
+                IsBusy = false;
+            }
         }
 
         public RelayCommand<Window> LoginCommand { get; private set; }
