@@ -68,8 +68,8 @@ namespace NORRAROClient.VRModeCommunication
                     break;
                 case MessageType.Initialized:
                     // Runs the store fetch off the handler's thread, so the handler returns before
-                    // the network requests finish.
-                    Task.Run(async () => await GetAndSendStoreDTO());
+                    // the network requests finish; a failure is logged.
+                    Task.Run(async () => await GetAndSendStoreDTO()).ContinueWith(t => Logger.Error("Could not send the store data.", t.Exception), TaskContinuationOptions.OnlyOnFaulted);
                     break;
                 case MessageType.DownloadGame:
                 {
