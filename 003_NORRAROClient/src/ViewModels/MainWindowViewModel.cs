@@ -737,7 +737,7 @@ namespace NORRAROClient.ViewModels
             // only.
             if (!SettingsHelper.IsInOfflineMode)
             {
-                GetGamesHeaders();
+                GetGamesHeaders().ContinueWith(t => Logger.Error("Could not sync the library.", t.Exception), TaskContinuationOptions.OnlyOnFaulted);
             }
             else
             {
