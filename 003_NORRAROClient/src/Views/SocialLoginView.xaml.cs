@@ -17,6 +17,8 @@ namespace NORRAROClient.Views
             this.InitializeComponent();
             this.cefSocialBrowser.RequestHandler = new SocialLoginInterceptor(this);
             this.cefSocialBrowser.LifeSpanHandler = new ChromiumLifepsanHandler();
+            // The browser is released however the window closes, also before a token arrives.
+            this.Closed += (s, e) => cefSocialBrowser.Dispose();
             
             // The mouse side buttons act as browser back (XButton1) and forward (XButton2).
             this.cefSocialBrowser.MouseUp += new System.Windows.Input.MouseButtonEventHandler((s, e) =>
