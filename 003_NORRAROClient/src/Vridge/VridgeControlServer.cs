@@ -565,7 +565,10 @@ namespace NORRAROClient.Vridge
             listener?.Stop();
 
             if (value == null)
+            {
+                listener = null;
                 return;
+            }
 
             listener = netInterfaceToUse.Type == NetworkInterfaceControllerVM.NICType.Automatic
                 ? new TcpListener(IPAddress.Any, Endpoints.CyvovexClientServerPort)
