@@ -2,8 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using NORRARO.Shared.Config.Vridge.Network;
+using NORRAROClient.ViewModels.ModelVM;
 using NORRAROClient.Vridge;
 using Xunit;
 
@@ -73,6 +75,45 @@ namespace NORRARO.Tests
             Assert.Equal(PacketType.PacketMTU, mtu.Type);
             Assert.Equal(1400, BitConverter.ToInt32(mtu.Data, 0));
             Assert.Equal(IPAddress.Loopback, client.Address);
+        }
+
+        [Fact]
+        public void AdapterWithoutIPv4AddressHasNoListenAddress()
+        {
+            var adapter = new NetworkInterfaceControllerVM(null, new AdapterWithoutAddress());
+
+            Assert.Null(adapter.ListenAdress);
+        }
+
+        /// <summary>
+        /// A wireless adapter that has lost its network and with it its addresses.
+        /// </summary>
+        private class AdapterWithoutAddress : NetworkInterface
+        {
+            public override string Name => "Wi-Fi";
+            public override string Description => "Wireless adapter";
+            public override NetworkInterfaceType NetworkInterfaceType => NetworkInterfaceType.Wireless80211;
+            public override IPInterfaceProperties GetIPProperties() => new NoAddresses();
+
+            private class NoAddresses : IPInterfaceProperties
+            {
+                public override UnicastIPAddressInformationCollection UnicastAddresses => new NoUnicastAddresses();
+                public override MulticastIPAddressInformationCollection MulticastAddresses => null;
+                public override IPAddressInformationCollection AnycastAddresses => null;
+                public override IPAddressCollection DnsAddresses => null;
+                public override GatewayIPAddressInformationCollection GatewayAddresses => null;
+                public override IPAddressCollection DhcpServerAddresses => null;
+                public override IPAddressCollection WinsServersAddresses => null;
+                public override string DnsSuffix => "";
+                public override bool IsDnsEnabled => false;
+                public override bool IsDynamicDnsEnabled => false;
+                public override IPv4InterfaceProperties GetIPv4Properties() => null;
+                public override IPv6InterfaceProperties GetIPv6Properties() => null;
+            }
+
+            private class NoUnicastAddresses : UnicastIPAddressInformationCollection
+            {
+            }
         }
     }
 }

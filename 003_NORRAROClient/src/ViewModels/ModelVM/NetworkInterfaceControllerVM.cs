@@ -84,9 +84,8 @@ namespace NORRAROClient.ViewModels.ModelVM
                 if (Type == NICType.Automatic)
                     return "all online interfaces";
 
-                // Throws NullReferenceException when the adapter has no IPv4 address, because
-                // ListenIP is then null.
-                return ListenIP.ToString();
+                // Null when the adapter has no IPv4 address, because ListenIP is then null.
+                return ListenIP?.ToString();
             }
         }
 
