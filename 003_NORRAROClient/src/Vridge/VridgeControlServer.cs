@@ -221,13 +221,14 @@ namespace NORRAROClient.Vridge
 
                 var newThread = new Thread(() =>
                 {
-                    var canWriteWithoutAdmin = ProbeCanWrite(probeLine);
-                    Logger.Debug("Can launch VRidge without admin rights: " + canWriteWithoutAdmin);
+                    var canWriteWithoutAdmin = false;
 
 
 
                     try
                     {
+                        canWriteWithoutAdmin = ProbeCanWrite(probeLine);
+                        Logger.Debug("Can launch VRidge without admin rights: " + canWriteWithoutAdmin);
                         StartVridgeProcess(cmdLine, Path.GetFileNameWithoutExtension(path), canWriteWithoutAdmin);
                         State = ConnectionState.Streaming;
 
