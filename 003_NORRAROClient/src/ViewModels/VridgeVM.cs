@@ -357,9 +357,10 @@ namespace NORRAROClient.ViewModels
             {
                 Thread.Sleep(1000);
                 Logger.Info("Restarting VRidge comm server.");
-                // The new server gets no ServerDying or NewPhoneConnected handlers here; only the
-                // one built in the constructor has them.
+                // The new server gets the same handlers as the one built in the constructor.
                 commServer = new VridgeControlServer(this);
+                commServer.ServerDying += OnCommServerDying;
+                commServer.NewPhoneConnected += OnCommServerNewPhoneConnected;
             });
         }
 
