@@ -43,8 +43,11 @@ namespace NORRAROClient.Vridge
         void SendPacket(Packet p)
         {
             byte[] outData = p.ToByteArray();
-            netStream.Write(outData, 0, outData.Length);
-            netStream.Flush();
+            lock (netStream)
+            {
+                netStream.Write(outData, 0, outData.Length);
+                netStream.Flush();
+            }
         }
 
         void SendPacket(PacketType type)
