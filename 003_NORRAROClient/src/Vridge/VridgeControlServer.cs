@@ -468,7 +468,8 @@ namespace NORRAROClient.Vridge
                     }
                     else
                     {
-                        State = ConnectionState.Searching;
+                        if (!IsVridgeOnline)
+                            State = ConnectionState.Searching;
                         tcpClient.Close();
                         Logger.Debug("Unknown hello message. Ignoring.");
                     }
