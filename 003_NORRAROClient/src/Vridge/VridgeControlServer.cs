@@ -413,6 +413,7 @@ namespace NORRAROClient.Vridge
         {
             while (State != ConnectionState.Closing)
             {
+                TcpClient tcpClient = null;
                 try
                 {
                     if (listener == null)
@@ -422,7 +423,6 @@ namespace NORRAROClient.Vridge
                     }
 
                     Logger.Debug("Awaiting mobile client.");
-                    TcpClient tcpClient;
                     try
                     {
                         tcpClient = this.listener.AcceptTcpClient();
@@ -476,6 +476,7 @@ namespace NORRAROClient.Vridge
                 }
                 catch (System.IO.IOException)
                 {
+                    tcpClient?.Close();
                     Logger.Info("Connection closed, possibly by direct connect ping. Reopening.");
                 }
                 catch (SocketException)
