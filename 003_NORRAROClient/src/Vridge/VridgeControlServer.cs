@@ -588,6 +588,7 @@ namespace NORRAROClient.Vridge
                 var ping = new Ping();
                 var opts = new PingOptions(128, true);
                 var reply = ping.Send(clientIP, 200, new byte[mtu], opts);
+                ping.Dispose();
 
                 if (reply == null)
                 {
