@@ -49,8 +49,7 @@ namespace NORRAROClient.ViewModels.ViewVM
         public List<Point> AvailableResolutions30 { get; set; }
         public List<Point> AvailableResolutions60 { get; set; }
         /// <summary>
-        /// Binding to this list follows IsHalfFPS, but no change notification is raised for it when
-        /// IsHalfFPS changes.
+        /// Binding to this list follows IsHalfFPS, whose setter raises a change notification for it.
         /// </summary>
         public List<Point> AvailableResolutions {
             get {
@@ -278,6 +277,7 @@ namespace NORRAROClient.ViewModels.ViewVM
                 if (!Supports60FPS) value = true;
                 isHalfFPS = value;
                 RaisePropertyChanged("IsHalfFPS");
+                RaisePropertyChanged(() => AvailableResolutions);
                 selectedPreset = "Custom";
                 RaisePropertyChanged(() => SelectedPreset);
             }
