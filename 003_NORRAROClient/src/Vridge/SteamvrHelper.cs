@@ -266,8 +266,12 @@ namespace NORRAROClient.Vridge {
                 return null;
             }
 
-            // A read failure returns null, but malformed JSON throws out of this method.
-            return JObject.Parse(fileData);
+            // A read failure or malformed JSON returns null.
+            try {
+                return JObject.Parse(fileData);
+            } catch(Exception) {
+                return null;
+            }
         }
 
         static void RunSteamvr() {
