@@ -330,16 +330,17 @@ namespace NORRAROClient.Vridge {
             Process proc = new Process();
             proc.StartInfo.FileName = pathRegPath;
             proc.StartInfo.CreateNoWindow = true;
-            // One Process object is reused, and each Start launches a separate run with the
-            // current arguments, without waiting.
+            // One Process object is reused, and each run with the current arguments is waited
+            // for, so no two runs edit the paths file at once.
             foreach(var item in pathsToRemove) {
                 string arg = "removedriver \"" + item + "\"";
                 proc.StartInfo.Arguments = arg;
                 proc.Start();
+                proc.WaitForExit();
             }
 
-            // The fixed pauses give the unwaited tool runs time to update the paths file before
-            // SteamVR starts.
+            // The fixed pauses give the tool runs time to update the paths file before SteamVR
+            // starts.
             Thread.Sleep(500);
         }
 
