@@ -176,6 +176,7 @@ namespace NORRAROClient.Vridge {
             // Starts the tool without waiting, so true means the process was launched, not that
             // registration succeeded.
             proc.Start();
+            proc.Dispose();
 
             return true;
         }
@@ -338,6 +339,7 @@ namespace NORRAROClient.Vridge {
                 proc.Start();
                 proc.WaitForExit();
             }
+            proc.Dispose();
 
             // The fixed pauses give the tool runs time to update the paths file before SteamVR
             // starts.
@@ -362,6 +364,7 @@ namespace NORRAROClient.Vridge {
             string arg = "adddriver \"" + driverPath + "\"";
             proc.StartInfo.Arguments = arg;
             proc.Start();
+            proc.Dispose();
 
             Thread.Sleep(1000);
         }
