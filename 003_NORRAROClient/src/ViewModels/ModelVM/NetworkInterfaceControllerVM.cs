@@ -162,7 +162,7 @@ namespace NORRAROClient.ViewModels.ModelVM
                 // Sends one datagram per address on the same port.
                 broadcastClient.Send(broadcastData, broadcastData.Length, broadcastEndPoint);
             }
-
+            broadcastClient.Close();
         }
 
         private void FindBroadcastAddresses()
