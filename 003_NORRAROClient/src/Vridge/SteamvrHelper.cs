@@ -176,6 +176,7 @@ namespace NORRAROClient.Vridge {
             // Starts the tool without waiting, so true means the process was launched, not that
             // registration succeeded.
             proc.Start();
+            proc.Dispose();
 
             return true;
         }
@@ -266,8 +267,12 @@ namespace NORRAROClient.Vridge {
                 return null;
             }
 
-            // A read failure returns null, but malformed JSON throws out of this method.
-            return JObject.Parse(fileData);
+            // A read failure or malformed JSON returns null.
+            try {
+                return JObject.Parse(fileData);
+            } catch(Exception) {
+                return null;
+            }
         }
 
         static void RunSteamvr() {
@@ -326,16 +331,18 @@ namespace NORRAROClient.Vridge {
             Process proc = new Process();
             proc.StartInfo.FileName = pathRegPath;
             proc.StartInfo.CreateNoWindow = true;
-            // One Process object is reused, and each Start launches a separate run with the
-            // current arguments, without waiting.
+            // One Process object is reused, and each run with the current arguments is waited
+            // for, so no two runs edit the paths file at once.
             foreach(var item in pathsToRemove) {
                 string arg = "removedriver \"" + item + "\"";
                 proc.StartInfo.Arguments = arg;
                 proc.Start();
+                proc.WaitForExit();
             }
+            proc.Dispose();
 
-            // The fixed pauses give the unwaited tool runs time to update the paths file before
-            // SteamVR starts.
+            // The fixed pauses give the tool runs time to update the paths file before SteamVR
+            // starts.
             Thread.Sleep(500);
         }
 
@@ -357,6 +364,7 @@ namespace NORRAROClient.Vridge {
             string arg = "adddriver \"" + driverPath + "\"";
             proc.StartInfo.Arguments = arg;
             proc.Start();
+            proc.Dispose();
 
             Thread.Sleep(1000);
         }

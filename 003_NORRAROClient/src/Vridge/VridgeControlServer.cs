@@ -221,13 +221,14 @@ namespace NORRAROClient.Vridge
 
                 var newThread = new Thread(() =>
                 {
-                    var canWriteWithoutAdmin = ProbeCanWrite(probeLine);
-                    Logger.Debug("Can launch VRidge without admin rights: " + canWriteWithoutAdmin);
+                    var canWriteWithoutAdmin = false;
 
 
 
                     try
                     {
+                        canWriteWithoutAdmin = ProbeCanWrite(probeLine);
+                        Logger.Debug("Can launch VRidge without admin rights: " + canWriteWithoutAdmin);
                         StartVridgeProcess(cmdLine, Path.GetFileNameWithoutExtension(path), canWriteWithoutAdmin);
                         State = ConnectionState.Streaming;
 
@@ -412,6 +413,7 @@ namespace NORRAROClient.Vridge
         {
             while (State != ConnectionState.Closing)
             {
+                TcpClient tcpClient = null;
                 try
                 {
                     if (listener == null)
@@ -421,7 +423,6 @@ namespace NORRAROClient.Vridge
                     }
 
                     Logger.Debug("Awaiting mobile client.");
-                    TcpClient tcpClient;
                     try
                     {
                         tcpClient = this.listener.AcceptTcpClient();
@@ -467,13 +468,15 @@ namespace NORRAROClient.Vridge
                     }
                     else
                     {
-                        State = ConnectionState.Searching;
+                        if (!IsVridgeOnline)
+                            State = ConnectionState.Searching;
                         tcpClient.Close();
                         Logger.Debug("Unknown hello message. Ignoring.");
                     }
                 }
                 catch (System.IO.IOException)
                 {
+                    tcpClient?.Close();
                     Logger.Info("Connection closed, possibly by direct connect ping. Reopening.");
                 }
                 catch (SocketException)
@@ -565,7 +568,10 @@ namespace NORRAROClient.Vridge
             listener?.Stop();
 
             if (value == null)
+            {
+                listener = null;
                 return;
+            }
 
             listener = netInterfaceToUse.Type == NetworkInterfaceControllerVM.NICType.Automatic
                 ? new TcpListener(IPAddress.Any, Endpoints.CyvovexClientServerPort)
@@ -582,6 +588,7 @@ namespace NORRAROClient.Vridge
                 var ping = new Ping();
                 var opts = new PingOptions(128, true);
                 var reply = ping.Send(clientIP, 200, new byte[mtu], opts);
+                ping.Dispose();
 
                 if (reply == null)
                 {

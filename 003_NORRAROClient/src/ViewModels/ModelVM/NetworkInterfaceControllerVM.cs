@@ -84,9 +84,8 @@ namespace NORRAROClient.ViewModels.ModelVM
                 if (Type == NICType.Automatic)
                     return "all online interfaces";
 
-                // Throws NullReferenceException when the adapter has no IPv4 address, because
-                // ListenIP is then null.
-                return ListenIP.ToString();
+                // Null when the adapter has no IPv4 address, because ListenIP is then null.
+                return ListenIP?.ToString();
             }
         }
 
@@ -163,7 +162,7 @@ namespace NORRAROClient.ViewModels.ModelVM
                 // Sends one datagram per address on the same port.
                 broadcastClient.Send(broadcastData, broadcastData.Length, broadcastEndPoint);
             }
-
+            broadcastClient.Close();
         }
 
         private void FindBroadcastAddresses()
