@@ -44,6 +44,30 @@ namespace NORRARO.Tests
             }
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ProtocolKeyWithoutItsOpenCommandIsRegisteredAgain(bool withCommandKey)
+        {
+            const string path = @"C:\Program Files\CyvoVex\NORRAROClient.exe";
+            // A partial registration: the protocol key without the command key, or with it but empty.
+            Registry.ClassesRoot.CreateSubKey(withCommandKey ? @"cyvovex\shell\open\command" : "cyvovex").Close();
+            try
+            {
+                // The tests run as an administrator, so the client registers in its own process.
+                AdminOperationsHelper.Instance.CheckProtocole(path);
+
+                using (var command = Registry.ClassesRoot.OpenSubKey(@"cyvovex\shell\open\command"))
+                {
+                    Assert.Equal("\"" + path + "\" \"%1\"", command.GetValue(string.Empty));
+                }
+            }
+            finally
+            {
+                Registry.ClassesRoot.DeleteSubKeyTree("cyvovex", false);
+            }
+        }
+
         [Fact]
         public void EachAdminOperationWaitsForTheHelper()
         {

@@ -72,11 +72,12 @@ namespace NORRAROClient.Helpers
 			else
 			{
 				RegistryKey registryKey2 = Registry.ClassesRoot.OpenSubKey("cyvovex\\shell\\open\\command");
-				string text = registryKey2.GetValue(registryKey2.GetValueNames()[0]) as string;
+				string text = registryKey2?.GetValue(string.Empty) as string;
 				if ("\"" + path + "\" \"%1\"" != text)
 				{
 					flag = true;
 				}
+				registryKey2?.Close();
 				registryKey.Close();
 			}
 			if (flag)
