@@ -71,16 +71,17 @@ namespace NORRARO.Tests
         [Fact]
         public void EachAdminOperationWaitsForTheHelper()
         {
-            // Named events do not cross processes under Mono, so the test sets the event as the
-            // started helper does.
+            // Named events do not cross processes under Mono, so the started helper exits without
+            // setting this event, and the wait ends when it has exited. The test leaves the event
+            // set as a finished helper does.
             using (var executionLock = new EventWaitHandle(true, EventResetMode.ManualReset, "vreadminoperationlock"))
             {
                 foreach (var operation in new[] { AdminOperations.RegisterProtocole, AdminOperations.SetPermissions })
                 {
                     var done = Task.Factory.StartNew(() => AdminOperationsHelper.Instance.ExecuteOperation(operation, "client.exe"), TaskCreationOptions.LongRunning);
-                    Assert.False(done.Wait(500));
+                    Assert.True(done.Wait(10000));
+                    Assert.False(executionLock.WaitOne(0));
                     executionLock.Set();
-                    Assert.True(done.Wait(5000));
                 }
             }
             // The helper reads in its own process; here the same instance wrote last, so it is rewound.

@@ -52,8 +52,12 @@ namespace NORRAROClient.Helpers
 				ProcessStartInfo startInfo = new ProcessStartInfo("Cyvovex.AdminTasks.exe");
 				process.StartInfo = startInfo;
 				process.Start();
-				// Blocks the calling thread with no timeout until another process sets the event.
-				executionLock.WaitOne();
+				// Blocks the calling thread until the helper sets the event, or until it has exited
+				// without setting it.
+				while (!executionLock.WaitOne(100) && !process.HasExited)
+				{
+				}
+				process.Dispose();
 			}
 		}
 
