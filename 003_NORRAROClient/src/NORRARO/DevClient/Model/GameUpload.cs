@@ -40,6 +40,7 @@ namespace NORRARO.DevClient.Model
         private string tempdirectoryPath;
         private AutoResetEvent uploadMutex = new AutoResetEvent(false);
         private string connectionString;
+        private Exception transferError;
         private PublisherWindow window;
 
         public GameUpload(GameManifest manifest, PublisherViewModel publisherVM, List<string> allVersionSets, WriteAccessGrantForGameVersionSet grant, PublisherWindow window)
@@ -149,8 +150,10 @@ namespace NORRARO.DevClient.Model
                 UploadSingleGameFile(container, file, manifest.Version, existingFiles);
                 // Each file must signal uploadMutex through FinishSingleFileUpload before the loop
                 // continues, so transfers run one at a time and all of them share one temp gzip
-                // file. A file whose transfer never completes blocks this loop forever.
+                // file. A file whose transfer never completes blocks this loop forever; a failed
+                // transfer signals it too and ends the upload here.
                 uploadMutex.WaitOne();
+                if (transferError != null) Fail("Transfer failed: " + transferError.Message);
             }
 
             manifest.BytesToDownload = manifest.FilesList.Select(x => x.BytesToDownload).Sum();
@@ -257,6 +260,11 @@ namespace NORRARO.DevClient.Model
             };
 
             blobTransferer.TransferCompleted += (s, e) => {
+                if (e.Error != null) {
+                    transferError = e.Error;
+                    uploadMutex.Set();
+                    return;
+                }
                 publisherVM.Log("Done! (" + md5 + ")");
                 blob.Properties.ContentMD5 = md5;
                 if (file.IsZipped) {
