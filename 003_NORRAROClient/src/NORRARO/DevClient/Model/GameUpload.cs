@@ -309,13 +309,14 @@ namespace NORRARO.DevClient.Model
                 file.UncompressedBytes = file.BytesToDownload;
             }
 
-            // A match within the same version means the blob is reused as it is. Removing it keeps
-            // a later file with the same checksum from finishing against that same blob, so that
-            // file gets its own copy or upload.
+            // A match at the same path within the same version means the blob is reused as it is.
+            // Removing it keeps a later file with the same checksum from finishing against that
+            // same blob, so that file gets its own copy or upload. A match at another path is
+            // copied like one from another version.
             if (existingFiles.ContainsKey(md5))
             {
                 string version = ExtractVersionFromUri(existingFiles[md5].Uri);
-                if (version == localVersion)
+                if (version == localVersion && ExtractPathWithoutVersion(existingFiles[md5]) == file.FilePath)
                 {
                     publisherVM.Log("Skipping file that already exists in this version and matches MD5: " + file.FilePath);
                     FinishSingleFileUpload(existingFiles[md5], file);
