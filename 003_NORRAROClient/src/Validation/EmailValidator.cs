@@ -8,7 +8,7 @@ namespace NORRAROClient.Validation
     {
         public static bool IsEmailValid(string email)
         {
-            Regex regex = new Regex(@"^[_a-z0-9-+]+(\.[_a-z0-9-+]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,4})$");
+            Regex regex = new Regex(@"^[_a-z0-9-+]+(\.[_a-z0-9-+]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,})$", RegexOptions.IgnoreCase);
 
             // Throws on null input.
             email = email.Trim();
@@ -37,8 +37,7 @@ namespace NORRAROClient.Validation
                 throw new ValidationException(Properties.Resources.ValidationEmptyEmail);
             }
 
-            // Unlike IsEmailValid, this does not allow '+' in the local part.
-            Regex regex = new Regex(@"^[_a-z0-9-]+(\.[_a-z0-9-]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,4})$");
+            Regex regex = new Regex(@"^[_a-z0-9-+]+(\.[_a-z0-9-+]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,})$", RegexOptions.IgnoreCase);
 
             email = email.Trim();
             if (!regex.IsMatch(email))
