@@ -1,12 +1,22 @@
 using System;
 using System.ComponentModel.DataAnnotations;
+using System.Threading.Tasks;
 using NORRAROClient.Validation;
 using Xunit;
 
 namespace NORRARO.Tests
 {
+    [Collection("Client server")]
     public class ValidationTests
     {
+        [Fact]
+        public async Task AnAddressInUseFailsTheExistenceCheck()
+        {
+            await EmailValidator.ValidateForEmailExistence("new-player@example.com");
+            var e = await Assert.ThrowsAsync<ValidationException>(() => EmailValidator.ValidateForEmailExistence("player@example.com"));
+            Assert.False(string.IsNullOrEmpty(e.Message));
+        }
+
         [Theory]
         [InlineData("email", "player@example.com", true)]
         [InlineData("email", "player@example", false)]

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using NORRAROClient.Helpers;
 
 namespace NORRAROClient.Validation
@@ -47,10 +48,9 @@ namespace NORRAROClient.Validation
         }
 
         /// <summary>
-        /// async void, so the exception thrown below can't be caught by the caller and surfaces on
-        /// the synchronization context.
+        /// The returned task fails with the exception thrown below, so the caller can await it.
         /// </summary>
-        public static async void ValidateForEmailExistence(string email)
+        public static async Task ValidateForEmailExistence(string email)
         {
             bool isEmailValidNewAccount = await APIClientHelper.Instance.Client.Public.CheckIfEmailFree(email);
 
