@@ -62,7 +62,7 @@ namespace NORRAROClient.ViewModels.ViewVM
         private void PrepareUpdatesCallback(IAsyncResult ar) {
 
             // The callback may run off the UI thread; any download or apply failure shows a
-            // message and shuts the application down.
+            // message and shuts the application down on the dispatcher thread.
             if (ar.IsCompleted) {
                 UpdateManager manager = UpdateManager.Instance;
                 try {
@@ -70,7 +70,8 @@ namespace NORRAROClient.ViewModels.ViewVM
                 }
                 catch (UpdateProcessFailedException) {
                     MessageBox.Show(NORRAROClient.Properties.Resources.UpdateDownloadFailed);
-                    Application.Current.Shutdown(0);
+                    Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown(0));
+                    return;
                 }
 
                 try {
@@ -79,7 +80,7 @@ namespace NORRAROClient.ViewModels.ViewVM
                 }
                 catch (UpdateProcessFailedException ex) {
                     MessageBox.Show(NORRAROClient.Properties.Resources.UpdateApplyFailed + ex.Message);
-                    Application.Current.Shutdown(0);
+                    Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown(0));
                 }
             }
         }
