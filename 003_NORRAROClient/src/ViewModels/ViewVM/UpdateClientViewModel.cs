@@ -48,10 +48,11 @@ namespace NORRAROClient.ViewModels.ViewVM
             this.SelectedTab = 1;
             UpdateManager UpdManager = UpdateManager.Instance;
 
-            // The progress handler is attached after the download starts, and each call adds
-            // another handler, so early progress can be missed.
-            UpdManager.BeginPrepareUpdates(new AsyncCallback(PrepareUpdatesCallback), null);
+            // The progress handler is attached once, before the download starts, and detached when
+            // it has ended.
+            UpdManager.ReportProgress -= ManagerOnReportProgress;
             UpdManager.ReportProgress += ManagerOnReportProgress;
+            UpdManager.BeginPrepareUpdates(new AsyncCallback(PrepareUpdatesCallback), null);
         }
 
         private void ManagerOnReportProgress(UpdateProgressInfo currentStatus) {
@@ -60,6 +61,7 @@ namespace NORRAROClient.ViewModels.ViewVM
         }
 
         private void PrepareUpdatesCallback(IAsyncResult ar) {
+            UpdateManager.Instance.ReportProgress -= ManagerOnReportProgress;
 
             // The callback may run off the UI thread; any download or apply failure shows a
             // message and shuts the application down on the dispatcher thread.
