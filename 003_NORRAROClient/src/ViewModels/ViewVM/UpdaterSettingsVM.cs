@@ -48,8 +48,8 @@ namespace NORRAROClient.ViewModels.ViewVM
             {
                 // The custom channel is taken only when a non-blank custom name is present;
                 // otherwise the fallback below picks stable.
-                IsCustomSelected = true;
                 CustomName = config.CustomUpdate;
+                IsCustomSelected = true;
             }
             else
             {
@@ -95,9 +95,9 @@ namespace NORRAROClient.ViewModels.ViewVM
             {
                 isCustomSelected = value;
                 isDirty = true;
-                // The custom name is passed as null here, so this shows "Invalid codename" until
-                // UpdateCustom is called.
-                if (value) ShowUpdateInfo(UpdaterConfig.CustomChannelName, null);
+                // With no custom name set yet this shows "Invalid codename" until UpdateCustom is
+                // called.
+                if (value) ShowUpdateInfo(UpdaterConfig.CustomChannelName, CustomName);
             }
         }
 
