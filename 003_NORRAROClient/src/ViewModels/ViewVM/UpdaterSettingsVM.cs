@@ -22,6 +22,7 @@ namespace NORRAROClient.ViewModels.ViewVM
         bool isBetaSelected = false;
         bool isCustomSelected = false;
         string customName;
+        int infoRequest = 0;
 
         /// <summary>
         /// Parameterless ctor for the XMAL validation
@@ -154,6 +155,9 @@ namespace NORRAROClient.ViewModels.ViewVM
         /// <param name="forceRefreshFromServer"></param>
         async Task ShowUpdateInfo(string channel, string customName, bool forceRefreshFromServer = false)
         {
+            // Only the latest request may fill the panel, so a late answer for an earlier channel
+            // is dropped.
+            int request = ++infoRequest;
             // A custom channel with no name never reaches the server.
             if (channel == UpdaterConfig.CustomChannelName && string.IsNullOrWhiteSpace(customName))
             {
@@ -164,7 +168,17 @@ namespace NORRAROClient.ViewModels.ViewVM
             // Null switches the panel to "<loading>" before the request starts.
             PropagateInfoToUI(null);
 
-            UpdateInfoDTO info = await GetUpdateInfo(channel, customName, forceRefreshFromServer);
+            UpdateInfoDTO info;
+            try
+            {
+                info = await GetUpdateInfo(channel, customName, forceRefreshFromServer);
+            }
+            catch (System.Exception e)
+            {
+                // A failed request shows its error instead of leaving the panel loading.
+                info = new UpdateInfoDTO { VersionString = "Unavailable", PatchNotes = e.Message };
+            }
+            if (request != infoRequest) return;
 
             PropagateInfoToUI(info);
         }
