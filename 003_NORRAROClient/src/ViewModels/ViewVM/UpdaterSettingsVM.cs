@@ -248,6 +248,7 @@ namespace NORRAROClient.ViewModels.ViewVM
                     ClientUpdateHepler.Instance.SaveVmToConfig(this);
                     // Runs right after saving so the new channel takes effect.
                     ClientUpdateHepler.Instance.TryToUpdate(true);
+                    isDirty = false;
                 }
                 catch (System.Exception e)
                 {
