@@ -210,8 +210,9 @@ namespace NORRAROClient.Helpers
 						clientUpdate.ShowDialog();
 					}
 				}
-				catch (Exception)
+				catch (Exception exception)
 				{
+					Logger.Error("Couldn't check for updates.", exception);
 				}
 			}
 		}
