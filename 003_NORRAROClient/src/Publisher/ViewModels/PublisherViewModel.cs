@@ -174,8 +174,8 @@ namespace NORRAROClient.Publisher.ViewModels
         PublisherGameHeaderDTO selectedGame = new PublisherGameHeaderDTO();
         string versionName = "1.0.0";
         /// <summary>
-        /// Signalled by DoneCreatingManifest on both its invalid and finished paths. UploadExecute
-        /// waits on it before uploading.
+        /// Signalled by DoneCreatingManifest on both its invalid and finished paths, and when the
+        /// check fails before or during it. UploadExecute waits on it before uploading.
         /// </summary>
         AutoResetEvent validationMutex = new AutoResetEvent(false);
         WriteAccessGrantForGameVersionSet grant = null;
@@ -283,12 +283,14 @@ namespace NORRAROClient.Publisher.ViewModels
                     Log("Exception has occured: " + x.Message);
                     isUploadReady = false;
                     gameUpload.IsValid = false;
+                    validationMutex.Set();
                 }
                 catch (Exception x)
                 {
                     Log(x.ToString());
                     isUploadReady = false;
                     gameUpload.IsValid = false;
+                    validationMutex.Set();
                 }
                 // The busy flag is cleared whether the check passed or threw.
                 await window.Dispatcher.BeginInvoke((Action)(() =>
@@ -351,10 +353,12 @@ namespace NORRAROClient.Publisher.ViewModels
             catch (ValidationException exdt)
             {
                 Log(exdt.Message);
+                validationMutex.Set();
             }
             catch (NORRARO.WebAPI.Proxy.Exceptions.APIClientException exdt)
             {
                 Log(exdt.HumanReadableError);
+                validationMutex.Set();
             }            
         }
         void UploadExecute()
