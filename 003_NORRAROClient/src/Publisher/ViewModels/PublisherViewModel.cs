@@ -238,7 +238,14 @@ namespace NORRAROClient.Publisher.ViewModels
         {
             SelectedGame = grant.Game;
             SelectedVersion = grant.VersionName;
-            versionList = await api.Client.Publisher.GetVersionSetsForGame(grant.Game.Id);
+            try
+            {
+                versionList = await api.Client.Publisher.GetVersionSetsForGame(grant.Game.Id);
+            }
+            catch (NORRARO.WebAPI.Proxy.Exceptions.APIClientException exdt)
+            {
+                Log(exdt.HumanReadableError);
+            }
             IsBusy = false;
         }       
         void PickExecutableExecute()
