@@ -44,19 +44,44 @@ namespace NORRARO.Tests
             }
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ProtocolKeyWithoutItsOpenCommandIsRegisteredAgain(bool withCommandKey)
+        {
+            const string path = @"C:\Program Files\CyvoVex\NORRAROClient.exe";
+            // A partial registration: the protocol key without the command key, or with it but empty.
+            Registry.ClassesRoot.CreateSubKey(withCommandKey ? @"cyvovex\shell\open\command" : "cyvovex").Close();
+            try
+            {
+                // The tests run as an administrator, so the client registers in its own process.
+                AdminOperationsHelper.Instance.CheckProtocole(path);
+
+                using (var command = Registry.ClassesRoot.OpenSubKey(@"cyvovex\shell\open\command"))
+                {
+                    Assert.Equal("\"" + path + "\" \"%1\"", command.GetValue(string.Empty));
+                }
+            }
+            finally
+            {
+                Registry.ClassesRoot.DeleteSubKeyTree("cyvovex", false);
+            }
+        }
+
         [Fact]
         public void EachAdminOperationWaitsForTheHelper()
         {
-            // Named events do not cross processes under Mono, so the test sets the event as the
-            // started helper does.
+            // Named events do not cross processes under Mono, so the started helper exits without
+            // setting this event, and the wait ends when it has exited. The test leaves the event
+            // set as a finished helper does.
             using (var executionLock = new EventWaitHandle(true, EventResetMode.ManualReset, "vreadminoperationlock"))
             {
                 foreach (var operation in new[] { AdminOperations.RegisterProtocole, AdminOperations.SetPermissions })
                 {
                     var done = Task.Factory.StartNew(() => AdminOperationsHelper.Instance.ExecuteOperation(operation, "client.exe"), TaskCreationOptions.LongRunning);
-                    Assert.False(done.Wait(500));
+                    Assert.True(done.Wait(10000));
+                    Assert.False(executionLock.WaitOne(0));
                     executionLock.Set();
-                    Assert.True(done.Wait(5000));
                 }
             }
             // The helper reads in its own process; here the same instance wrote last, so it is rewound.

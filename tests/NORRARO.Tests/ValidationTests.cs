@@ -1,17 +1,31 @@
 using System;
 using System.ComponentModel.DataAnnotations;
+using System.Threading.Tasks;
 using NORRAROClient.Validation;
 using Xunit;
 
 namespace NORRARO.Tests
 {
+    [Collection("Client server")]
     public class ValidationTests
     {
+        [Fact]
+        public async Task AnAddressInUseFailsTheExistenceCheck()
+        {
+            await EmailValidator.ValidateForEmailExistence("new-player@example.com");
+            var e = await Assert.ThrowsAsync<ValidationException>(() => EmailValidator.ValidateForEmailExistence("player@example.com"));
+            Assert.False(string.IsNullOrEmpty(e.Message));
+        }
+
         [Theory]
         [InlineData("email", "player@example.com", true)]
         [InlineData("email", "player@example", false)]
+        [InlineData("email", "Player@Example.com", true)]
+        [InlineData("email", "player@example.online", true)]
         [InlineData("retrievalEmail", "player@example.com", true)]
-        [InlineData("retrievalEmail", "player+1@example.com", false)]
+        [InlineData("retrievalEmail", "player+1@example.com", true)]
+        [InlineData("retrievalEmail", "Player@Example.online", true)]
+        [InlineData("retrievalEmail", "player@example", false)]
         [InlineData("retrievalEmail", "", false)]
         [InlineData("nickname", "Player1", true)]
         [InlineData("nickname", "Player 1", false)]

@@ -52,8 +52,12 @@ namespace NORRAROClient.Helpers
 				ProcessStartInfo startInfo = new ProcessStartInfo("Cyvovex.AdminTasks.exe");
 				process.StartInfo = startInfo;
 				process.Start();
-				// Blocks the calling thread with no timeout until another process sets the event.
-				executionLock.WaitOne();
+				// Blocks the calling thread until the helper sets the event, or until it has exited
+				// without setting it.
+				while (!executionLock.WaitOne(100) && !process.HasExited)
+				{
+				}
+				process.Dispose();
 			}
 		}
 
@@ -72,11 +76,12 @@ namespace NORRAROClient.Helpers
 			else
 			{
 				RegistryKey registryKey2 = Registry.ClassesRoot.OpenSubKey("cyvovex\\shell\\open\\command");
-				string text = registryKey2.GetValue(registryKey2.GetValueNames()[0]) as string;
+				string text = registryKey2?.GetValue(string.Empty) as string;
 				if ("\"" + path + "\" \"%1\"" != text)
 				{
 					flag = true;
 				}
+				registryKey2?.Close();
 				registryKey.Close();
 			}
 			if (flag)

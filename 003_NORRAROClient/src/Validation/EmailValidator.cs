@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using NORRAROClient.Helpers;
 
 namespace NORRAROClient.Validation
@@ -8,7 +9,7 @@ namespace NORRAROClient.Validation
     {
         public static bool IsEmailValid(string email)
         {
-            Regex regex = new Regex(@"^[_a-z0-9-+]+(\.[_a-z0-9-+]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,4})$");
+            Regex regex = new Regex(@"^[_a-z0-9-+]+(\.[_a-z0-9-+]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,})$", RegexOptions.IgnoreCase);
 
             // Throws on null input.
             email = email.Trim();
@@ -37,8 +38,7 @@ namespace NORRAROClient.Validation
                 throw new ValidationException(Properties.Resources.ValidationEmptyEmail);
             }
 
-            // Unlike IsEmailValid, this does not allow '+' in the local part.
-            Regex regex = new Regex(@"^[_a-z0-9-]+(\.[_a-z0-9-]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,4})$");
+            Regex regex = new Regex(@"^[_a-z0-9-+]+(\.[_a-z0-9-+]+)*@[a-z0-9-]+(\.[a-z0-9-]+)*(\.[a-z]{2,})$", RegexOptions.IgnoreCase);
 
             email = email.Trim();
             if (!regex.IsMatch(email))
@@ -48,10 +48,9 @@ namespace NORRAROClient.Validation
         }
 
         /// <summary>
-        /// async void, so the exception thrown below can't be caught by the caller and surfaces on
-        /// the synchronization context.
+        /// The returned task fails with the exception thrown below, so the caller can await it.
         /// </summary>
-        public static async void ValidateForEmailExistence(string email)
+        public static async Task ValidateForEmailExistence(string email)
         {
             bool isEmailValidNewAccount = await APIClientHelper.Instance.Client.Public.CheckIfEmailFree(email);
 

@@ -48,10 +48,11 @@ namespace NORRAROClient.ViewModels.ViewVM
             this.SelectedTab = 1;
             UpdateManager UpdManager = UpdateManager.Instance;
 
-            // The progress handler is attached after the download starts, and each call adds
-            // another handler, so early progress can be missed.
-            UpdManager.BeginPrepareUpdates(new AsyncCallback(PrepareUpdatesCallback), null);
+            // The progress handler is attached once, before the download starts, and detached when
+            // it has ended.
+            UpdManager.ReportProgress -= ManagerOnReportProgress;
             UpdManager.ReportProgress += ManagerOnReportProgress;
+            UpdManager.BeginPrepareUpdates(new AsyncCallback(PrepareUpdatesCallback), null);
         }
 
         private void ManagerOnReportProgress(UpdateProgressInfo currentStatus) {
@@ -60,9 +61,10 @@ namespace NORRAROClient.ViewModels.ViewVM
         }
 
         private void PrepareUpdatesCallback(IAsyncResult ar) {
+            UpdateManager.Instance.ReportProgress -= ManagerOnReportProgress;
 
             // The callback may run off the UI thread; any download or apply failure shows a
-            // message and shuts the application down.
+            // message and shuts the application down on the dispatcher thread.
             if (ar.IsCompleted) {
                 UpdateManager manager = UpdateManager.Instance;
                 try {
@@ -70,7 +72,8 @@ namespace NORRAROClient.ViewModels.ViewVM
                 }
                 catch (UpdateProcessFailedException) {
                     MessageBox.Show(NORRAROClient.Properties.Resources.UpdateDownloadFailed);
-                    Application.Current.Shutdown(0);
+                    Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown(0));
+                    return;
                 }
 
                 try {
@@ -79,7 +82,7 @@ namespace NORRAROClient.ViewModels.ViewVM
                 }
                 catch (UpdateProcessFailedException ex) {
                     MessageBox.Show(NORRAROClient.Properties.Resources.UpdateApplyFailed + ex.Message);
-                    Application.Current.Shutdown(0);
+                    Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown(0));
                 }
             }
         }
