@@ -141,6 +141,9 @@ namespace NORRARO.ClientCommunication
                 // The flag tells a StopReceiver wake-up apart from a real message, so stopping
                 // neither reads the stream nor raises the event.
                 if (!isReceiverRunning) return;
+                // The signal stays set until it is reset here, before the read, so a message sent
+                // while this one is read or handled sets it again and is delivered next.
+                messageWait.Reset();
                 
                 /* Read from MemoryMappedFile-Stream */
                 mmStream.Read(buffer, 0, NorraroMessage.Size);
@@ -154,9 +157,6 @@ namespace NORRARO.ClientCommunication
                 // SendMessage always writes at offset 0, so the stream is rewound before the next
                 // read.
                 mmStream.Position = 0;
-                // The signal stays set until it is reset here, and without this the loop would
-                // deliver the same message again and again.
-                messageWait.Reset();
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using NORRARO.ClientCommunication;
 using Xunit;
@@ -37,6 +38,35 @@ namespace NORRARO.Tests
             var manual = helper.ReadManualStream();
             Assert.Equal(MessageType.SetPermissions, manual.Type);
             Assert.Equal("manual", manual.Body);
+        }
+
+        [Fact]
+        public void MessageSentWhileTheLastOneIsHandledIsDelivered()
+        {
+            var helper = InterprocessCommunicationHelper.Instance;
+            var sender = (InterprocessCommunicationHelper)Activator.CreateInstance(typeof(InterprocessCommunicationHelper), true);
+            var received = new BlockingCollection<int>();
+            var handled = new ManualResetEventSlim();
+            OnMessageReceived handler = (s, e) => { received.Add(e.Message.Parameter); handled.Wait(5000); };
+            helper.MessageReceived += handler;
+            helper.StartReceiver();
+            try
+            {
+                int parameter;
+                sender.SendMessage(new NorraroMessage(1, MessageType.StartGame));
+                Assert.True(received.TryTake(out parameter, 5000));
+                Assert.Equal(1, parameter);
+                // The second message is written while the handler of the first still runs.
+                sender.SendMessage(new NorraroMessage(2, MessageType.StartGame));
+                handled.Set();
+                Assert.True(received.TryTake(out parameter, 5000));
+                Assert.Equal(2, parameter);
+            }
+            finally
+            {
+                helper.StopReceiver();
+                helper.MessageReceived -= handler;
+            }
         }
     }
 }
