@@ -23,6 +23,10 @@ namespace NORRARO.ClientCommunication
         /// </summary>
         private EventWaitHandle messageWait;
         /// <summary>
+        /// Wakes this process's receiver thread when it stops, without waking other processes
+        /// </summary>
+        private readonly ManualResetEvent stopWait = new ManualResetEvent(false);
+        /// <summary>
         /// Reference to the current MemoryMappedViewStream
         /// </summary>
         private MemoryMappedViewStream mmStream;
@@ -106,6 +110,7 @@ namespace NORRARO.ClientCommunication
                 receiver.WorkerSupportsCancellation = true;
                 // The flag is set before the worker starts, so its loop sees it set.
                 isReceiverRunning = true;
+                stopWait.Reset();
                 receiver.RunWorkerAsync();
             }
         }
@@ -119,9 +124,9 @@ namespace NORRARO.ClientCommunication
             {
                 receiver.CancelAsync();
                 isReceiverRunning = false;
-                // The flag is cleared before Set, so the worker blocked in WaitOne wakes, sees it
-                // false and ends.
-                messageWait.Set();
+                // The flag is cleared before Set, so the worker blocked in WaitAny wakes, sees it
+                // false and ends. The shared event is left alone, so no other receiver wakes.
+                stopWait.Set();
             }
         }
 
@@ -137,7 +142,7 @@ namespace NORRARO.ClientCommunication
             while (isReceiverRunning)
             {
                 /* Don't reacte, if the memory mapped file is empty */
-                messageWait.WaitOne();
+                WaitHandle.WaitAny(new WaitHandle[] { messageWait, stopWait });
                 // The flag tells a StopReceiver wake-up apart from a real message, so stopping
                 // neither reads the stream nor raises the event.
                 if (!isReceiverRunning) return;

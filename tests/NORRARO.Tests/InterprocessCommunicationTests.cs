@@ -41,6 +41,31 @@ namespace NORRARO.Tests
         }
 
         [Fact]
+        public void AnotherReceiverStoppingDoesNotDeliverTheLastMessageAgain()
+        {
+            var helper = InterprocessCommunicationHelper.Instance;
+            var other = (InterprocessCommunicationHelper)Activator.CreateInstance(typeof(InterprocessCommunicationHelper), true);
+            var received = new SemaphoreSlim(0);
+            OnMessageReceived handler = (s, e) => received.Release();
+            helper.MessageReceived += handler;
+            helper.StartReceiver();
+            try
+            {
+                other.SendMessage(new NorraroMessage(MessageType.ShowUp));
+                Assert.True(received.Wait(5000));
+                // The other process starts and stops its own receiver, as a copy that closes does.
+                other.StartReceiver();
+                other.StopReceiver();
+                Assert.False(received.Wait(1000));
+            }
+            finally
+            {
+                helper.StopReceiver();
+                helper.MessageReceived -= handler;
+            }
+        }
+
+        [Fact]
         public void MessageSentWhileTheLastOneIsHandledIsDelivered()
         {
             var helper = InterprocessCommunicationHelper.Instance;
