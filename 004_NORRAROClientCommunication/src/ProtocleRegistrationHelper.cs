@@ -13,6 +13,7 @@ namespace NORRARO.ClientCommunication
             RegistryKey xKey = rootKey.CreateSubKey(@"shell\open\command");
             xKey.SetValue(string.Empty, "\"" + path + "\" \"%1\"");
             xKey.Close();
+            rootKey.Close();
 
             return true;
         }
