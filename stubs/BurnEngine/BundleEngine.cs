@@ -26,6 +26,7 @@ namespace BurnEngine
         // ERROR_INSTALL_USEREXIT and ERROR_INSTALL_FAILURE as HRESULTs.
         private const int E_USEREXIT = unchecked((int) 0x80070642);
         private const int E_INSTALLFAILURE = unchecked((int) 0x80070643);
+        private const int INET_E_DOWNLOAD_FAILURE = unchecked((int) 0x800C0008);
 
         /// <summary>
         /// Each package is acquired and executed in this many progress steps.
@@ -52,6 +53,8 @@ namespace BurnEngine
                 .ToList();
             InstalledPackages = new HashSet<string>();
             FailingPackages = new HashSet<string>();
+            FailingDownloads = new HashSet<string>();
+            CachedPackages = new HashSet<string>();
 
             // Burn's folder variables end with a separator.
             strings["ProgramFilesFolder"] = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + "\\";
@@ -69,6 +72,22 @@ namespace BurnEngine
         /// Packages whose execution ends in a fatal error, as a failing MSI does.
         /// </summary>
         public ISet<string> FailingPackages { get; private set; }
+
+        /// <summary>
+        /// Packages whose download fails, as an unreachable source does.
+        /// </summary>
+        public ISet<string> FailingDownloads { get; private set; }
+
+        /// <summary>
+        /// Packages already in the package cache; apply executes them without caching them again.
+        /// </summary>
+        public ISet<string> CachedPackages { get; private set; }
+
+        /// <summary>
+        /// The container the compressed packages are acquired from, under its own id; null
+        /// acquires each package under the package's id.
+        /// </summary>
+        public string Container { get; set; }
 
         /// <summary>
         /// The code the application passed to Quit; null while it runs.
@@ -151,7 +170,7 @@ namespace BurnEngine
         {
             requests.Add(() =>
             {
-                var toCache = packages.Where(p => p.Execute == ActionState.Install).ToList();
+                var toCache = packages.Where(p => p.Execute == ActionState.Install && !CachedPackages.Contains(p.Id)).ToList();
                 var toExecute = packages.Where(p => p.Execute != ActionState.None).ToList();
                 if (plannedAction == LaunchAction.Uninstall)
                 {
@@ -187,19 +206,24 @@ namespace BurnEngine
             foreach (var package in toCache)
             {
                 application.OnCachePackageBegin(package.Id, 1, package.Size);
+                var acquired = package.Compressed && Container != null ? Container : package.Id;
                 // A compressed package is copied out of the bundle; any other one is not on this
                 // machine, so its source must be resolved to a download.
-                application.OnCacheAcquireBegin(package.Id, package.Id, package.Compressed ? CacheOperation.Copy : CacheOperation.Download, package.Id);
+                application.OnCacheAcquireBegin(acquired, package.Id, package.Compressed ? CacheOperation.Copy : CacheOperation.Download, package.Id);
                 if (!package.Compressed && application.OnResolveSource(package.Id, package.Id, package.Id, package.Id) != Result.Download)
                 {
                     status = E_FILENOTFOUND;
+                }
+                else if (FailingDownloads.Contains(package.Id))
+                {
+                    status = INET_E_DOWNLOAD_FAILURE;
                 }
 
                 for (var step = 1; step <= ProgressSteps && status == 0; step++)
                 {
                     var progress = package.Size * step / ProgressSteps;
                     var overall = (int) ((cached + progress) * 100 / total);
-                    if (application.OnCacheAcquireProgress(package.Id, package.Id, progress, package.Size, overall) == Result.Cancel
+                    if (application.OnCacheAcquireProgress(acquired, package.Id, progress, package.Size, overall) == Result.Cancel
                         || application.OnProgress(step * 100 / ProgressSteps, overall) == Result.Cancel)
                     {
                         status = E_USEREXIT;
@@ -207,7 +231,7 @@ namespace BurnEngine
                 }
                 cached += package.Size;
 
-                application.OnCacheAcquireComplete(package.Id, package.Id, status, 0);
+                application.OnCacheAcquireComplete(acquired, package.Id, status, 0);
                 application.OnCachePackageComplete(package.Id, status, 0);
                 if (status != 0)
                 {
