@@ -139,5 +139,21 @@ namespace NORRARO.Tests
             model.ExitCommand.Execute(null);
             Assert.Equal(0, engine.ExitCode);
         }
+
+        [Fact]
+        public void FailedUninstallShowsTheErrorTab()
+        {
+            var engine = CreateEngine();
+            engine.InstalledPackages.UnionWith(new[] { "CoreInstaller.msi", "VRClientInstaller.msi", "vc_redist" });
+            engine.FailingPackages.Add("CoreInstaller.msi");
+            BootstrapperApplication application;
+            var model = Start(engine, out application);
+
+            Apply(application, () => model.UninstallCommand.Execute(null));
+
+            Assert.Equal(Error, model.CurrentTab);
+            model.ExitCommand.Execute(null);
+            Assert.Equal(1626, engine.ExitCode);
+        }
     }
 }

@@ -655,9 +655,9 @@ namespace InstallerUI
                 succesfullyInstalled = false;
                 SetTab(Tabs.CANCELED);
             }
-            else if (uninstalling)
+            else if (uninstalling && status >= 0)
             {
-                // After an uninstall succesfullyInstalled is set to true, so Exit returns 0.
+                // After a successful uninstall succesfullyInstalled is true, so Exit returns 0.
                 succesfullyInstalled = true;
                 SetTab(Tabs.UNINSTALL_SUCCESS);
             }
