@@ -89,14 +89,15 @@ namespace NORRARO.Tests
         }
 
         [Theory]
-        [InlineData(true, Canceled, 1602)]
-        [InlineData(false, Error, 1626)]
-        public void UnfinishedApplyShowsItsTabAndExitsWithItsCode(bool cancel, int tab, int exitCode)
+        [InlineData("cancel", Canceled, 1602)]
+        [InlineData("execute", Error, 1626)]
+        [InlineData("download", Error, 1626)]
+        public void UnfinishedApplyShowsItsTabAndExitsWithItsCode(string stop, int tab, int exitCode)
         {
             var engine = CreateEngine();
             BootstrapperApplication application;
             var model = Start(engine, out application);
-            if (cancel)
+            if (stop == "cancel")
             {
                 application.CacheAcquireProgress += (s, e) =>
                 {
@@ -106,9 +107,13 @@ namespace NORRARO.Tests
                     }
                 };
             }
-            else
+            else if (stop == "execute")
             {
                 engine.FailingPackages.Add("VRClientInstaller.msi");
+            }
+            else
+            {
+                engine.FailingDownloads.Add("VRClientInstaller.msi");
             }
 
             model.InstallCommand.Execute(null);

@@ -637,9 +637,9 @@ namespace InstallerUI
 
         private void OnApplyComplete(object sender, ApplyCompleteEventArgs e)
         {
-            // When cancelled, ExecuteComplete may never fire, so the final tab is set from
-            // ApplyComplete instead.
-            if (canceled)
+            // When cancelled or failed, ExecuteComplete may never fire, so the final tab is set
+            // from ApplyComplete instead.
+            if (canceled || e.Status < 0)
                 HandleCompete(e.Status);
         }
 
