@@ -160,5 +160,20 @@ namespace NORRARO.Tests
             model.ExitCommand.Execute(null);
             Assert.Equal(1626, engine.ExitCode);
         }
+
+        [Fact]
+        public void InstallCompletesWhenCompressedPackagesComeFromAContainer()
+        {
+            var engine = CreateEngine();
+            engine.Container = "WixAttachedContainer";
+            BootstrapperApplication application;
+            var model = Start(engine, out application);
+            model.InstallCommand.Execute(null);
+            model.InstallCommand.Execute(null);
+            Apply(application, () => model.InstallCommand.Execute(null));
+
+            Assert.Equal(InstallSuccess, model.CurrentTab);
+            Assert.Equal("100%", model.ProgressPercentage);
+        }
     }
 }

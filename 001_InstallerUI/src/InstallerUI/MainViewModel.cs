@@ -399,9 +399,10 @@ namespace InstallerUI
 
         private void OnCacheAcquireComplete(object sender, CacheAcquireCompleteEventArgs e)
         {
-            // The id can be a container as well as a package; that id must already have an entry
-            // in phasesProgress.
-            phasesProgress[e.PackageOrContainerId][0] = 100;
+            // The id can be a container as well as a package; only a package has an entry in
+            // phasesProgress.
+            if (phasesProgress.ContainsKey(e.PackageOrContainerId))
+                phasesProgress[e.PackageOrContainerId][0] = 100;
             if (downloadProgress.ContainsKey(e.PackageOrContainerId))
             {
                 // When the download finishes, the package counts in full even if the last progress
