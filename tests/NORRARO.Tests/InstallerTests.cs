@@ -175,5 +175,20 @@ namespace NORRARO.Tests
             Assert.Equal(InstallSuccess, model.CurrentTab);
             Assert.Equal("100%", model.ProgressPercentage);
         }
+
+        [Fact]
+        public void InstallCompletesWhenAPackageIsAlreadyCached()
+        {
+            var engine = CreateEngine();
+            engine.CachedPackages.Add("vc_redist");
+            BootstrapperApplication application;
+            var model = Start(engine, out application);
+            model.InstallCommand.Execute(null);
+            model.InstallCommand.Execute(null);
+            Apply(application, () => model.InstallCommand.Execute(null));
+
+            Assert.Equal(InstallSuccess, model.CurrentTab);
+            Assert.Equal("100%", model.ProgressPercentage);
+        }
     }
 }

@@ -390,8 +390,12 @@ namespace InstallerUI
             }   
             else
             {
-                // Throws if the package never went through CachePackageBegin, for example when it
-                // was already cached.
+                // A package that never went through CachePackageBegin, for example one that was
+                // already cached, gets its entry here.
+                if (!phasesProgress.ContainsKey(e.PackageId))
+                {
+                    phasesProgress.Add(e.PackageId, new int[2]);
+                }
                 phasesProgress[e.PackageId][1] = e.ProgressPercentage;
                 RecalculateProgress();
             }
@@ -456,8 +460,8 @@ namespace InstallerUI
             // 50 and 0, the result is (85 + 80) / 2 = 82.5.
             var total = phasesProgress.Values.Sum(progresses => 0.8 * cacheProgress + 0.2*progresses[1]);
 
-            // Called only after CachePackageBegin has added at least one entry, so Count is not
-            // zero.
+            // Called only after CachePackageBegin or ExecuteProgress has added at least one
+            // entry, so Count is not zero.
             total = total/ phasesProgress.Count;
 
             Progress = Math.Max((float)total, Progress);
