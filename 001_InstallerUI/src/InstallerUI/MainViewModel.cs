@@ -605,13 +605,16 @@ namespace InstallerUI
 
         private void OnPlanComplete(object sender, PlanCompleteEventArgs e)
         {
-            // A negative status is an HRESULT failure, and in that case Apply is never called.
+            // A negative status is an HRESULT failure, and in that case Apply is never called and
+            // the final tab is set here.
             if (e.Status >= 0)
             {
                 Bootstrapper.Engine.StringVariables["InstallFolder"] = InstallDir;
                 // A zero handle means Apply runs without a parent window.
                 Bootstrapper.Engine.Apply(new IntPtr(0));
             }
+            else
+                HandleCompete(e.Status);
         }
 
         private void OnDetectPackageComplete(object sender, DetectPackageCompleteEventArgs e)
