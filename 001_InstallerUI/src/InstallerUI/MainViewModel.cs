@@ -532,8 +532,7 @@ namespace InstallerUI
             }
             else
             {
-                // Only the first process named "Cyvovex" is killed; any other instances are left
-                // running.
+                // Every process named "Cyvovex" has been killed in ExecuteBegin.
                 if(!canceled) ProgressInfo = "Uninstalling";
             }
         }
@@ -685,10 +684,7 @@ namespace InstallerUI
 
         private void CloseInstances()
         {
-            var cyvovexInstance =
-                    Process.GetProcessesByName("Cyvovex").FirstOrDefault();
-
-            if (cyvovexInstance != null)
+            foreach (var cyvovexInstance in Process.GetProcessesByName("Cyvovex"))
             {
                 cyvovexInstance.Kill();
             }
