@@ -19,10 +19,8 @@ namespace InstallerUI
                 // BaseDirectory already ends with a separator, so the file names are appended
                 // directly.
                 var directory = AppDomain.CurrentDomain.BaseDirectory;
-                var reader = new StreamReader(directory + "License.txt");
-                tbEULA.Text = reader.ReadToEnd();
-                reader = new StreamReader(directory + "tos.txt");
-                tbTOS.Text = reader.ReadToEnd();
+                tbEULA.Text = File.ReadAllText(directory + "License.txt");
+                tbTOS.Text = File.ReadAllText(directory + "tos.txt");
             }
 
             catch (Exception)
