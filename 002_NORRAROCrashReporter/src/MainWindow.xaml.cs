@@ -23,7 +23,8 @@ namespace NORRARO.CrashReporter {
 
             crashes = new List<CrashData>();
 
-            // Throws DirectoryNotFoundException if the crashes folder does not exist.
+            // The crashes folder is missing until a crash file is written, so it is created here.
+            Directory.CreateDirectory(dir);
             foreach (var file in Directory.EnumerateFiles(dir, "*.txt"))
             {
                 ProcessCrashFile(file);
