@@ -89,14 +89,15 @@ namespace NORRARO.Tests
         }
 
         [Theory]
-        [InlineData(true, Canceled, 1602)]
-        [InlineData(false, Error, 1626)]
-        public void UnfinishedApplyShowsItsTabAndExitsWithItsCode(bool cancel, int tab, int exitCode)
+        [InlineData("cancel", Canceled, 1602)]
+        [InlineData("execute", Error, 1626)]
+        [InlineData("download", Error, 1626)]
+        public void UnfinishedApplyShowsItsTabAndExitsWithItsCode(string stop, int tab, int exitCode)
         {
             var engine = CreateEngine();
             BootstrapperApplication application;
             var model = Start(engine, out application);
-            if (cancel)
+            if (stop == "cancel")
             {
                 application.CacheAcquireProgress += (s, e) =>
                 {
@@ -106,9 +107,13 @@ namespace NORRARO.Tests
                     }
                 };
             }
-            else
+            else if (stop == "execute")
             {
                 engine.FailingPackages.Add("VRClientInstaller.msi");
+            }
+            else
+            {
+                engine.FailingDownloads.Add("VRClientInstaller.msi");
             }
 
             model.InstallCommand.Execute(null);
@@ -138,6 +143,52 @@ namespace NORRARO.Tests
             Assert.Equal("Uninstalling", model.ProgressInfo);
             model.ExitCommand.Execute(null);
             Assert.Equal(0, engine.ExitCode);
+        }
+
+        [Fact]
+        public void FailedUninstallShowsTheErrorTab()
+        {
+            var engine = CreateEngine();
+            engine.InstalledPackages.UnionWith(new[] { "CoreInstaller.msi", "VRClientInstaller.msi", "vc_redist" });
+            engine.FailingPackages.Add("CoreInstaller.msi");
+            BootstrapperApplication application;
+            var model = Start(engine, out application);
+
+            Apply(application, () => model.UninstallCommand.Execute(null));
+
+            Assert.Equal(Error, model.CurrentTab);
+            model.ExitCommand.Execute(null);
+            Assert.Equal(1626, engine.ExitCode);
+        }
+
+        [Fact]
+        public void InstallCompletesWhenCompressedPackagesComeFromAContainer()
+        {
+            var engine = CreateEngine();
+            engine.Container = "WixAttachedContainer";
+            BootstrapperApplication application;
+            var model = Start(engine, out application);
+            model.InstallCommand.Execute(null);
+            model.InstallCommand.Execute(null);
+            Apply(application, () => model.InstallCommand.Execute(null));
+
+            Assert.Equal(InstallSuccess, model.CurrentTab);
+            Assert.Equal("100%", model.ProgressPercentage);
+        }
+
+        [Fact]
+        public void InstallCompletesWhenAPackageIsAlreadyCached()
+        {
+            var engine = CreateEngine();
+            engine.CachedPackages.Add("vc_redist");
+            BootstrapperApplication application;
+            var model = Start(engine, out application);
+            model.InstallCommand.Execute(null);
+            model.InstallCommand.Execute(null);
+            Apply(application, () => model.InstallCommand.Execute(null));
+
+            Assert.Equal(InstallSuccess, model.CurrentTab);
+            Assert.Equal("100%", model.ProgressPercentage);
         }
     }
 }

@@ -390,8 +390,12 @@ namespace InstallerUI
             }   
             else
             {
-                // Throws if the package never went through CachePackageBegin, for example when it
-                // was already cached.
+                // A package that never went through CachePackageBegin, for example one that was
+                // already cached, gets its entry here.
+                if (!phasesProgress.ContainsKey(e.PackageId))
+                {
+                    phasesProgress.Add(e.PackageId, new int[2]);
+                }
                 phasesProgress[e.PackageId][1] = e.ProgressPercentage;
                 RecalculateProgress();
             }
@@ -399,9 +403,10 @@ namespace InstallerUI
 
         private void OnCacheAcquireComplete(object sender, CacheAcquireCompleteEventArgs e)
         {
-            // The id can be a container as well as a package; that id must already have an entry
-            // in phasesProgress.
-            phasesProgress[e.PackageOrContainerId][0] = 100;
+            // The id can be a container as well as a package; only a package has an entry in
+            // phasesProgress.
+            if (phasesProgress.ContainsKey(e.PackageOrContainerId))
+                phasesProgress[e.PackageOrContainerId][0] = 100;
             if (downloadProgress.ContainsKey(e.PackageOrContainerId))
             {
                 // When the download finishes, the package counts in full even if the last progress
@@ -455,8 +460,8 @@ namespace InstallerUI
             // 50 and 0, the result is (85 + 80) / 2 = 82.5.
             var total = phasesProgress.Values.Sum(progresses => 0.8 * cacheProgress + 0.2*progresses[1]);
 
-            // Called only after CachePackageBegin has added at least one entry, so Count is not
-            // zero.
+            // Called only after CachePackageBegin or ExecuteProgress has added at least one
+            // entry, so Count is not zero.
             total = total/ phasesProgress.Count;
 
             Progress = Math.Max((float)total, Progress);
@@ -527,8 +532,7 @@ namespace InstallerUI
             }
             else
             {
-                // Only the first process named "Cyvovex" is killed; any other instances are left
-                // running.
+                // Every process named "Cyvovex" has been killed in ExecuteBegin.
                 if(!canceled) ProgressInfo = "Uninstalling";
             }
         }
@@ -600,13 +604,16 @@ namespace InstallerUI
 
         private void OnPlanComplete(object sender, PlanCompleteEventArgs e)
         {
-            // A negative status is an HRESULT failure, and in that case Apply is never called.
+            // A negative status is an HRESULT failure, and in that case Apply is never called and
+            // the final tab is set here.
             if (e.Status >= 0)
             {
                 Bootstrapper.Engine.StringVariables["InstallFolder"] = InstallDir;
                 // A zero handle means Apply runs without a parent window.
                 Bootstrapper.Engine.Apply(new IntPtr(0));
             }
+            else
+                HandleCompete(e.Status);
         }
 
         private void OnDetectPackageComplete(object sender, DetectPackageCompleteEventArgs e)
@@ -637,9 +644,9 @@ namespace InstallerUI
 
         private void OnApplyComplete(object sender, ApplyCompleteEventArgs e)
         {
-            // When cancelled, ExecuteComplete may never fire, so the final tab is set from
-            // ApplyComplete instead.
-            if (canceled)
+            // When cancelled or failed, ExecuteComplete may never fire, so the final tab is set
+            // from ApplyComplete instead.
+            if (canceled || e.Status < 0)
                 HandleCompete(e.Status);
         }
 
@@ -655,9 +662,9 @@ namespace InstallerUI
                 succesfullyInstalled = false;
                 SetTab(Tabs.CANCELED);
             }
-            else if (uninstalling)
+            else if (uninstalling && status >= 0)
             {
-                // After an uninstall succesfullyInstalled is set to true, so Exit returns 0.
+                // After a successful uninstall succesfullyInstalled is true, so Exit returns 0.
                 succesfullyInstalled = true;
                 SetTab(Tabs.UNINSTALL_SUCCESS);
             }
@@ -677,10 +684,7 @@ namespace InstallerUI
 
         private void CloseInstances()
         {
-            var cyvovexInstance =
-                    Process.GetProcessesByName("Cyvovex").FirstOrDefault();
-
-            if (cyvovexInstance != null)
+            foreach (var cyvovexInstance in Process.GetProcessesByName("Cyvovex"))
             {
                 cyvovexInstance.Kill();
             }
