@@ -155,5 +155,29 @@ namespace NORRARO.Tests
             Assert.Equal(DownloadStatus.DONE, download.DownloadStatus);
             Assert.Equal(expected, File.ReadAllBytes(download.FilePath));
         }
+
+        [Fact]
+        public async Task FileThatFailedOnAnErrorIsFetchedOnTheNextStart()
+        {
+            var manifest = JsonConvert.DeserializeObject<GameManifestDTO>(await APIClientHelper.Instance.Client.Secure.GetManifestStringForGame(1, "1.1"));
+            var gameFile = manifest.FilesList.Single(f => f.FilePath == "SampleGame.exe");
+            var expected = ServerFile("games/1/1.1", "SampleGame.exe");
+            // A second server that is not listening yet, so the first attempt cannot connect.
+            using (var server = new ApiServer(ApiServer.DefaultDataFile, 0))
+            {
+                gameFile.DownloadURL = server.Address + new Uri(gameFile.DownloadURL).PathAndQuery.TrimStart('/');
+                Directory.CreateDirectory(cache);
+                File.WriteAllBytes(Path.Combine(cache, "SampleGame.exe"), new byte[expected.Length]);
+                var download = new FileDownload(cache, gameFile, 1, true);
+                await download.Start();
+                Assert.Equal(DownloadStatus.SERVER_ERROR, download.DownloadStatus);
+                server.Start();
+
+                await download.Start();
+
+                Assert.Equal(DownloadStatus.DONE, download.DownloadStatus);
+                Assert.Equal(expected, File.ReadAllBytes(download.FilePath));
+            }
+        }
     }
 }

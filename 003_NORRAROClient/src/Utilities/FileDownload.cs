@@ -324,9 +324,7 @@ namespace NORRAROClient.Utilities
                 saveFileStream.Dispose();
                 // END OF General exception.
                 Logger.Debug(ex.ToString());
-                // On failure the counter is set to the full size, so a later Start without
-                // overwrite treats the file as complete and does not retry.
-                GameFile.BytesDownloaded = GameFile.BytesToDownload;
+                // The counter keeps the bytes written, so a later Start resumes from there.
                 DownloadStatus = DownloadStatus.SERVER_ERROR;
                 Logger.Error(ex.ToString(), ex);
                 OnError(this, new FileDownloadErrorEventArgs(DownloadError.SERVER_ERROR));
@@ -336,7 +334,6 @@ namespace NORRAROClient.Utilities
                 Logger.Debug("Disposing Save file stream");
                 saveFileStream.Dispose();
                 Logger.Debug(ex.ToString());
-                GameFile.BytesDownloaded = GameFile.BytesToDownload;
                 DownloadStatus = DownloadStatus.ERROR;
                 Logger.Error(ex.ToString(), ex);
                 OnError(this, new FileDownloadErrorEventArgs(DownloadError.CLIENT_ERROR));
