@@ -133,6 +133,25 @@ namespace NORRARO.Tests
         }
 
         [Fact]
+        public async Task UpdateRemovesAFolderTheNewVersionDrops()
+        {
+            await Run(1, "1.0");
+            // The installed version also had a folder with a file in it, which 1.1 no longer has.
+            var installed = GameManifest.LoadManifestFile(1, content);
+            installed.FoldersList.Add("Old");
+            installed.FilesList.Add(new GameFileDTO(Path.Combine("Old", "notes.txt"), null, 5, 5, new byte[16], false) { UncompressedBytes = 5 });
+            installed.SaveManifestToFile(content, 1);
+            Directory.CreateDirectory(Path.Combine(content, "SampleGame", "Old"));
+            File.WriteAllText(Path.Combine(content, "SampleGame", "Old", "notes.txt"), "notes");
+
+            var result = await Run(1, "1.1");
+
+            Assert.Empty(result.Item1);
+            Assert.False(Directory.Exists(Path.Combine(content, "SampleGame", "Old")));
+            Assert.Equal(ServerFile("games/1/1.1", "SampleGame.exe"), File.ReadAllBytes(Path.Combine(content, "SampleGame", "SampleGame.exe")));
+        }
+
+        [Fact]
         public async Task PausedFileResumesWithARangeRequest()
         {
             var manifest = JsonConvert.DeserializeObject<GameManifestDTO>(await APIClientHelper.Instance.Client.Secure.GetManifestStringForGame(1, "1.1"));

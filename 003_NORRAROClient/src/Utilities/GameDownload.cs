@@ -290,9 +290,9 @@ namespace NORRAROClient.Utilities
 
                     if (Directory.Exists(Path.Combine(destinationFolder, path.Value)))
                     {
-                        // Directory.Delete without recursion throws if the folder still holds
-                        // anything; the outer catch in GetManifestFile then sets status to ERROR.
-                        Directory.Delete(Path.Combine(destinationFolder, path.Value));
+                        // Deleted with its contents, since the files of the previous manifest
+                        // in it are removed only afterwards by RemoveUnusedFiles.
+                        Directory.Delete(Path.Combine(destinationFolder, path.Value), true);
                     }
                 }
             }
