@@ -68,9 +68,10 @@ namespace NORRARO.Tests
         /// <summary>
         /// Runs the download to DONE or to a failed state; returns the errors and the files fetched.
         /// </summary>
-        private async Task<Tuple<List<DownloadError>, List<string>>> Run(int gameId, string version)
+        private async Task<Tuple<List<DownloadError>, List<string>>> Run(int gameId, string version, Action<GameDownload> prepare = null)
         {
             var download = new GameDownload(gameId, content, cache, false, version);
+            prepare?.Invoke(download);
             var errors = new List<DownloadError>();
             var fetched = new List<string>();
             var ended = new TaskCompletionSource<bool>();
@@ -115,6 +116,29 @@ namespace NORRARO.Tests
             Assert.Equal(DownloadError.CHECKSUM_ERROR, Assert.Single(result.Item1));
             Assert.Equal(new[] { "Game.exe", "Game.exe" }, result.Item2);
             Assert.False(File.Exists(Path.Combine(content, "BrokenGame", "Game.exe")));
+        }
+
+        [Fact]
+        public async Task ZippedFileFailingItsCheckIsFetchedAndUnpackedAgain()
+        {
+            var damaged = false;
+
+            // The unpacked level file is damaged on disk once, just before its check.
+            var result = await Run(1, "1.0", download => download.DownloadStatusChanged += (s, e) =>
+            {
+                if (download.DownloadStatus == DownloadStatus.VALIDATING && download.CurrentFileName.EndsWith("level.dat") && !damaged)
+                {
+                    damaged = true;
+                    var path = Path.Combine(cache, "SampleGame", "Data\\level.dat");
+                    var bytes = File.ReadAllBytes(path);
+                    bytes[0] ^= 0xFF;
+                    File.WriteAllBytes(path, bytes);
+                }
+            });
+
+            Assert.Empty(result.Item1);
+            Assert.Equal(2, result.Item2.Count(f => f.EndsWith("level.dat")));
+            Assert.Equal(ServerFile("games/1/1.0", "Data/level.dat"), File.ReadAllBytes(Path.Combine(content, "SampleGame", "Data\\level.dat")));
         }
 
         [Fact]

@@ -50,6 +50,8 @@ namespace NORRAROClient.Utilities
         [JsonProperty]
         private Queue<FileDownload> downloadQueue;
         [JsonProperty]
+        private bool currentFileUnzipped;
+        [JsonProperty]
         public String Version { get; set; }
 
         [JsonProperty]
@@ -428,6 +430,7 @@ namespace NORRAROClient.Utilities
                 }
 
                 DownloadStatus = DownloadStatus.IN_PROGRESS;
+                currentFileUnzipped = false;
                 // The CurrentDownload setter subscribes to the new file's events and raises
                 // FileEnqueued.
                 CurrentDownload = downloadQueue.Dequeue();
@@ -784,6 +787,9 @@ namespace NORRAROClient.Utilities
                 if (CurrentDownload.RetryCount > 0)
                 {
                     Logger.Warning("File has wrong hash, retry count: " + CurrentDownload.RetryCount);
+                    // A file unpacked before its check is fetched compressed again, so it is marked
+                    // zipped once more.
+                    CurrentDownload.GameFile.IsZipped = currentFileUnzipped;
                     // EnqueueFile adds the file's size to BytesToDownload again, so the overall
                     // total grows by one file size per retry.
                     EnqueueFile(downloadQueue, CurrentDownload.GameFile, new FileDownload(pathToTemporaryFolder, CurrentDownload.GameFile, CurrentDownload.RetryCount - 1, true));
@@ -845,6 +851,7 @@ namespace NORRAROClient.Utilities
                     // Cleared so a later pass over the same GameFileDTO does not try to decompress
                     // a file that is already plain.
                     fileDownload.GameFile.IsZipped = false;
+                    currentFileUnzipped = true;
                     File.Delete(zippedPathToTemporaryFile);
                     ValidateFile();
                 }
