@@ -475,12 +475,12 @@ namespace NORRAROClient.Utilities
         public void DownloadNextItem()
         {
             // Invoke blocks until the UI thread has added the item, so the item is already in the
-            // list when the search below runs. The game that just finished or failed is put back
-            // into DownloadsList. Only IN_QUEUE items are picked next, so it stays listed unless
-            // its status is still IN_QUEUE.
+            // list when the search below runs. Only a current game whose status is still IN_QUEUE
+            // is put back into DownloadsList to be picked again; one that finished or failed
+            // leaves the queue.
             Application.Current.Dispatcher.Invoke(new Action(delegate
             {
-                if (CurrentDownload != null)
+                if (CurrentDownload != null && CurrentDownload.GameStatus == GameStatus.IN_QUEUE)
                 {
                     DownloadsList.Add(CurrentDownload);
                 }
