@@ -66,13 +66,9 @@ namespace NORRAROClient.Utilities
 
                 if (downloadStatus == DownloadStatus.CANCELED)
                 {
-                    //Make sure paused work is canceled as well
-                    if (IsPaused || DownloadStatus == DownloadStatus.DONE || DownloadStatus == DownloadStatus.ERROR || DownloadStatus == DownloadStatus.SERVER_ERROR)
-                    {
-                        // Releases a Cancel() call blocked on WaitOne so that it returns before
-                        // its one-second timeout.
-                        cancelWaitHandle.Set();
-                    }
+                    // Releases a Cancel() call blocked on WaitOne so that it returns before
+                    // its one-second timeout.
+                    cancelWaitHandle.Set();
                     OnCanceled(this, EventArgs.Empty);
                     return;
                 }
