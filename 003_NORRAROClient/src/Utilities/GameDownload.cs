@@ -505,6 +505,9 @@ namespace NORRAROClient.Utilities
                     }
                 }
 
+                // The new manifest's files make up a new queue, so the totals start again.
+                BytesToDownload = 0;
+                BytesDownloaded = 0;
                 currentManifest = new GameManifest();
                 currentManifest.BytesToDownload = manifestDTO.BytesToDownload;
                 currentManifest.ExePath = manifestDTO.ExePath;
