@@ -68,9 +68,10 @@ namespace NORRARO.Tests
         /// <summary>
         /// Runs the download to DONE or to a failed state; returns the errors and the files fetched.
         /// </summary>
-        private async Task<Tuple<List<DownloadError>, List<string>>> Run(int gameId, string version)
+        private async Task<Tuple<List<DownloadError>, List<string>>> Run(int gameId, string version, Action<GameDownload> prepare = null)
         {
             var download = new GameDownload(gameId, content, cache, false, version);
+            prepare?.Invoke(download);
             var errors = new List<DownloadError>();
             var fetched = new List<string>();
             var ended = new TaskCompletionSource<bool>();
@@ -118,6 +119,29 @@ namespace NORRARO.Tests
         }
 
         [Fact]
+        public async Task ZippedFileFailingItsCheckIsFetchedAndUnpackedAgain()
+        {
+            var damaged = false;
+
+            // The unpacked level file is damaged on disk once, just before its check.
+            var result = await Run(1, "1.0", download => download.DownloadStatusChanged += (s, e) =>
+            {
+                if (download.DownloadStatus == DownloadStatus.VALIDATING && download.CurrentFileName.EndsWith("level.dat") && !damaged)
+                {
+                    damaged = true;
+                    var path = Path.Combine(cache, "SampleGame", "Data\\level.dat");
+                    var bytes = File.ReadAllBytes(path);
+                    bytes[0] ^= 0xFF;
+                    File.WriteAllBytes(path, bytes);
+                }
+            });
+
+            Assert.Empty(result.Item1);
+            Assert.Equal(2, result.Item2.Count(f => f.EndsWith("level.dat")));
+            Assert.Equal(ServerFile("games/1/1.0", "Data/level.dat"), File.ReadAllBytes(Path.Combine(content, "SampleGame", "Data\\level.dat")));
+        }
+
+        [Fact]
         public async Task NewerVersionFetchesOnlyChangedFilesAndDropsOldOnes()
         {
             await Run(1, "1.0");
@@ -130,6 +154,25 @@ namespace NORRARO.Tests
             Assert.Equal(ServerFile("games/1/1.1", "Data/level.dat"), File.ReadAllBytes(Path.Combine(content, "SampleGame", "Data\\level.dat")));
             Assert.False(File.Exists(Path.Combine(content, "SampleGame", "readme.txt")));
             Assert.Equal(3, GameManifest.LoadManifestFile(1, content).FilesList.Count);
+        }
+
+        [Fact]
+        public async Task UpdateRemovesAFolderTheNewVersionDrops()
+        {
+            await Run(1, "1.0");
+            // The installed version also had a folder with a file in it, which 1.1 no longer has.
+            var installed = GameManifest.LoadManifestFile(1, content);
+            installed.FoldersList.Add("Old");
+            installed.FilesList.Add(new GameFileDTO(Path.Combine("Old", "notes.txt"), null, 5, 5, new byte[16], false) { UncompressedBytes = 5 });
+            installed.SaveManifestToFile(content, 1);
+            Directory.CreateDirectory(Path.Combine(content, "SampleGame", "Old"));
+            File.WriteAllText(Path.Combine(content, "SampleGame", "Old", "notes.txt"), "notes");
+
+            var result = await Run(1, "1.1");
+
+            Assert.Empty(result.Item1);
+            Assert.False(Directory.Exists(Path.Combine(content, "SampleGame", "Old")));
+            Assert.Equal(ServerFile("games/1/1.1", "SampleGame.exe"), File.ReadAllBytes(Path.Combine(content, "SampleGame", "SampleGame.exe")));
         }
 
         [Fact]
@@ -154,6 +197,30 @@ namespace NORRARO.Tests
             Assert.True(resumed);
             Assert.Equal(DownloadStatus.DONE, download.DownloadStatus);
             Assert.Equal(expected, File.ReadAllBytes(download.FilePath));
+        }
+
+        [Fact]
+        public async Task FileThatFailedOnAnErrorIsFetchedOnTheNextStart()
+        {
+            var manifest = JsonConvert.DeserializeObject<GameManifestDTO>(await APIClientHelper.Instance.Client.Secure.GetManifestStringForGame(1, "1.1"));
+            var gameFile = manifest.FilesList.Single(f => f.FilePath == "SampleGame.exe");
+            var expected = ServerFile("games/1/1.1", "SampleGame.exe");
+            // A second server that is not listening yet, so the first attempt cannot connect.
+            using (var server = new ApiServer(ApiServer.DefaultDataFile, 0))
+            {
+                gameFile.DownloadURL = server.Address + new Uri(gameFile.DownloadURL).PathAndQuery.TrimStart('/');
+                Directory.CreateDirectory(cache);
+                File.WriteAllBytes(Path.Combine(cache, "SampleGame.exe"), new byte[expected.Length]);
+                var download = new FileDownload(cache, gameFile, 1, true);
+                await download.Start();
+                Assert.Equal(DownloadStatus.SERVER_ERROR, download.DownloadStatus);
+                server.Start();
+
+                await download.Start();
+
+                Assert.Equal(DownloadStatus.DONE, download.DownloadStatus);
+                Assert.Equal(expected, File.ReadAllBytes(download.FilePath));
+            }
         }
     }
 }

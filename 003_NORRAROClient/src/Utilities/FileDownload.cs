@@ -66,13 +66,9 @@ namespace NORRAROClient.Utilities
 
                 if (downloadStatus == DownloadStatus.CANCELED)
                 {
-                    //Make sure paused work is canceled as well
-                    if (IsPaused || DownloadStatus == DownloadStatus.DONE || DownloadStatus == DownloadStatus.ERROR || DownloadStatus == DownloadStatus.SERVER_ERROR)
-                    {
-                        // Releases a Cancel() call blocked on WaitOne so that it returns before
-                        // its one-second timeout.
-                        cancelWaitHandle.Set();
-                    }
+                    // Releases a Cancel() call blocked on WaitOne so that it returns before
+                    // its one-second timeout.
+                    cancelWaitHandle.Set();
                     OnCanceled(this, EventArgs.Empty);
                     return;
                 }
@@ -324,9 +320,7 @@ namespace NORRAROClient.Utilities
                 saveFileStream.Dispose();
                 // END OF General exception.
                 Logger.Debug(ex.ToString());
-                // On failure the counter is set to the full size, so a later Start without
-                // overwrite treats the file as complete and does not retry.
-                GameFile.BytesDownloaded = GameFile.BytesToDownload;
+                // The counter keeps the bytes written, so a later Start resumes from there.
                 DownloadStatus = DownloadStatus.SERVER_ERROR;
                 Logger.Error(ex.ToString(), ex);
                 OnError(this, new FileDownloadErrorEventArgs(DownloadError.SERVER_ERROR));
@@ -336,7 +330,6 @@ namespace NORRAROClient.Utilities
                 Logger.Debug("Disposing Save file stream");
                 saveFileStream.Dispose();
                 Logger.Debug(ex.ToString());
-                GameFile.BytesDownloaded = GameFile.BytesToDownload;
                 DownloadStatus = DownloadStatus.ERROR;
                 Logger.Error(ex.ToString(), ex);
                 OnError(this, new FileDownloadErrorEventArgs(DownloadError.CLIENT_ERROR));

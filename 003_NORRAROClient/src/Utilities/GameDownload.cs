@@ -50,6 +50,8 @@ namespace NORRAROClient.Utilities
         [JsonProperty]
         private Queue<FileDownload> downloadQueue;
         [JsonProperty]
+        private bool currentFileUnzipped;
+        [JsonProperty]
         public String Version { get; set; }
 
         [JsonProperty]
@@ -290,9 +292,9 @@ namespace NORRAROClient.Utilities
 
                     if (Directory.Exists(Path.Combine(destinationFolder, path.Value)))
                     {
-                        // Directory.Delete without recursion throws if the folder still holds
-                        // anything; the outer catch in GetManifestFile then sets status to ERROR.
-                        Directory.Delete(Path.Combine(destinationFolder, path.Value));
+                        // Deleted with its contents, since the files of the previous manifest
+                        // in it are removed only afterwards by RemoveUnusedFiles.
+                        Directory.Delete(Path.Combine(destinationFolder, path.Value), true);
                     }
                 }
             }
@@ -428,6 +430,7 @@ namespace NORRAROClient.Utilities
                 }
 
                 DownloadStatus = DownloadStatus.IN_PROGRESS;
+                currentFileUnzipped = false;
                 // The CurrentDownload setter subscribes to the new file's events and raises
                 // FileEnqueued.
                 CurrentDownload = downloadQueue.Dequeue();
@@ -502,6 +505,9 @@ namespace NORRAROClient.Utilities
                     }
                 }
 
+                // The new manifest's files make up a new queue, so the totals start again.
+                BytesToDownload = 0;
+                BytesDownloaded = 0;
                 currentManifest = new GameManifest();
                 currentManifest.BytesToDownload = manifestDTO.BytesToDownload;
                 currentManifest.ExePath = manifestDTO.ExePath;
@@ -784,6 +790,9 @@ namespace NORRAROClient.Utilities
                 if (CurrentDownload.RetryCount > 0)
                 {
                     Logger.Warning("File has wrong hash, retry count: " + CurrentDownload.RetryCount);
+                    // A file unpacked before its check is fetched compressed again, so it is marked
+                    // zipped once more.
+                    CurrentDownload.GameFile.IsZipped = currentFileUnzipped;
                     // EnqueueFile adds the file's size to BytesToDownload again, so the overall
                     // total grows by one file size per retry.
                     EnqueueFile(downloadQueue, CurrentDownload.GameFile, new FileDownload(pathToTemporaryFolder, CurrentDownload.GameFile, CurrentDownload.RetryCount - 1, true));
@@ -845,6 +854,7 @@ namespace NORRAROClient.Utilities
                     // Cleared so a later pass over the same GameFileDTO does not try to decompress
                     // a file that is already plain.
                     fileDownload.GameFile.IsZipped = false;
+                    currentFileUnzipped = true;
                     File.Delete(zippedPathToTemporaryFile);
                     ValidateFile();
                 }
