@@ -161,26 +161,16 @@ namespace NORRARO.Tests
             Assert.Equal(1626, engine.ExitCode);
         }
 
-        [Fact]
-        public void InstallCompletesWhenCompressedPackagesComeFromAContainer()
+        // Compressed packages acquired under their container's id, and a package already in the
+        // cache that executes without being cached.
+        [Theory]
+        [InlineData("WixAttachedContainer", null)]
+        [InlineData(null, "vc_redist")]
+        public void InstallCompletesWhenAPackageIsNotCachedUnderItsOwnId(string container, string cachedPackage)
         {
             var engine = CreateEngine();
-            engine.Container = "WixAttachedContainer";
-            BootstrapperApplication application;
-            var model = Start(engine, out application);
-            model.InstallCommand.Execute(null);
-            model.InstallCommand.Execute(null);
-            Apply(application, () => model.InstallCommand.Execute(null));
-
-            Assert.Equal(InstallSuccess, model.CurrentTab);
-            Assert.Equal("100%", model.ProgressPercentage);
-        }
-
-        [Fact]
-        public void InstallCompletesWhenAPackageIsAlreadyCached()
-        {
-            var engine = CreateEngine();
-            engine.CachedPackages.Add("vc_redist");
+            engine.Container = container;
+            if (cachedPackage != null) engine.CachedPackages.Add(cachedPackage);
             BootstrapperApplication application;
             var model = Start(engine, out application);
             model.InstallCommand.Execute(null);
