@@ -1541,7 +1541,16 @@ namespace NORRAROClient.ViewModels
                     // are fetched before it is selected and installed. Offline, nothing happens.
                     if (!SettingsHelper.IsInOfflineMode)
                     {
-                        await GetGamesHeaders();
+                        try
+                        {
+                            await GetGamesHeaders();
+                        }
+                        catch (APIClientException e)
+                        {
+                            // A failed sync ends the message here instead of crashing the client.
+                            Logger.Error(e.ToString());
+                            return;
+                        }
                         await GetGameDetails(GamesManager.Instance.GamesList.FirstOrDefault(g => { return g.Id == msg.Parameter; }));
                         SelectedGame = this.FilteredGamesList.FirstOrDefault(q => q.Id == msg.Parameter);
                         GoToLibrary();
@@ -1583,7 +1592,15 @@ namespace NORRAROClient.ViewModels
             }
             if (msg.Type == MessageType.RefreshLibrary)
             {
-                await GetGamesHeaders();
+                try
+                {
+                    await GetGamesHeaders();
+                }
+                catch (APIClientException e)
+                {
+                    Logger.Error(e.ToString());
+                    return;
+                }
                 // With the body "runGame", the game named in Parameter is installed after the
                 // refresh, if it is visible in the list.
                 if (msg.Body == "runGame")
