@@ -51,7 +51,16 @@ namespace NORRAROClient.Helpers
 				Process process = new Process();
 				ProcessStartInfo startInfo = new ProcessStartInfo("Cyvovex.AdminTasks.exe");
 				process.StartInfo = startInfo;
-				process.Start();
+				try
+				{
+					process.Start();
+				}
+				catch (System.ComponentModel.Win32Exception ex)
+				{
+					// The user declined the elevation prompt, or the helper could not be started.
+					Logger.Error("The admin helper did not start.", ex);
+					return;
+				}
 				// Blocks the calling thread until the helper sets the event, or until it has exited
 				// without setting it.
 				while (!executionLock.WaitOne(100) && !process.HasExited)
