@@ -125,6 +125,7 @@ namespace NORRARO.Tests
                 Assert.Contains("Accepted", ReadLine(phone));
 
                 phone.Kill();
+                phone.WaitForExit();
                 Assert.True(dropped.Wait(20000));
             }
             finally
