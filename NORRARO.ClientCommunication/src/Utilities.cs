@@ -35,8 +35,7 @@ namespace NORRARO.ClientCommunication
         //grant full control to everyone
         public static bool SetPermissions(string directory)
         {
-            FileSystemRights rights = (FileSystemRights)0;
-            rights = FileSystemRights.FullControl;
+            FileSystemRights rights = FileSystemRights.FullControl;
 
             var sid = new System.Security.Principal.SecurityIdentifier(WellKnownSidType.WorldSid, null);
             // Create the FileSystemAccessRule for the directory itself. 
@@ -57,8 +56,7 @@ namespace NORRARO.ClientCommunication
                 return false;
             }
 
-            InheritanceFlags inheritFlags = InheritanceFlags.ObjectInherit;
-            inheritFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
+            InheritanceFlags inheritFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
             rule = new FileSystemAccessRule(sid, rights, inheritFlags, PropagationFlags.InheritOnly, AccessControlType.Allow);
 
             isModified = false;
