@@ -183,16 +183,16 @@ namespace NORRARO.ClientCommunication
         /// <summary>
         /// Gets a byte representation of any norraroMessage object.
         /// </summary>
-        /// <param name="str">The norraroMessage object to be changed into a byte array</param>
+        /// <param name="message">The norraroMessage object to be changed into a byte array</param>
         /// <returns>The byte array for the string</returns>
-        public byte[] GetBytes(NorraroMessage str)
+        public byte[] GetBytes(NorraroMessage message)
         {
             // This is the unmanaged layout size, and readers expect it to equal
             // NorraroMessage.Size.
-            int size = Marshal.SizeOf(str);
+            int size = Marshal.SizeOf(message);
             var arr = new byte[size];
             IntPtr ptr = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr(str, ptr, true);
+            Marshal.StructureToPtr(message, ptr, true);
             Marshal.Copy(ptr, arr, 0, size);
             Marshal.FreeHGlobal(ptr);
             return arr;
@@ -205,14 +205,14 @@ namespace NORRARO.ClientCommunication
         /// <returns>The norraroMessage object</returns>
         public NorraroMessage FromBytes(byte[] arr)
         {
-            NorraroMessage str = new NorraroMessage();
-            int size = Marshal.SizeOf(str);
+            NorraroMessage message = new NorraroMessage();
+            int size = Marshal.SizeOf(message);
             IntPtr ptr = Marshal.AllocHGlobal(size);
             // arr must hold at least size bytes or the copy throws.
             Marshal.Copy(arr, 0, ptr, size);
-            str = (NorraroMessage)Marshal.PtrToStructure(ptr, str.GetType());
+            message = (NorraroMessage)Marshal.PtrToStructure(ptr, message.GetType());
             Marshal.FreeHGlobal(ptr);
-            return str;
+            return message;
         }
 
         /// <summary>
