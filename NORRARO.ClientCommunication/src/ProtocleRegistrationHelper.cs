@@ -10,9 +10,9 @@ namespace NORRARO.ClientCommunication
             rootKey.SetValue(string.Empty, "URL: Cyvovex Protocol");
             rootKey.SetValue("URL Protocol", string.Empty);
 
-            RegistryKey xKey = rootKey.CreateSubKey(@"shell\open\command");
-            xKey.SetValue(string.Empty, "\"" + path + "\" \"%1\"");
-            xKey.Close();
+            RegistryKey commandKey = rootKey.CreateSubKey(@"shell\open\command");
+            commandKey.SetValue(string.Empty, "\"" + path + "\" \"%1\"");
+            commandKey.Close();
             rootKey.Close();
 
             return true;
