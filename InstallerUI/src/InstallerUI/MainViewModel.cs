@@ -550,7 +550,7 @@ namespace InstallerUI
 
         private void OnExecuteComplete(object sender, ExecuteCompleteEventArgs e)
         {
-            HandleCompete(e.Status);
+            HandleComplete(e.Status);
         }
 
         private void OnExecuteBegin(object sender, ExecuteBeginEventArgs e)
@@ -613,7 +613,7 @@ namespace InstallerUI
                 Bootstrapper.Engine.Apply(new IntPtr(0));
             }
             else
-                HandleCompete(e.Status);
+                HandleComplete(e.Status);
         }
 
         private void OnDetectPackageComplete(object sender, DetectPackageCompleteEventArgs e)
@@ -647,10 +647,10 @@ namespace InstallerUI
             // When cancelled or failed, ExecuteComplete may never fire, so the final tab is set
             // from ApplyComplete instead.
             if (canceled || e.Status < 0)
-                HandleCompete(e.Status);
+                HandleComplete(e.Status);
         }
 
-        private void HandleCompete(int status)
+        private void HandleComplete(int status)
         {
             CanCancel = false;
             CanInstall = false;
