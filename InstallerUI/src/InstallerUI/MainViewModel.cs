@@ -610,7 +610,7 @@ namespace InstallerUI
             {
                 Bootstrapper.Engine.StringVariables["InstallFolder"] = InstallDir;
                 // A zero handle means Apply runs without a parent window.
-                Bootstrapper.Engine.Apply(new IntPtr(0));
+                Bootstrapper.Engine.Apply(IntPtr.Zero);
             }
             else
                 HandleComplete(e.Status);
