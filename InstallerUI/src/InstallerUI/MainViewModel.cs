@@ -705,9 +705,7 @@ namespace InstallerUI
                 {
                     var fileContent = reader.ReadToEnd();
                     XDocument xDocument = XDocument.Parse(fileContent);
-                    var payloadProjectElement =
-                        xDocument.Element(_manifestNamespace + "BootstrapperApplicationData");
-                    return payloadProjectElement;
+                    return xDocument.Element(_manifestNamespace + "BootstrapperApplicationData");
                 }
             }
         }
