@@ -9,8 +9,8 @@ namespace InstallerUI.Converters
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // The value must be a boxed bool; null or any other type throws here.
-            var abool = (bool) value;
-            if (abool)
+            var visible = (bool) value;
+            if (visible)
             {
                 return Visibility.Visible;
             }
