@@ -12,18 +12,18 @@ namespace InstallerUI.Model
 
         public bool Compressed { get; set; }
 
-        private XElement x;
+        private XElement element;
 
-        public BundlePackage(XElement x)
+        public BundlePackage(XElement element)
         {
-            this.x = x;
+            this.element = element;
             // Each of these attributes must be present; otherwise Value throws a
             // NullReferenceException.
-            Name = x.Attribute("Package").Value;
+            Name = element.Attribute("Package").Value;
             // The size is parsed in the current culture; a non-numeric value throws a
             // FormatException.
-            PackageSize = long.Parse(x.Attribute("DownloadSize").Value);
-            Compressed = x.Attribute("Compressed").Value == "yes";
+            PackageSize = long.Parse(element.Attribute("DownloadSize").Value);
+            Compressed = element.Attribute("Compressed").Value == "yes";
         }
     }
 }
