@@ -38,14 +38,14 @@ namespace InstallerUI
             Engine.Log(LogLevel.Verbose, "Launching UI");
             BootstrapperDispatcher = Dispatcher.CurrentDispatcher;
 
-            var ui = new MainViewModel(this);
+            var viewModel = new MainViewModel(this);
 
             // Detection starts before the window exists, so the view model must already be
             // subscribed to the Detect events.
-            ui.Bootstrapper.Engine.Detect();
+            viewModel.Bootstrapper.Engine.Detect();
 
             var view = new MainView();
-            view.DataContext = ui;
+            view.DataContext = viewModel;
             view.Closed += (sender, e) => BootstrapperDispatcher.InvokeShutdown();
             
             view.Show();
