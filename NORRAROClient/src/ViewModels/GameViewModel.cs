@@ -512,11 +512,10 @@ namespace NORRAROClient.ViewModels
             {
                 GameDownload.Cancel();
             }
-            GameDownload gameThread = new GameDownload(Id,
+            GameDownload = new GameDownload(Id,
                 SettingsHelper.Instance.ContentPath,
                 SettingsHelper.Instance.TemporaryFilesDirectory,
                 false, SelectedVersion);
-            GameDownload = gameThread;
             GameStatus = GameStatus.DOWNLOADING;
             GameDownload.Start();
         }
