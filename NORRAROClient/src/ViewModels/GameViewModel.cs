@@ -886,10 +886,10 @@ namespace NORRAROClient.ViewModels
         private void gameDownload_OnFinished(object sender, EventArgs e)
         {
             DownloadErrorType = NORRAROClient.Enums.DownloadError.NONE;
-            var thread = sender as GameDownload;
+            var download = sender as GameDownload;
             IsBusy = false;
             // Finished fires for incomplete runs too; only a DONE status makes the game playable.
-            if (thread != null && thread.DownloadStatus == DownloadStatus.DONE)
+            if (download != null && download.DownloadStatus == DownloadStatus.DONE)
             {
                 GameStatus = GameStatus.PLAYABLE;
             }
