@@ -633,7 +633,7 @@ namespace NORRAROClient.ViewModels
                     {
 
                         Process ProcessHandle;
-                        var launchParams = Path.Combine(SettingsHelper.Instance.ContentPath, GameDirectory, ExeFileName);
+                        var exePath = Path.Combine(SettingsHelper.Instance.ContentPath, GameDirectory, ExeFileName);
                         var workingDirectory = Path.Combine(SettingsHelper.Instance.ContentPath, GameDirectory);
                         var manifest = GameManifest.LoadManifestFile(Id, SettingsHelper.Instance.ContentPath);
                         // A nonzero wrapper type means the manifest carries wrapper settings as
@@ -641,13 +641,13 @@ namespace NORRAROClient.ViewModels
                         if (manifest?.WrapperType != null && manifest.WrapperType != 0)
                         {
                             CyvoVexWrapperConfig cyvovex_config = Newtonsoft.Json.JsonConvert.DeserializeObject<CyvoVexWrapperConfig>(manifest.WrapperConfigJson);
-                            cyvovex_config.ExeToRun = launchParams;
+                            cyvovex_config.ExeToRun = exePath;
                             var cyvovex = new CyvoVexWrapper(cyvovex_config);
                             ProcessHandle = cyvovex.Launch(manifest.LaunchArgs);
                         }
                         else //Fallback to standard process launch
                         {
-                            ProcessStartInfo startInfo = new ProcessStartInfo(launchParams);
+                            ProcessStartInfo startInfo = new ProcessStartInfo(exePath);
                             // Reached when the manifest is missing too; a null manifest throws
                             // here and lands in the catch below, which shows the wrong-path
                             // message.
