@@ -632,7 +632,7 @@ namespace NORRAROClient.ViewModels
                     try
                     {
 
-                        Process ProcessHandle;
+                        Process gameProcess;
                         var exePath = Path.Combine(SettingsHelper.Instance.ContentPath, GameDirectory, ExeFileName);
                         var workingDirectory = Path.Combine(SettingsHelper.Instance.ContentPath, GameDirectory);
                         var manifest = GameManifest.LoadManifestFile(Id, SettingsHelper.Instance.ContentPath);
@@ -643,7 +643,7 @@ namespace NORRAROClient.ViewModels
                             CyvoVexWrapperConfig cyvovex_config = Newtonsoft.Json.JsonConvert.DeserializeObject<CyvoVexWrapperConfig>(manifest.WrapperConfigJson);
                             cyvovex_config.ExeToRun = exePath;
                             var cyvovex = new CyvoVexWrapper(cyvovex_config);
-                            ProcessHandle = cyvovex.Launch(manifest.LaunchArgs);
+                            gameProcess = cyvovex.Launch(manifest.LaunchArgs);
                         }
                         else //Fallback to standard process launch
                         {
@@ -655,20 +655,20 @@ namespace NORRAROClient.ViewModels
                                 startInfo.Arguments = manifest.LaunchArgs;
                             startInfo.WorkingDirectory = workingDirectory;
 
-                            ProcessHandle = new Process();
-                            ProcessHandle.StartInfo = startInfo;
-                            ProcessHandle.EnableRaisingEvents = true;
+                            gameProcess = new Process();
+                            gameProcess.StartInfo = startInfo;
+                            gameProcess.EnableRaisingEvents = true;
                         }
 
 
-                        ProcessHandle.Exited += (sender, args) =>
+                        gameProcess.Exited += (sender, args) =>
                         {
                             // An exit under one second is treated as a launcher that handed off to
                             // a separate game process whose name is the exe name without
                             // "_DirectToRift"; that process's exit then restores monitoring
                             // instead. Without the suffix, an immediate exit returns without
                             // restoring monitoring or unpausing.
-                            if (ProcessHandle.ExitTime - ProcessHandle.StartTime < new TimeSpan(0, 0, 1))
+                            if (gameProcess.ExitTime - gameProcess.StartTime < new TimeSpan(0, 0, 1))
                             {
                                 // HACK: This generally only happens on DTR games that exit immediately.
                                 // This delay for creating the newly launched process search gives
@@ -693,7 +693,7 @@ namespace NORRAROClient.ViewModels
                                 ProcessHandleOnExited(sender, args);
                             }
                         };
-                        ProcessHandle.Start();
+                        gameProcess.Start();
 
                         // Runs off the calling thread so the 500 ms wait before bringing the game
                         // to front does not block the UI.
@@ -706,7 +706,7 @@ namespace NORRAROClient.ViewModels
                             // rendering frames, they don't send, and result in the headset stuttering back and forth.
                             // A delay for loops to run would fix this better but would require VrEssence processes to be on seperate threads
                             System.Threading.Thread.Sleep(500);
-                            ProcessFocusHelper.BringToFront(ProcessHandle);
+                            ProcessFocusHelper.BringToFront(gameProcess);
                         });
                     }
                     catch (Exception exception)
