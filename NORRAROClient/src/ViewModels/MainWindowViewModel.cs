@@ -425,7 +425,7 @@ namespace NORRAROClient.ViewModels
                 {
                     if (SelectedGame.GameDetails.MyVote.HasValue)
                     {
-                        return (int)SelectedGame.GameDetails.MyVote.Value;
+                        return SelectedGame.GameDetails.MyVote.Value;
                     }
                     return 0;
                 }
@@ -1477,7 +1477,7 @@ namespace NORRAROClient.ViewModels
                 // latest value within the 5-second window is sent. It goes to the game that was
                 // rated, even if another game is selected by then. On an APIClientException the
                 // game keeps its previous average.
-                newAvg = await APIClientHelper.Instance.Client.Secure.RateGame(game.Id, (int)game.GameDetails.MyVote.Value);
+                newAvg = await APIClientHelper.Instance.Client.Secure.RateGame(game.Id, game.GameDetails.MyVote.Value);
             }
             catch (APIClientException)
             {
