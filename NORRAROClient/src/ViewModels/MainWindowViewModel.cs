@@ -496,7 +496,7 @@ namespace NORRAROClient.ViewModels
             {
                 // "Public version" is always the first entry, and it is also what SelectedVersion
                 // reports when no specific version is chosen.
-                List<string> versions = new List<string> { "Public version" };
+                List<string> versions = new List<string> { GameViewModel.PublicVersionToken };
                 if (SelectedGame != null && SelectedGame.GameDetails != null && SelectedGame.GameDetails.Versions != null)
                 {
                     versions.AddRange(SelectedGame.GameDetails.Versions);
@@ -513,7 +513,7 @@ namespace NORRAROClient.ViewModels
                 {
                     return SelectedGame.SelectedVersion;
                 }
-                return "Public version";
+                return GameViewModel.PublicVersionToken;
             }
             set
             {
