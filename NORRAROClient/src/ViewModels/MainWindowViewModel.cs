@@ -1390,11 +1390,11 @@ namespace NORRAROClient.ViewModels
         /// </summary>
         public async Task GetGamesHeaders()
         {
-            LibraryGameHeaderListDTO snaphot = await APIClientHelper.Instance.Client.Secure.GetMyGames();
+            LibraryGameHeaderListDTO myGames = await APIClientHelper.Instance.Client.Secure.GetMyGames();
 
             // Server headers are merged by Id. Known games get the new name, unknown ones are
             // added, and local games missing from the list are kept.
-            foreach (LibraryGameHeaderDTO header in snaphot.LibraryGameHeaderList)
+            foreach (LibraryGameHeaderDTO header in myGames.LibraryGameHeaderList)
             {
                 GameViewModel vm = GamesManager.GamesList.FirstOrDefault(q => q.Id == header.Id);
                 if (vm != null)
