@@ -931,8 +931,7 @@ namespace NORRAROClient.ViewModels
         }
         private void InterprocessMessageReceived(object sender, MessageEventArgs messageEventArgs)
         {
-            NorraroMessage message = messageEventArgs.Message;
-            ProcessMessage(message);
+            ProcessMessage(messageEventArgs.Message);
         }
 
         #region Navigation
@@ -1421,8 +1420,7 @@ namespace NORRAROClient.ViewModels
             {
                 try
                 {
-                    LibraryGameDetailsDTO data = await APIClientHelper.Instance.Client.Secure.GetLibraryGameDetails(game.Id);
-                    game.GameDetails = data;
+                    game.GameDetails = await APIClientHelper.Instance.Client.Secure.GetLibraryGameDetails(game.Id);
                     game.GameDetailsExpirationDate = DateTime.Now.AddMinutes(30);
                     // The fetch ends after the selection was shown, so the shown details are
                     // refreshed when they belong to the selected game.
