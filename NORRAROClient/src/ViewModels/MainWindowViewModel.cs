@@ -425,7 +425,7 @@ namespace NORRAROClient.ViewModels
                 {
                     if (SelectedGame.GameDetails.MyVote.HasValue)
                     {
-                        return (int)SelectedGame.GameDetails.MyVote.Value;
+                        return SelectedGame.GameDetails.MyVote.Value;
                     }
                     return 0;
                 }
@@ -496,7 +496,7 @@ namespace NORRAROClient.ViewModels
             {
                 // "Public version" is always the first entry, and it is also what SelectedVersion
                 // reports when no specific version is chosen.
-                List<string> versions = new List<string> { "Public version" };
+                List<string> versions = new List<string> { GameViewModel.PublicVersionToken };
                 if (SelectedGame != null && SelectedGame.GameDetails != null && SelectedGame.GameDetails.Versions != null)
                 {
                     versions.AddRange(SelectedGame.GameDetails.Versions);
@@ -513,7 +513,7 @@ namespace NORRAROClient.ViewModels
                 {
                     return SelectedGame.SelectedVersion;
                 }
-                return "Public version";
+                return GameViewModel.PublicVersionToken;
             }
             set
             {
@@ -931,8 +931,7 @@ namespace NORRAROClient.ViewModels
         }
         private void InterprocessMessageReceived(object sender, MessageEventArgs messageEventArgs)
         {
-            NorraroMessage message = messageEventArgs.Message;
-            ProcessMessage(message);
+            ProcessMessage(messageEventArgs.Message);
         }
 
         #region Navigation
@@ -1390,11 +1389,11 @@ namespace NORRAROClient.ViewModels
         /// </summary>
         public async Task GetGamesHeaders()
         {
-            LibraryGameHeaderListDTO snaphot = await APIClientHelper.Instance.Client.Secure.GetMyGames();
+            LibraryGameHeaderListDTO myGames = await APIClientHelper.Instance.Client.Secure.GetMyGames();
 
             // Server headers are merged by Id. Known games get the new name, unknown ones are
             // added, and local games missing from the list are kept.
-            foreach (LibraryGameHeaderDTO header in snaphot.LibraryGameHeaderList)
+            foreach (LibraryGameHeaderDTO header in myGames.LibraryGameHeaderList)
             {
                 GameViewModel vm = GamesManager.GamesList.FirstOrDefault(q => q.Id == header.Id);
                 if (vm != null)
@@ -1421,8 +1420,7 @@ namespace NORRAROClient.ViewModels
             {
                 try
                 {
-                    LibraryGameDetailsDTO data = await APIClientHelper.Instance.Client.Secure.GetLibraryGameDetails(game.Id);
-                    game.GameDetails = data;
+                    game.GameDetails = await APIClientHelper.Instance.Client.Secure.GetLibraryGameDetails(game.Id);
                     game.GameDetailsExpirationDate = DateTime.Now.AddMinutes(30);
                     // The fetch ends after the selection was shown, so the shown details are
                     // refreshed when they belong to the selected game.
@@ -1477,7 +1475,7 @@ namespace NORRAROClient.ViewModels
                 // latest value within the 5-second window is sent. It goes to the game that was
                 // rated, even if another game is selected by then. On an APIClientException the
                 // game keeps its previous average.
-                newAvg = await APIClientHelper.Instance.Client.Secure.RateGame(game.Id, (int)game.GameDetails.MyVote.Value);
+                newAvg = await APIClientHelper.Instance.Client.Secure.RateGame(game.Id, game.GameDetails.MyVote.Value);
             }
             catch (APIClientException)
             {
