@@ -121,7 +121,7 @@ namespace NORRAROClient.ViewModels
             {
                 IsBusy = true;
 
-                var result = await APIClientHelper.Instance.Client.Login(SettingsHelper.Instance.LoginToken);
+                await APIClientHelper.Instance.Client.Login(SettingsHelper.Instance.LoginToken);
                 var loginToken = APIClientHelper.Instance.Client.RefreshToken;
 
                 SettingsHelper.Instance.LoginToken = loginToken.Token;
@@ -187,11 +187,11 @@ namespace NORRAROClient.ViewModels
             {
                 if (string.IsNullOrWhiteSpace(socialLoginToken))
                 {
-                    var result = await APIClientHelper.Instance.Client.Login(Email, Password);
+                    await APIClientHelper.Instance.Client.Login(Email, Password);
                 }
                 else
                 {
-                    var result = await APIClientHelper.Instance.Client.LoginSocial(socialLoginToken);
+                    await APIClientHelper.Instance.Client.LoginSocial(socialLoginToken);
                 }
 
                 if (IsRememberMeChecked)
