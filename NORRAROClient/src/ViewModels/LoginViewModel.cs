@@ -180,7 +180,7 @@ namespace NORRAROClient.ViewModels
             LoggedUserHelper.Instance.LoggedUser.SaveUserLocally(Path.Combine(SettingsHelper.Instance.ConfigDirectory, Email), "user.conf");
         }
 
-        public async void LoginUser(Window param, string socialLoginToken = null)
+        public async void LoginUser(Window window, string socialLoginToken = null)
         {
             IsBusy = true;
             try
@@ -213,9 +213,9 @@ namespace NORRAROClient.ViewModels
                 IsBusy = false;
 
                 GAHelper.Instance.SendClientLogin("Regular login");
-                MainWindow pairWindow = new MainWindow();
-                pairWindow.Show();
-                param.Close();
+                MainWindow mainWindow = new MainWindow();
+                mainWindow.Show();
+                window.Close();
             }
             catch (APIClientException ex)
             {
@@ -229,12 +229,12 @@ namespace NORRAROClient.ViewModels
                 else if (ex.Error == APIErrors.NoConnection)
                 {
                     ErrorMessage = Resources.ErrorNoConnection;
-                    LoginWithOfflineMode(param);
+                    LoginWithOfflineMode(window);
                 }
                 else if (ex.Error == APIErrors.InvalidProtocolVersion || ex.Error == APIErrors.InvalidAPIVersion)
                 {
                     ErrorMessage = Resources.ErrorServiceUnavailable;
-                    LoginWithOfflineMode(param);
+                    LoginWithOfflineMode(window);
                 }
                 else if (ex.Error == APIErrors.UserBanned)
                 {
