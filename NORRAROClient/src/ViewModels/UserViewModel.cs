@@ -198,9 +198,9 @@ namespace NORRAROClient.ViewModels
         /// <summary>
         ///     Loads user specific data from file
         /// </summary>
-        public static UserViewModel LoadUserLocalData(string directoryPath, string filePath)
+        public static UserViewModel LoadUserLocalData(string directoryPath, string fileName)
         {
-            var filepath = Path.Combine(directoryPath, filePath);
+            var filepath = Path.Combine(directoryPath, fileName);
             var json = File.ReadAllText(filepath);
             var userInfo = JsonConvert.DeserializeObject<UserViewModel>(json);
 
