@@ -39,9 +39,7 @@ namespace NORRAROClient.ViewModels
             get => User.Email;
             set {
                 // A null value throws here.
-                var v = value.Trim();
-
-                User.Email = v;
+                User.Email = value.Trim();
                 RaisePropertyChanged(() => Email);
             }
         }
@@ -202,9 +200,8 @@ namespace NORRAROClient.ViewModels
         {
             var filepath = Path.Combine(directoryPath, fileName);
             var json = File.ReadAllText(filepath);
-            var userInfo = JsonConvert.DeserializeObject<UserViewModel>(json);
 
-            return userInfo;
+            return JsonConvert.DeserializeObject<UserViewModel>(json);
         }
 
         /// <summary>
