@@ -100,16 +100,16 @@ namespace NORRAROClient.ViewModels.ModelVM
 
         #region Constructor
 
-        public NetworkInterfaceControllerVM(VridgeVM vridgeVM, NetworkInterface i)
+        public NetworkInterfaceControllerVM(VridgeVM vridgeVM, NetworkInterface networkInterface)
         {
             VridgeVM = vridgeVM;
-            Interface = i;
+            Interface = networkInterface;
 
-            if (i.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)
+            if (networkInterface.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)
             {
                 Type = NICType.Wireless;
             }
-            else if (i.Description.ToUpper().Contains("NDIS") && i.Description.ToUpper().Contains("SHARING") || i.Description.ToUpper().Contains("USB"))
+            else if (networkInterface.Description.ToUpper().Contains("NDIS") && networkInterface.Description.ToUpper().Contains("SHARING") || networkInterface.Description.ToUpper().Contains("USB"))
             {
                 Type = NICType.USB;
             }
