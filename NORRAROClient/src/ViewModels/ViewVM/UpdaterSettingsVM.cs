@@ -39,13 +39,13 @@ namespace NORRAROClient.ViewModels.ViewVM
         {
             // Upper-cased before comparing, so the channel names in UpdaterConfig must be
             // upper-case for any branch but the default to match.
-            string saveThePlanet = config.Channel.ToUpper();
+            string channel = config.Channel.ToUpper();
 
-            if (saveThePlanet == UpdaterConfig.StableChannelName)
+            if (channel == UpdaterConfig.StableChannelName)
                 IsStableSelected = true;
-            else if (saveThePlanet == UpdaterConfig.BetaChannelName)
+            else if (channel == UpdaterConfig.BetaChannelName)
                 IsBetaSelected = true;
-            else if (saveThePlanet == UpdaterConfig.CustomChannelName && !string.IsNullOrWhiteSpace(config.CustomUpdate))
+            else if (channel == UpdaterConfig.CustomChannelName && !string.IsNullOrWhiteSpace(config.CustomUpdate))
             {
                 // The custom channel is taken only when a non-blank custom name is present;
                 // otherwise the fallback below picks stable.
