@@ -46,13 +46,13 @@ namespace NORRAROClient.ViewModels.ViewVM
 
         private void TryToUpdate() {
             this.SelectedTab = 1;
-            UpdateManager UpdManager = UpdateManager.Instance;
+            UpdateManager updateManager = UpdateManager.Instance;
 
             // The progress handler is attached once, before the download starts, and detached when
             // it has ended.
-            UpdManager.ReportProgress -= ManagerOnReportProgress;
-            UpdManager.ReportProgress += ManagerOnReportProgress;
-            UpdManager.BeginPrepareUpdates(new AsyncCallback(PrepareUpdatesCallback), null);
+            updateManager.ReportProgress -= ManagerOnReportProgress;
+            updateManager.ReportProgress += ManagerOnReportProgress;
+            updateManager.BeginPrepareUpdates(new AsyncCallback(PrepareUpdatesCallback), null);
         }
 
         private void ManagerOnReportProgress(UpdateProgressInfo currentStatus) {
