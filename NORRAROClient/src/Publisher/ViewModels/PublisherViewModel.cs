@@ -186,14 +186,14 @@ namespace NORRAROClient.Publisher.ViewModels
             // dispatcher.
             window.Dispatcher.Invoke(() =>
             {
-                var msgNeed = LogString + msg;
-                if (endLine) msgNeed += Environment.NewLine;
+                var newLog = LogString + msg;
+                if (endLine) newLog += Environment.NewLine;
                 // Keeps only the last 100000 characters, e.g. a 100050-character log drops its
                 // first 50.
-                if (msgNeed.Length > 100000)
-                    msgNeed = msgNeed.Substring(msgNeed.Length - 100000);
+                if (newLog.Length > 100000)
+                    newLog = newLog.Substring(newLog.Length - 100000);
 
-                LogString = msgNeed;
+                LogString = newLog;
                 window.txtLog.ScrollToEnd();
             });
         }
