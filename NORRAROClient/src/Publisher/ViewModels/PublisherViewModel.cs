@@ -242,9 +242,9 @@ namespace NORRAROClient.Publisher.ViewModels
             {
                 versionList = await api.Client.Publisher.GetVersionSetsForGame(grant.Game.Id);
             }
-            catch (NORRARO.WebAPI.Proxy.Exceptions.APIClientException exdt)
+            catch (NORRARO.WebAPI.Proxy.Exceptions.APIClientException ex)
             {
-                Log(exdt.HumanReadableError);
+                Log(ex.HumanReadableError);
             }
             IsBusy = false;
         }       
@@ -357,14 +357,14 @@ namespace NORRAROClient.Publisher.ViewModels
 
                 BeginCreatingManifest(isPreparingUpload);
             }
-            catch (ValidationException exdt)
+            catch (ValidationException ex)
             {
-                Log(exdt.Message);
+                Log(ex.Message);
                 validationMutex.Set();
             }
-            catch (NORRARO.WebAPI.Proxy.Exceptions.APIClientException exdt)
+            catch (NORRARO.WebAPI.Proxy.Exceptions.APIClientException ex)
             {
-                Log(exdt.HumanReadableError);
+                Log(ex.HumanReadableError);
                 validationMutex.Set();
             }            
         }
