@@ -177,7 +177,7 @@ namespace NORRAROClient.Publisher.ViewModels
         /// Signalled by DoneCreatingManifest on both its invalid and finished paths, and when the
         /// check fails before or during it. UploadExecute waits on it before uploading.
         /// </summary>
-        AutoResetEvent validationMutex = new AutoResetEvent(false);
+        AutoResetEvent validationDone = new AutoResetEvent(false);
         WriteAccessGrantForGameVersionSet grant = null;
 
         internal void Log(string msg, bool endLine = true)
@@ -290,14 +290,14 @@ namespace NORRAROClient.Publisher.ViewModels
                     Log("Exception has occured: " + x.Message);
                     isUploadReady = false;
                     gameUpload.IsValid = false;
-                    validationMutex.Set();
+                    validationDone.Set();
                 }
                 catch (Exception x)
                 {
                     Log(x.ToString());
                     isUploadReady = false;
                     gameUpload.IsValid = false;
-                    validationMutex.Set();
+                    validationDone.Set();
                 }
                 // The busy flag is cleared whether the check passed or threw.
                 await window.Dispatcher.BeginInvoke((Action)(() =>
@@ -320,7 +320,7 @@ namespace NORRAROClient.Publisher.ViewModels
                 Log("There was an error creating manfiest.");
                 if (gameUpload != null) gameUpload.IsValid = false;
                 IsUploadReady = false;
-                validationMutex.Set();
+                validationDone.Set();
                 return;
             }
             // Each validation replaces the previous upload object.
@@ -341,7 +341,7 @@ namespace NORRAROClient.Publisher.ViewModels
                 isUploadReady = false;
                 gameUpload.IsValid = false;
             }
-            validationMutex.Set();            
+            validationDone.Set();            
         }
         void ValidateExecute(bool isPreparingUpload = false)
         {
@@ -360,12 +360,12 @@ namespace NORRAROClient.Publisher.ViewModels
             catch (ValidationException ex)
             {
                 Log(ex.Message);
-                validationMutex.Set();
+                validationDone.Set();
             }
             catch (NORRARO.WebAPI.Proxy.Exceptions.APIClientException ex)
             {
                 Log(ex.HumanReadableError);
-                validationMutex.Set();
+                validationDone.Set();
             }            
         }
         void UploadExecute()
@@ -378,9 +378,9 @@ namespace NORRAROClient.Publisher.ViewModels
             {
                 // Reset first so that a signal left from an earlier validation cannot release the
                 // wait early.
-                validationMutex.Reset();
+                validationDone.Reset();
                 ValidateExecute(true);
-                validationMutex.WaitOne();
+                validationDone.WaitOne();
                 if (gameUpload == null || !gameUpload.IsValid)
                 {
                     Log("UploadPackage failed validation #1");

@@ -38,7 +38,7 @@ namespace NORRARO.DevClient.Model
         private WriteAccessGrantForGameVersionSet grant;
         private const string TempDirectoryName = "CyvoVexUploaderTemp";
         private string tempdirectoryPath;
-        private AutoResetEvent uploadMutex = new AutoResetEvent(false);
+        private AutoResetEvent fileUploadDone = new AutoResetEvent(false);
         private string connectionString;
         private Exception transferError;
         private PublisherWindow window;
@@ -148,11 +148,11 @@ namespace NORRARO.DevClient.Model
                 // The compressed branch updates BytesToDownload and UncompressedBytes on the file,
                 // so the totals below are valid only after every file has gone through this loop.
                 UploadSingleGameFile(container, file, manifest.Version, existingFiles);
-                // Each file must signal uploadMutex through FinishSingleFileUpload before the loop
+                // Each file must signal fileUploadDone through FinishSingleFileUpload before the loop
                 // continues, so transfers run one at a time and all of them share one temp gzip
                 // file. A file whose transfer never completes blocks this loop forever; a failed
                 // transfer signals it too and ends the upload here.
-                uploadMutex.WaitOne();
+                fileUploadDone.WaitOne();
                 if (transferError != null) Fail("Transfer failed: " + transferError.Message);
             }
 
@@ -262,7 +262,7 @@ namespace NORRARO.DevClient.Model
             blobTransferer.TransferCompleted += (s, e) => {
                 if (e.Error != null) {
                     transferError = e.Error;
-                    uploadMutex.Set();
+                    fileUploadDone.Set();
                     return;
                 }
                 publisherVM.Log("Done! (" + md5 + ")");
@@ -369,7 +369,7 @@ namespace NORRARO.DevClient.Model
             // compressed size when the file is gzipped.
             blob.FetchAttributes();
             file.BytesToDownload = blob.Properties.Length;
-            uploadMutex.Set();
+            fileUploadDone.Set();
         }
 
         /// <summary>
