@@ -297,7 +297,7 @@ namespace NORRARO.DevClient.Model
                             gzipStream.Flush();
                             file.UncompressedBytes = sourceStream.Length;
                             file.BytesToDownload = destinationStream.Length;
-                            var compressionRate = (100.0d * ((double)file.BytesToDownload / (double)file.UncompressedBytes)).ToString("0.00") + "%";
+                            var compressionRate = (100.0d * ((double)file.BytesToDownload / file.UncompressedBytes)).ToString("0.00") + "%";
                             publisherVM.Log("Compressed to " + compressionRate + ". ", false);
                         }
                     }           
