@@ -121,7 +121,7 @@ namespace NORRAROClient.ViewModels
             {
                 IsBusy = true;
 
-                var result = await APIClientHelper.Instance.Client.Login(SettingsHelper.Instance.LoginToken);
+                await APIClientHelper.Instance.Client.Login(SettingsHelper.Instance.LoginToken);
                 var loginToken = APIClientHelper.Instance.Client.RefreshToken;
 
                 SettingsHelper.Instance.LoginToken = loginToken.Token;
@@ -180,18 +180,18 @@ namespace NORRAROClient.ViewModels
             LoggedUserHelper.Instance.LoggedUser.SaveUserLocally(Path.Combine(SettingsHelper.Instance.ConfigDirectory, Email), "user.conf");
         }
 
-        public async void LoginUser(Window param, string socialLoginToken = null)
+        public async void LoginUser(Window window, string socialLoginToken = null)
         {
             IsBusy = true;
             try
             {
                 if (string.IsNullOrWhiteSpace(socialLoginToken))
                 {
-                    var result = await APIClientHelper.Instance.Client.Login(Email, Password);
+                    await APIClientHelper.Instance.Client.Login(Email, Password);
                 }
                 else
                 {
-                    var result = await APIClientHelper.Instance.Client.LoginSocial(socialLoginToken);
+                    await APIClientHelper.Instance.Client.LoginSocial(socialLoginToken);
                 }
 
                 if (IsRememberMeChecked)
@@ -213,9 +213,9 @@ namespace NORRAROClient.ViewModels
                 IsBusy = false;
 
                 GAHelper.Instance.SendClientLogin("Regular login");
-                MainWindow pairWindow = new MainWindow();
-                pairWindow.Show();
-                param.Close();
+                MainWindow mainWindow = new MainWindow();
+                mainWindow.Show();
+                window.Close();
             }
             catch (APIClientException ex)
             {
@@ -229,12 +229,12 @@ namespace NORRAROClient.ViewModels
                 else if (ex.Error == APIErrors.NoConnection)
                 {
                     ErrorMessage = Resources.ErrorNoConnection;
-                    LoginWithOfflineMode(param);
+                    LoginWithOfflineMode(window);
                 }
                 else if (ex.Error == APIErrors.InvalidProtocolVersion || ex.Error == APIErrors.InvalidAPIVersion)
                 {
                     ErrorMessage = Resources.ErrorServiceUnavailable;
-                    LoginWithOfflineMode(param);
+                    LoginWithOfflineMode(window);
                 }
                 else if (ex.Error == APIErrors.UserBanned)
                 {

@@ -39,9 +39,7 @@ namespace NORRAROClient.ViewModels
             get => User.Email;
             set {
                 // A null value throws here.
-                var v = value.Trim();
-
-                User.Email = v;
+                User.Email = value.Trim();
                 RaisePropertyChanged(() => Email);
             }
         }
@@ -198,13 +196,12 @@ namespace NORRAROClient.ViewModels
         /// <summary>
         ///     Loads user specific data from file
         /// </summary>
-        public static UserViewModel LoadUserLocalData(string directoryPath, string filePath)
+        public static UserViewModel LoadUserLocalData(string directoryPath, string fileName)
         {
-            var filepath = Path.Combine(directoryPath, filePath);
+            var filepath = Path.Combine(directoryPath, fileName);
             var json = File.ReadAllText(filepath);
-            var userInfo = JsonConvert.DeserializeObject<UserViewModel>(json);
 
-            return userInfo;
+            return JsonConvert.DeserializeObject<UserViewModel>(json);
         }
 
         /// <summary>

@@ -177,7 +177,7 @@ namespace NORRAROClient.Publisher.ViewModels
         /// Signalled by DoneCreatingManifest on both its invalid and finished paths, and when the
         /// check fails before or during it. UploadExecute waits on it before uploading.
         /// </summary>
-        AutoResetEvent validationMutex = new AutoResetEvent(false);
+        AutoResetEvent validationDone = new AutoResetEvent(false);
         WriteAccessGrantForGameVersionSet grant = null;
 
         internal void Log(string msg, bool endLine = true)
@@ -186,14 +186,14 @@ namespace NORRAROClient.Publisher.ViewModels
             // dispatcher.
             window.Dispatcher.Invoke(() =>
             {
-                var msgNeed = LogString + msg;
-                if (endLine) msgNeed += Environment.NewLine;
+                var newLog = LogString + msg;
+                if (endLine) newLog += Environment.NewLine;
                 // Keeps only the last 100000 characters, e.g. a 100050-character log drops its
                 // first 50.
-                if (msgNeed.Length > 100000)
-                    msgNeed = msgNeed.Substring(msgNeed.Length - 100000);
+                if (newLog.Length > 100000)
+                    newLog = newLog.Substring(newLog.Length - 100000);
 
-                LogString = msgNeed;
+                LogString = newLog;
                 window.txtLog.ScrollToEnd();
             });
         }
@@ -242,9 +242,9 @@ namespace NORRAROClient.Publisher.ViewModels
             {
                 versionList = await api.Client.Publisher.GetVersionSetsForGame(grant.Game.Id);
             }
-            catch (NORRARO.WebAPI.Proxy.Exceptions.APIClientException exdt)
+            catch (NORRARO.WebAPI.Proxy.Exceptions.APIClientException ex)
             {
-                Log(exdt.HumanReadableError);
+                Log(ex.HumanReadableError);
             }
             IsBusy = false;
         }       
@@ -290,14 +290,14 @@ namespace NORRAROClient.Publisher.ViewModels
                     Log("Exception has occured: " + x.Message);
                     isUploadReady = false;
                     gameUpload.IsValid = false;
-                    validationMutex.Set();
+                    validationDone.Set();
                 }
                 catch (Exception x)
                 {
                     Log(x.ToString());
                     isUploadReady = false;
                     gameUpload.IsValid = false;
-                    validationMutex.Set();
+                    validationDone.Set();
                 }
                 // The busy flag is cleared whether the check passed or threw.
                 await window.Dispatcher.BeginInvoke((Action)(() =>
@@ -320,7 +320,7 @@ namespace NORRAROClient.Publisher.ViewModels
                 Log("There was an error creating manfiest.");
                 if (gameUpload != null) gameUpload.IsValid = false;
                 IsUploadReady = false;
-                validationMutex.Set();
+                validationDone.Set();
                 return;
             }
             // Each validation replaces the previous upload object.
@@ -341,7 +341,7 @@ namespace NORRAROClient.Publisher.ViewModels
                 isUploadReady = false;
                 gameUpload.IsValid = false;
             }
-            validationMutex.Set();            
+            validationDone.Set();            
         }
         void ValidateExecute(bool isPreparingUpload = false)
         {
@@ -357,15 +357,15 @@ namespace NORRAROClient.Publisher.ViewModels
 
                 BeginCreatingManifest(isPreparingUpload);
             }
-            catch (ValidationException exdt)
+            catch (ValidationException ex)
             {
-                Log(exdt.Message);
-                validationMutex.Set();
+                Log(ex.Message);
+                validationDone.Set();
             }
-            catch (NORRARO.WebAPI.Proxy.Exceptions.APIClientException exdt)
+            catch (NORRARO.WebAPI.Proxy.Exceptions.APIClientException ex)
             {
-                Log(exdt.HumanReadableError);
-                validationMutex.Set();
+                Log(ex.HumanReadableError);
+                validationDone.Set();
             }            
         }
         void UploadExecute()
@@ -378,9 +378,9 @@ namespace NORRAROClient.Publisher.ViewModels
             {
                 // Reset first so that a signal left from an earlier validation cannot release the
                 // wait early.
-                validationMutex.Reset();
+                validationDone.Reset();
                 ValidateExecute(true);
-                validationMutex.WaitOne();
+                validationDone.WaitOne();
                 if (gameUpload == null || !gameUpload.IsValid)
                 {
                     Log("UploadPackage failed validation #1");
