@@ -300,12 +300,12 @@ namespace NORRAROClient.Utilities
             }
         }
 
-        private Queue<FileDownload> GetFilesToDownload(Dictionary<String, GameFileDTO> previousManifestFoldersHashMap, Dictionary<String, GameFileDTO> currentManifestFoldersHashMap)
+        private Queue<FileDownload> GetFilesToDownload(Dictionary<String, GameFileDTO> previousManifestFilesHashMap, Dictionary<String, GameFileDTO> currentManifestFilesHashMap)
         {
             String content = Path.Combine(temporaryDirectory, currentManifest.InstallDir);
 
             Queue<FileDownload> filesToDownload = new Queue<FileDownload>();
-            foreach (KeyValuePair<String, GameFileDTO> file in currentManifestFoldersHashMap)
+            foreach (KeyValuePair<String, GameFileDTO> file in currentManifestFilesHashMap)
             {
                 String filePath = file.Key;
                 GameFileDTO gameFile = file.Value;
@@ -322,13 +322,13 @@ namespace NORRAROClient.Utilities
                     continue;
                 }
 
-                if (previousManifestFoldersHashMap.ContainsKey(filePath))
+                if (previousManifestFilesHashMap.ContainsKey(filePath))
                 {
                     // Same checksum as before: the file is either complete, so its byte count is
                     // carried over, or partial, so it is resumed without being recreated.
-                    if (gameFile.CheckSum.SequenceEqual(previousManifestFoldersHashMap[filePath].CheckSum))
+                    if (gameFile.CheckSum.SequenceEqual(previousManifestFilesHashMap[filePath].CheckSum))
                     {
-                        if (previousManifestFoldersHashMap[filePath].BytesDownloaded == gameFile.BytesToDownload)
+                        if (previousManifestFilesHashMap[filePath].BytesDownloaded == gameFile.BytesToDownload)
                         {
                             //File is complete, just copy bytes to manifest
                             gameFile.BytesDownloaded = gameFile.BytesToDownload;
@@ -369,11 +369,11 @@ namespace NORRAROClient.Utilities
             return filesToDownload;
         }
 
-        private void RemoveUnusedFiles(String workDirectory, Dictionary<String, GameFileDTO> previousManifestFoldersHashMap, Dictionary<String, GameFileDTO> currentManifestFoldersHashMap)
+        private void RemoveUnusedFiles(String workDirectory, Dictionary<String, GameFileDTO> previousManifestFilesHashMap, Dictionary<String, GameFileDTO> currentManifestFilesHashMap)
         {
-            foreach (KeyValuePair<String, GameFileDTO> file in previousManifestFoldersHashMap)
+            foreach (KeyValuePair<String, GameFileDTO> file in previousManifestFilesHashMap)
             {
-                if (!currentManifestFoldersHashMap.ContainsKey(file.Key))
+                if (!currentManifestFilesHashMap.ContainsKey(file.Key))
                 {
                     GameFileDTO gameFile = file.Value;
 
