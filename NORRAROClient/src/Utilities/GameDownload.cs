@@ -830,19 +830,19 @@ namespace NORRAROClient.Utilities
             {
                 if (fileDownload.GameFile.IsZipped)
                 {
-                    String pathToTemporaryFolder = Path.Combine(temporaryDirectory, fileDownload.FilePath);
+                    String temporaryFilePath = Path.Combine(temporaryDirectory, fileDownload.FilePath);
                     // The original name is freed for the decompressed output; the tick suffix
                     // keeps the moved archive name unique so FileMode.CreateNew below does not
                     // collide with a leftover from an earlier attempt.
-                    String zippedPathToTemporaryFile = pathToTemporaryFolder + ".gzip" + DateTime.Now.Ticks;
+                    String zippedPathToTemporaryFile = temporaryFilePath + ".gzip" + DateTime.Now.Ticks;
                     // Order matters: the compressed file must be moved away before a file can be
                     // created at its old path, and it is deleted only after the copy has finished.
-                    File.Move(pathToTemporaryFolder, zippedPathToTemporaryFile);
+                    File.Move(temporaryFilePath, zippedPathToTemporaryFile);
                     using (FileStream openFileStream = new FileStream(zippedPathToTemporaryFile, FileMode.Open))
                     {
                         using (GZipStream zippedStream = new GZipStream(openFileStream, System.IO.Compression.CompressionMode.Decompress))
                         {
-                            using (FileStream downloadedFileStream = new FileStream(pathToTemporaryFolder, FileMode.CreateNew))
+                            using (FileStream downloadedFileStream = new FileStream(temporaryFilePath, FileMode.CreateNew))
                             {
                                 zippedStream.CopyTo(downloadedFileStream);
                                 downloadedFileStream.Close();
