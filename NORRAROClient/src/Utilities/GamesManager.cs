@@ -305,8 +305,7 @@ namespace NORRAROClient.Utilities
 
                     // A queued game gets its GameDownload here and fetches the manifest while it
                     // waits. IN_QUEUE is the status DownloadNextItem looks for.
-                    GameDownload gameDownload = new GameDownload(gameVM.Id, SettingsHelper.Instance.ContentPath, SettingsHelper.Instance.TemporaryFilesDirectory, forceNewManifest, gameVM.SelectedVersion);
-                    gameVM.GameDownload = gameDownload;
+                    gameVM.GameDownload = new GameDownload(gameVM.Id, SettingsHelper.Instance.ContentPath, SettingsHelper.Instance.TemporaryFilesDirectory, forceNewManifest, gameVM.SelectedVersion);
 
                     gameVM.GameStatus = GameStatus.IN_QUEUE;
                     gameVM.DownloadErrorType = DownloadError.IN_QUEUE;
@@ -353,8 +352,7 @@ namespace NORRAROClient.Utilities
                     UpdatesList.Add(gameVM);
 
                     //Generate all files urls and local paths
-                    GameDownload gameDownload = new GameDownload(gameVM.Id, SettingsHelper.Instance.ContentPath, SettingsHelper.Instance.TemporaryFilesDirectory, false, gameVM.SelectedVersion);
-                    gameVM.GameDownload = gameDownload;
+                    gameVM.GameDownload = new GameDownload(gameVM.Id, SettingsHelper.Instance.ContentPath, SettingsHelper.Instance.TemporaryFilesDirectory, false, gameVM.SelectedVersion);
                 }
             }
         }
