@@ -320,7 +320,7 @@ namespace NORRAROClient.Utilities
         /// <summary>
         /// Removes the given item from the download queue
         /// </summary>
-        /// <param name="gameItem">Game</param>
+        /// <param name="gameVM">Game</param>
         public void RemoveDownloadFromQueue(GameViewModel gameVM)
         {
             if (DownloadsList.Contains(gameVM))
@@ -360,7 +360,7 @@ namespace NORRAROClient.Utilities
         /// <summary>
         /// Removes the given item from the update queue
         /// </summary>
-        /// <param name="gameItem">Game</param>
+        /// <param name="gameVM">Game</param>
         public void RemoveUpdateFromQueue(GameViewModel gameVM)
         {
             if (UpdatesList.Contains(gameVM))
