@@ -109,7 +109,7 @@ namespace NORRARO.Tests
                 }
                 Assert.True(listener.Pending());
 
-                // As WaitingForClient and ReceivePhoneRegistration2, then RespondToPhoneRegistration(true).
+                // As WaitingForClient and ReceivePhoneRegistration, then RespondToPhoneRegistration(true).
                 var socket = listener.AcceptTcpClient();
                 var registration = new PhoneRegInfo(socket.GetStream().ReadPacket(5000));
                 Assert.Equal("Test phone", registration.PhoneName);

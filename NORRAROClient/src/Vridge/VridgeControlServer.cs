@@ -464,7 +464,7 @@ namespace NORRAROClient.Vridge
                     if ((recvPacket.Type == PacketType.PacketRegistryDataOld || recvPacket.Type == PacketType.PacketRegistryData)
                         && State == ConnectionState.Searching)
                     {
-                        ReceivePhoneRegistration2(recvPacket, tcpClient);
+                        ReceivePhoneRegistration(recvPacket, tcpClient);
                     }
                     else
                     {
@@ -506,7 +506,7 @@ namespace NORRAROClient.Vridge
             }
         }
 
-        void ReceivePhoneRegistration2(Packet packet, TcpClient client)
+        void ReceivePhoneRegistration(Packet packet, TcpClient client)
         {
             PhoneRegInfo inPacket = new PhoneRegInfo();
             try
