@@ -395,8 +395,7 @@ namespace NORRAROClient.Vridge
                     }
                 }
 
-                var sleepTime = 200;
-                Thread.Sleep(sleepTime);
+                Thread.Sleep(200);
             }
         }
 
