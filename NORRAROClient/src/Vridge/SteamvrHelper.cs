@@ -517,14 +517,13 @@ namespace NORRAROClient.Vridge {
                     vrSettings = new JObject();
                 }
 
-                JToken vridgeArray = vrSettings["driver_vridge"];
-                if(vridgeArray == null) {
-                    vridgeArray = new JObject();
+                JToken driverVridgeProperties = vrSettings["driver_vridge"];
+                if(driverVridgeProperties == null) {
+                    driverVridgeProperties = new JObject();
                 }
 
                 // Only the driver_vridge section is changed; other sections are kept when the file
                 // parses.
-                JToken driverVridgeProperties = vridgeArray;
                 driverVridgeProperties["windowWidth"] = width;
                 driverVridgeProperties["windowHeight"] = height;
                 driverVridgeProperties["renderScale"] = scale;
