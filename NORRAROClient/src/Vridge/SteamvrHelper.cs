@@ -429,12 +429,12 @@ namespace NORRAROClient.Vridge {
                 }
 
                 if(runtimeArray != null) {
-                    var drivers = runtimeArray.Select(d => (string)d).ToList();
+                    var runtimes = runtimeArray.Select(d => (string)d).ToList();
 
-                    foreach(var driver in drivers) {
+                    foreach(var runtime in runtimes) {
                         // The first listed runtime with drivers and bin folders wins.
-                        if(IsRuntimePathValid(driver)) {
-                            validRuntime = driver;
+                        if(IsRuntimePathValid(runtime)) {
+                            validRuntime = runtime;
                             break;
                         }
                     }
