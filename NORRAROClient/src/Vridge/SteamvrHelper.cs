@@ -139,14 +139,14 @@ namespace NORRAROClient.Vridge {
                 var win32 = @"bin\win32\vrpathreg.exe";
                 var win64 = @"bin\win64\vrpathreg.exe";
 
-                var win32Path = Path.Combine(steamvrDirectory, win32);
+                var pathRegCandidate = Path.Combine(steamvrDirectory, win32);
 
-                if(File.Exists(win32Path)) {
-                    pathReg = win32Path;
+                if(File.Exists(pathRegCandidate)) {
+                    pathReg = pathRegCandidate;
                 } else {
-                    win32Path = Path.Combine(steamvrDirectory, win64);
-                    if(File.Exists(win32Path)) {
-                        pathReg = win32Path;
+                    pathRegCandidate = Path.Combine(steamvrDirectory, win64);
+                    if(File.Exists(pathRegCandidate)) {
+                        pathReg = pathRegCandidate;
                     }
                 }
             }
