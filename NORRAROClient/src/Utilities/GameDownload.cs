@@ -300,12 +300,12 @@ namespace NORRAROClient.Utilities
             }
         }
 
-        private Queue<FileDownload> GetFilesToDownload(Dictionary<String, GameFileDTO> previousManifestFoldersHashMap, Dictionary<String, GameFileDTO> currentManifestFoldersHashMap)
+        private Queue<FileDownload> GetFilesToDownload(Dictionary<String, GameFileDTO> previousManifestFilesHashMap, Dictionary<String, GameFileDTO> currentManifestFilesHashMap)
         {
             String content = Path.Combine(temporaryDirectory, currentManifest.InstallDir);
 
             Queue<FileDownload> filesToDownload = new Queue<FileDownload>();
-            foreach (KeyValuePair<String, GameFileDTO> file in currentManifestFoldersHashMap)
+            foreach (KeyValuePair<String, GameFileDTO> file in currentManifestFilesHashMap)
             {
                 String filePath = file.Key;
                 GameFileDTO gameFile = file.Value;
@@ -322,13 +322,13 @@ namespace NORRAROClient.Utilities
                     continue;
                 }
 
-                if (previousManifestFoldersHashMap.ContainsKey(filePath))
+                if (previousManifestFilesHashMap.ContainsKey(filePath))
                 {
                     // Same checksum as before: the file is either complete, so its byte count is
                     // carried over, or partial, so it is resumed without being recreated.
-                    if (gameFile.CheckSum.SequenceEqual(previousManifestFoldersHashMap[filePath].CheckSum))
+                    if (gameFile.CheckSum.SequenceEqual(previousManifestFilesHashMap[filePath].CheckSum))
                     {
-                        if (previousManifestFoldersHashMap[filePath].BytesDownloaded == gameFile.BytesToDownload)
+                        if (previousManifestFilesHashMap[filePath].BytesDownloaded == gameFile.BytesToDownload)
                         {
                             //File is complete, just copy bytes to manifest
                             gameFile.BytesDownloaded = gameFile.BytesToDownload;
@@ -369,11 +369,11 @@ namespace NORRAROClient.Utilities
             return filesToDownload;
         }
 
-        private void RemoveUnusedFiles(String workDirectory, Dictionary<String, GameFileDTO> previousManifestFoldersHashMap, Dictionary<String, GameFileDTO> currentManifestFoldersHashMap)
+        private void RemoveUnusedFiles(String workDirectory, Dictionary<String, GameFileDTO> previousManifestFilesHashMap, Dictionary<String, GameFileDTO> currentManifestFilesHashMap)
         {
-            foreach (KeyValuePair<String, GameFileDTO> file in previousManifestFoldersHashMap)
+            foreach (KeyValuePair<String, GameFileDTO> file in previousManifestFilesHashMap)
             {
-                if (!currentManifestFoldersHashMap.ContainsKey(file.Key))
+                if (!currentManifestFilesHashMap.ContainsKey(file.Key))
                 {
                     GameFileDTO gameFile = file.Value;
 
@@ -830,19 +830,19 @@ namespace NORRAROClient.Utilities
             {
                 if (fileDownload.GameFile.IsZipped)
                 {
-                    String pathToTemporaryFolder = Path.Combine(temporaryDirectory, fileDownload.FilePath);
+                    String temporaryFilePath = Path.Combine(temporaryDirectory, fileDownload.FilePath);
                     // The original name is freed for the decompressed output; the tick suffix
                     // keeps the moved archive name unique so FileMode.CreateNew below does not
                     // collide with a leftover from an earlier attempt.
-                    String zippedPathToTemporaryFile = pathToTemporaryFolder + ".gzip" + DateTime.Now.Ticks;
+                    String zippedPathToTemporaryFile = temporaryFilePath + ".gzip" + DateTime.Now.Ticks;
                     // Order matters: the compressed file must be moved away before a file can be
                     // created at its old path, and it is deleted only after the copy has finished.
-                    File.Move(pathToTemporaryFolder, zippedPathToTemporaryFile);
+                    File.Move(temporaryFilePath, zippedPathToTemporaryFile);
                     using (FileStream openFileStream = new FileStream(zippedPathToTemporaryFile, FileMode.Open))
                     {
                         using (GZipStream zippedStream = new GZipStream(openFileStream, System.IO.Compression.CompressionMode.Decompress))
                         {
-                            using (FileStream downloadedFileStream = new FileStream(pathToTemporaryFolder, FileMode.CreateNew))
+                            using (FileStream downloadedFileStream = new FileStream(temporaryFilePath, FileMode.CreateNew))
                             {
                                 zippedStream.CopyTo(downloadedFileStream);
                                 downloadedFileStream.Close();

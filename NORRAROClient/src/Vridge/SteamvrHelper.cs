@@ -139,14 +139,14 @@ namespace NORRAROClient.Vridge {
                 var win32 = @"bin\win32\vrpathreg.exe";
                 var win64 = @"bin\win64\vrpathreg.exe";
 
-                var win32Path = Path.Combine(steamvrDirectory, win32);
+                var pathRegCandidate = Path.Combine(steamvrDirectory, win32);
 
-                if(File.Exists(win32Path)) {
-                    pathReg = win32Path;
+                if(File.Exists(pathRegCandidate)) {
+                    pathReg = pathRegCandidate;
                 } else {
-                    win32Path = Path.Combine(steamvrDirectory, win64);
-                    if(File.Exists(win32Path)) {
-                        pathReg = win32Path;
+                    pathRegCandidate = Path.Combine(steamvrDirectory, win64);
+                    if(File.Exists(pathRegCandidate)) {
+                        pathReg = pathRegCandidate;
                     }
                 }
             }
@@ -429,12 +429,12 @@ namespace NORRAROClient.Vridge {
                 }
 
                 if(runtimeArray != null) {
-                    var drivers = runtimeArray.Select(d => (string)d).ToList();
+                    var runtimes = runtimeArray.Select(d => (string)d).ToList();
 
-                    foreach(var driver in drivers) {
+                    foreach(var runtime in runtimes) {
                         // The first listed runtime with drivers and bin folders wins.
-                        if(IsRuntimePathValid(driver)) {
-                            validRuntime = driver;
+                        if(IsRuntimePathValid(runtime)) {
+                            validRuntime = runtime;
                             break;
                         }
                     }
@@ -517,14 +517,13 @@ namespace NORRAROClient.Vridge {
                     vrSettings = new JObject();
                 }
 
-                JToken vridgeArray = vrSettings["driver_vridge"];
-                if(vridgeArray == null) {
-                    vridgeArray = new JObject();
+                JToken driverVridgeProperties = vrSettings["driver_vridge"];
+                if(driverVridgeProperties == null) {
+                    driverVridgeProperties = new JObject();
                 }
 
                 // Only the driver_vridge section is changed; other sections are kept when the file
                 // parses.
-                JToken driverVridgeProperties = vridgeArray;
                 driverVridgeProperties["windowWidth"] = width;
                 driverVridgeProperties["windowHeight"] = height;
                 driverVridgeProperties["renderScale"] = scale;

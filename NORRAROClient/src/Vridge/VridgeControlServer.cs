@@ -395,8 +395,7 @@ namespace NORRAROClient.Vridge
                     }
                 }
 
-                var sleepTime = 200;
-                Thread.Sleep(sleepTime);
+                Thread.Sleep(200);
             }
         }
 
@@ -464,7 +463,7 @@ namespace NORRAROClient.Vridge
                     if ((recvPacket.Type == PacketType.PacketRegistryDataOld || recvPacket.Type == PacketType.PacketRegistryData)
                         && State == ConnectionState.Searching)
                     {
-                        ReceivePhoneRegistration2(recvPacket, tcpClient);
+                        ReceivePhoneRegistration(recvPacket, tcpClient);
                     }
                     else
                     {
@@ -506,7 +505,7 @@ namespace NORRAROClient.Vridge
             }
         }
 
-        void ReceivePhoneRegistration2(Packet packet, TcpClient client)
+        void ReceivePhoneRegistration(Packet packet, TcpClient client)
         {
             PhoneRegInfo inPacket = new PhoneRegInfo();
             try
