@@ -12,7 +12,7 @@ namespace NORRAROClient.Helpers
 	{
 		private static AdminOperationsHelper instance;
 
-		private readonly string mutexName = "vreadminoperationlock";
+		private readonly string eventName = "vreadminoperationlock";
 
 		private EventWaitHandle executionLock;
 
@@ -22,7 +22,7 @@ namespace NORRAROClient.Helpers
 		{
 			// Named, system-wide event that starts unsignalled in manual-reset mode, so the
 			// elevated helper can release this process by opening the same name.
-			executionLock = new EventWaitHandle(initialState: false, EventResetMode.ManualReset, mutexName);
+			executionLock = new EventWaitHandle(initialState: false, EventResetMode.ManualReset, eventName);
 		}
 
 		public void ExecuteOperation(AdminOperations operation, string param)
@@ -77,23 +77,23 @@ namespace NORRAROClient.Helpers
 		public void CheckProtocole(string path)
 		{
 			RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey("cyvovex");
-			bool flag = false;
+			bool needsRegistration = false;
 			if (registryKey == null)
 			{
-				flag = true;
+				needsRegistration = true;
 			}
 			else
 			{
-				RegistryKey registryKey2 = Registry.ClassesRoot.OpenSubKey("cyvovex\\shell\\open\\command");
-				string text = registryKey2?.GetValue(string.Empty) as string;
-				if ("\"" + path + "\" \"%1\"" != text)
+				RegistryKey commandKey = Registry.ClassesRoot.OpenSubKey("cyvovex\\shell\\open\\command");
+				string command = commandKey?.GetValue(string.Empty) as string;
+				if ("\"" + path + "\" \"%1\"" != command)
 				{
-					flag = true;
+					needsRegistration = true;
 				}
-				registryKey2?.Close();
+				commandKey?.Close();
 				registryKey.Close();
 			}
-			if (flag)
+			if (needsRegistration)
 			{
 				// Non-administrators must confirm elevation first. Administrators register
 				// in-process.
@@ -113,7 +113,7 @@ namespace NORRAROClient.Helpers
 
 		public void CheckPermissions()
 		{
-			string[] array = new string[6]
+			string[] directories = new string[6]
 			{
 				"Config",
 				"Content",
@@ -122,19 +122,18 @@ namespace NORRAROClient.Helpers
 				"VRClient",
 				"Cache"
 			};
-			bool flag = true;
-			string[] array2 = array;
+			bool allWritable = true;
 			// Names are relative to the current working directory. Missing folders are skipped,
 			// and the first unwritable one ends the scan.
-			foreach (string text in array2)
+			foreach (string directory in directories)
 			{
-				if (System.IO.Directory.Exists(text) && !IsDirectoryWritable(text))
+				if (System.IO.Directory.Exists(directory) && !IsDirectoryWritable(directory))
 				{
-					flag = false;
+					allWritable = false;
 					break;
 				}
 			}
-			if (!flag && AskForAdminOperations())
+			if (!allWritable && AskForAdminOperations())
 			{
 				ExecuteOperation(AdminOperations.SetPermissions, null);
 			}
@@ -172,14 +171,14 @@ namespace NORRAROClient.Helpers
 				MainInstruction = Resources.RegisterUpdateRequiredBasicInfo,
 				ExpandedInformation = Resources.RegisterUpdateRequiredExpandedInfo
 			};
-			TaskDialogButton taskDialogButton = new TaskDialogButton(ButtonType.Yes);
-			TaskDialogButton taskDialogButton2 = new TaskDialogButton(ButtonType.No);
-			taskDialog.Buttons.Add(taskDialogButton);
-			taskDialog.Buttons.Add(taskDialogButton2);
+			TaskDialogButton yesButton = new TaskDialogButton(ButtonType.Yes);
+			TaskDialogButton noButton = new TaskDialogButton(ButtonType.No);
+			taskDialog.Buttons.Add(yesButton);
+			taskDialog.Buttons.Add(noButton);
 			// Returns true only for Yes. No, or closing the dialog (cancellation is allowed),
 			// returns false.
-			TaskDialogButton taskDialogButton3 = taskDialog.ShowDialog();
-			if (taskDialogButton3 == taskDialogButton)
+			TaskDialogButton pressedButton = taskDialog.ShowDialog();
+			if (pressedButton == yesButton)
 			{
 				return true;
 			}
