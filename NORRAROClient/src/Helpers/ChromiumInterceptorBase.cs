@@ -45,16 +45,16 @@ namespace NORRAROClient.Helpers
 				return false;
 			}
 			Uri uri = new Uri(requestURL);
-			string text = uri.Host;
-			if (text.StartsWith("www."))
+			string host = uri.Host;
+			if (host.StartsWith("www."))
 			{
-				text = text.Remove(0, 4);
+				host = host.Remove(0, 4);
 			}
-			if (allowedDomains.ContainsKey(text))
+			if (allowedDomains.ContainsKey(host))
 			{
 				return false;
 			}
-			Logger.Debug($"Browsing to {text} denied by security policy.");
+			Logger.Debug($"Browsing to {host} denied by security policy.");
 			return true;
 		}
 	}

@@ -65,14 +65,14 @@ namespace NORRAROClient.Helpers
 		/// </summary>
 		private void CreateDefaultConfig()
 		{
-			UpdaterSettingsVM vM = new UpdaterSettingsVM
+			UpdaterSettingsVM stableSettings = new UpdaterSettingsVM
 			{
 				IsStableSelected = true,
 				CustomName = null
 			};
 			try
 			{
-				SaveVmToConfig(vM);
+				SaveVmToConfig(stableSettings);
 			}
 			catch (Exception exception)
 			{
@@ -165,23 +165,23 @@ namespace NORRAROClient.Helpers
 		{
 			updateManager = UpdateManager.Instance;
 			HasCustomUpdatesSource = false;
-			string text;
+			string manifestUrl;
 			try
 			{
 				LoadConfig();
-				text = config.LastManifestURL;
-				if (text == null || text.Length < 5)
+				manifestUrl = config.LastManifestURL;
+				if (manifestUrl == null || manifestUrl.Length < 5)
 				{
-					throw new InvalidOperationException("Manifest too short: " + text);
+					throw new InvalidOperationException("Manifest too short: " + manifestUrl);
 				}
 			}
 			catch (Exception exception)
 			{
 				Logger.Error("Default update config creation error.", exception);
-				text = "https://updates.example/updates/updatesFeedv2.xml";
+				manifestUrl = "https://updates.example/updates/updatesFeedv2.xml";
 			}
-			Logger.Info("Using update server @ " + text);
-			updateManager.UpdateSource = new SimpleWebSource(text);
+			Logger.Info("Using update server @ " + manifestUrl);
+			updateManager.UpdateSource = new SimpleWebSource(manifestUrl);
 			// This must run before State is read, so a rollback left over from a restart is seen.
 			updateManager.ReinstateIfRestarted();
 			if (updateManager.State == UpdateManager.UpdateProcessState.RollbackRequired)
