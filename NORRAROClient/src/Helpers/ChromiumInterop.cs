@@ -12,13 +12,13 @@ namespace NORRAROClient.Helpers
 	{
 		private readonly MainWindowViewModel vm;
 
-		private readonly object autoLoginTimerLock = new object();
+		private readonly object autoLoginBudgetLock = new object();
 
 		/// <summary>
 		/// Auto-login budget. Each call spends one, and the minute tick adds 5 while it is below 5.
 		/// For example, 4 becomes 9.
 		/// </summary>
-		private int autoLoginTimer = 5;
+		private int autoLoginBudget = 5;
 
 		public ChromiumInterop([NotNull] MainWindowViewModel vm)
 		{
@@ -29,11 +29,11 @@ namespace NORRAROClient.Helpers
 			};
 			dispatcherTimer.Tick += delegate
 			{
-				if (autoLoginTimer < 5)
+				if (autoLoginBudget < 5)
 				{
-					lock (autoLoginTimerLock)
+					lock (autoLoginBudgetLock)
 					{
-						autoLoginTimer += 5;
+						autoLoginBudget += 5;
 					}
 				}
 			};
@@ -56,13 +56,13 @@ namespace NORRAROClient.Helpers
 
 		public void AutoLogin()
 		{
-			lock (autoLoginTimerLock)
+			lock (autoLoginBudgetLock)
 			{
-				if (autoLoginTimer < 1)
+				if (autoLoginBudget < 1)
 				{
 					return;
 				}
-				autoLoginTimer--;
+				autoLoginBudget--;
 			}
 			Task.Run(delegate
 			{
