@@ -89,9 +89,9 @@ namespace NORRAROClient {
                 switch (segments[0]) {
                     case "rungame":
                         command.Type = MessageType.StartGame;
-                        int outx;
-                        if (segments.Count > 1 && int.TryParse(segments[1], out outx)) {
-                            command.Parameter = outx;
+                        int parameter;
+                        if (segments.Count > 1 && int.TryParse(segments[1], out parameter)) {
+                            command.Parameter = parameter;
                         }
                         // A rungame Parameter of -1 is sent as ShowUp instead of a run request.
                         if (command.Parameter == -1) {

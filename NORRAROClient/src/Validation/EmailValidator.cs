@@ -52,9 +52,9 @@ namespace NORRAROClient.Validation
         /// </summary>
         public static async Task ValidateForEmailExistence(string email)
         {
-            bool isEmailValidNewAccount = await APIClientHelper.Instance.Client.Public.CheckIfEmailFree(email);
+            bool isEmailFree = await APIClientHelper.Instance.Client.Public.CheckIfEmailFree(email);
 
-            if (!isEmailValidNewAccount)
+            if (!isEmailFree)
             {
                 // An address that is already taken reports the syntax-error message.
                 throw new ValidationException(Properties.Resources.ValidationEmailSyntaxError);

@@ -20,9 +20,9 @@ namespace NORRAROClient.Validation
             // Blank or null text counts as alphanumeric; letters from any script pass.
             if (!string.IsNullOrWhiteSpace(text))
             {
-                foreach (char asciiCharacter in text)
+                foreach (char character in text)
                 {
-                    if (!char.IsLetterOrDigit(asciiCharacter))
+                    if (!char.IsLetterOrDigit(character))
                     {
                         return false;
                     }

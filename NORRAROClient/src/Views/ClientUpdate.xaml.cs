@@ -33,11 +33,11 @@ namespace NORRAROClient.Views
 
         private void ClientUpdate_OnLoaded(object sender, RoutedEventArgs e)
         {
-            IntPtr lHwnd = new WindowInteropHelper(this).Handle;
+            IntPtr handle = new WindowInteropHelper(this).Handle;
             // Clearing WS_SYSMENU removes the system menu and the native close box, so the user
             // cannot close the window during the update. The window handle only exists once the
             // window has loaded.
-            SetWindowLong(lHwnd, GWL_STYLE, GetWindowLong(lHwnd, GWL_STYLE) & ~WS_SYSMENU);
+            SetWindowLong(handle, GWL_STYLE, GetWindowLong(handle, GWL_STYLE) & ~WS_SYSMENU);
 
             // The template may lack these buttons. A missing one is skipped so the load does not
             // fail.
