@@ -54,9 +54,9 @@ namespace NORRARO.Tests
                         EmailValidator.ValidateForPasswordRetrieval(input);
                         return true;
                     case "nickname":
-                        return NicknameValidator.IsFieldEmpty(input) && NicknameValidator.IsAlphaNumeric(input);
+                        return NicknameValidator.IsFieldFilled(input) && NicknameValidator.IsAlphaNumeric(input);
                     case "password":
-                        return PasswordValidator.IsShorterThan(input, 8) && PasswordValidator.IsLongerThan(input, 32) && PasswordValidator.ValidatePasswordMatch(input, "secret12");
+                        return PasswordValidator.IsNotShorterThan(input, 8) && PasswordValidator.IsNotLongerThan(input, 32) && PasswordValidator.ValidatePasswordMatch(input, "secret12");
                     case "phone":
                         PhoneValidator.Validate(input);
                         return true;

@@ -21,7 +21,7 @@ namespace NORRAROClient.Validation
             return true;
         }
 
-        public static bool IsFieldEmpty(string email)
+        public static bool IsFieldFilled(string email)
         {
             if (string.IsNullOrEmpty(email))
             {

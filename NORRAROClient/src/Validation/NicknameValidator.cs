@@ -3,9 +3,9 @@ namespace NORRAROClient.Validation
     public static class NicknameValidator
     {
         /// <summary>
-        /// Returns true when the text is NOT empty, the opposite of what the name says.
+        /// Returns true when the text is not empty.
         /// </summary>
-        public static bool IsFieldEmpty(string text)
+        public static bool IsFieldFilled(string text)
         {
             if (string.IsNullOrEmpty(text))
             {

@@ -5,9 +5,9 @@ namespace NORRAROClient.Validation
     public class PasswordValidator
     {
         /// <summary>
-        /// Returns true when non-empty, the opposite of the name.
+        /// Returns true when non-empty.
         /// </summary>
-        public static bool IsFieldEmpty(string password)
+        public static bool IsFieldFilled(string password)
         {
             if (string.IsNullOrEmpty(password))
             {
@@ -20,7 +20,7 @@ namespace NORRAROClient.Validation
         /// <summary>
         /// Returns true when the length is at least numOfCharacters; throws on null.
         /// </summary>
-        public static bool IsShorterThan(string password, int numOfCharacters)
+        public static bool IsNotShorterThan(string password, int numOfCharacters)
         {
             if (password.Count() < numOfCharacters)
             {
@@ -33,7 +33,7 @@ namespace NORRAROClient.Validation
         /// <summary>
         /// Returns true when the length is at most numOfCharacters.
         /// </summary>
-        public static bool IsLongerThan(string password, int numOfCharacters)
+        public static bool IsNotLongerThan(string password, int numOfCharacters)
         {
             if (password.Count() > numOfCharacters)
             {
