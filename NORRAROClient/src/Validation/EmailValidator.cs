@@ -21,7 +21,7 @@ namespace NORRAROClient.Validation
             return true;
         }
 
-        public static bool IsFieldEmpty(string email)
+        public static bool IsFieldFilled(string email)
         {
             if (string.IsNullOrEmpty(email))
             {
@@ -52,9 +52,9 @@ namespace NORRAROClient.Validation
         /// </summary>
         public static async Task ValidateForEmailExistence(string email)
         {
-            bool isEmailValidNewAccount = await APIClientHelper.Instance.Client.Public.CheckIfEmailFree(email);
+            bool isEmailFree = await APIClientHelper.Instance.Client.Public.CheckIfEmailFree(email);
 
-            if (!isEmailValidNewAccount)
+            if (!isEmailFree)
             {
                 // An address that is already taken reports the syntax-error message.
                 throw new ValidationException(Properties.Resources.ValidationEmailSyntaxError);
